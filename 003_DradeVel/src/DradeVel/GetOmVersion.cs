@@ -1,0 +1,17 @@
+using System.Management.Automation;
+
+namespace DradeVel
+{
+	[Cmdlet(VerbsCommon.Get, "OmVersion")]
+	public class GetOmVersion : ZenriliaCmdlet
+	{
+		/// <summary>
+		/// Writes the version reply exactly as returned.
+		/// </summary>
+		public override void Run()
+		{
+			object res = zenrilia.GetVersion();
+			WriteObject(res);
+		}
+	}
+}
