@@ -10,7 +10,7 @@ export MONO_IOMAP=all
 export PATH="$ROOT/.tools:$PATH"
 
 # --- install what is missing (quiet when all is there)
-PACKAGES="mono-complete xvfb xauth"
+PACKAGES="mono-complete xvfb xauth gcc libc6-dev"
 missing=""
 for p in $PACKAGES; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
 if [ -n "$missing" ]; then
@@ -22,6 +22,12 @@ if [ ! -x .tools/pwsh ]; then
 fi
 
 # --- build
+# native stand-in of the FOAM library (stubs/foam), when missing or older than its source
+for so in libfoam64.so libfoam.so; do
+	if [ ! -f stubs/foam/$so ] || [ stubs/foam/foam.c -nt stubs/foam/$so ]; then
+		gcc -std=gnu11 -O2 -shared -fPIC -fvisibility=hidden -o stubs/foam/$so stubs/foam/foam.c -lpthread || exit 1
+	fi
+done
 dotnet build All.sln -nologo -v q -clp:ErrorsOnly || exit 1
 
 # --- stand-ins the tests need, stopped again on exit
