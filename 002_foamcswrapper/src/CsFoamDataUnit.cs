@@ -1925,7 +1925,7 @@ namespace foam_cswrapper
                             sRetval = arg_sFuzzyMemberName.Substring(0, iTmeIndex) + '\0';
                             if (arg_iFuzzyIndex == -1)
                             {
-                                arg_iFuzzyIndex = arg_sFuzzyMemberName.LastIndexOf('[') + 1;
+                                arg_iFuzzyIndex = Int32.Parse(arg_sFuzzyMemberName.Substring(iTmeIndex + 1, arg_sFuzzyMemberName.Length - iTmeIndex - 2));
                             }
                         }
                         else
@@ -2685,57 +2685,57 @@ namespace foam_cswrapper
                             {
                                 case FOAM_DATA_TYPE.FoamTypeBool:
                                     {
-                                        setBool(sTrunctMemberName, arg_roSource.getBool(sTrunctMemberName, false, ref piInternalStore, iCorrectIndex));
+                                        setBool(sTrunctMemberName, arg_roSource.getBool(sTrunctMemberName, false, ref piInternalStore, iCorrectIndex), iCorrectIndex);
                                         break;
                                     }
                                 case FOAM_DATA_TYPE.FoamTypeChar:
                                     {
-                                        setChar(sTrunctMemberName, arg_roSource.getChar(sTrunctMemberName, ' ', ref piInternalStore, iCorrectIndex));
+                                        setChar(sTrunctMemberName, arg_roSource.getChar(sTrunctMemberName, ' ', ref piInternalStore, iCorrectIndex), iCorrectIndex);
                                         break;
                                     }
                                 case FOAM_DATA_TYPE.FoamTypeShort:
                                     {
-                                        setShort(sTrunctMemberName, arg_roSource.getShort(sTrunctMemberName, 0, ref piInternalStore, iCorrectIndex));
+                                        setShort(sTrunctMemberName, arg_roSource.getShort(sTrunctMemberName, 0, ref piInternalStore, iCorrectIndex), iCorrectIndex);
                                         break;
                                     }
                                 case FOAM_DATA_TYPE.FoamTypeUShort:
                                     {
-                                        setUShort(sTrunctMemberName, arg_roSource.getUShort(sTrunctMemberName, 0, ref piInternalStore, iCorrectIndex));
+                                        setUShort(sTrunctMemberName, arg_roSource.getUShort(sTrunctMemberName, 0, ref piInternalStore, iCorrectIndex), iCorrectIndex);
                                         break;
                                     }
                                 case FOAM_DATA_TYPE.FoamTypeLong:
                                     {
-                                        setLong(sTrunctMemberName, arg_roSource.getLong(sTrunctMemberName, 0, ref piInternalStore, iCorrectIndex));
+                                        setLong(sTrunctMemberName, arg_roSource.getLong(sTrunctMemberName, 0, ref piInternalStore, iCorrectIndex), iCorrectIndex);
                                         break;
                                     }
                                 case FOAM_DATA_TYPE.FoamTypeULong:
                                     {
-                                        setULong(sTrunctMemberName, arg_roSource.getULong(sTrunctMemberName, 0, ref piInternalStore, iCorrectIndex));
+                                        setULong(sTrunctMemberName, arg_roSource.getULong(sTrunctMemberName, 0, ref piInternalStore, iCorrectIndex), iCorrectIndex);
                                         break;
                                     }
                                 case FOAM_DATA_TYPE.FoamTypeLongLong:
                                     {
-                                        setLongLong(sTrunctMemberName, arg_roSource.getLongLong(sTrunctMemberName, 0, ref piInternalStore, iCorrectIndex));
+                                        setLongLong(sTrunctMemberName, arg_roSource.getLongLong(sTrunctMemberName, 0, ref piInternalStore, iCorrectIndex), iCorrectIndex);
                                         break;
                                     }
                                 case FOAM_DATA_TYPE.FoamTypeULongLong:
                                     {
-                                        setULongLong(sTrunctMemberName, arg_roSource.getULongLong(sTrunctMemberName, 0, ref piInternalStore, iCorrectIndex));
+                                        setULongLong(sTrunctMemberName, arg_roSource.getULongLong(sTrunctMemberName, 0, ref piInternalStore, iCorrectIndex), iCorrectIndex);
                                         break;
                                     }
                                 case FOAM_DATA_TYPE.FoamTypeFloat:
                                     {
-                                        setFloat(sTrunctMemberName, arg_roSource.getFloat(sTrunctMemberName, (float)0.0, ref piInternalStore, iCorrectIndex));
+                                        setFloat(sTrunctMemberName, arg_roSource.getFloat(sTrunctMemberName, (float)0.0, ref piInternalStore, iCorrectIndex), iCorrectIndex);
                                         break;
                                     }
                                 case FOAM_DATA_TYPE.FoamTypeDouble:
                                     {
-                                        setDouble(sTrunctMemberName, arg_roSource.getDouble(sTrunctMemberName, 0.0, ref piInternalStore, iCorrectIndex));
+                                        setDouble(sTrunctMemberName, arg_roSource.getDouble(sTrunctMemberName, 0.0, ref piInternalStore, iCorrectIndex), iCorrectIndex);
                                         break;
                                     }
                                 case FOAM_DATA_TYPE.FoamTypeString:
                                     {
-                                        setString(sTrunctMemberName, arg_roSource.getString(sTrunctMemberName, null, ref piInternalStore, iCorrectIndex));
+                                        setString(sTrunctMemberName, arg_roSource.getString(sTrunctMemberName, null, ref piInternalStore, iCorrectIndex), iCorrectIndex);
                                         break;
                                     }
                                 case FOAM_DATA_TYPE.FoamTypeStruct:
