@@ -31,8 +31,12 @@ done
 dotnet build All.sln -nologo -v q -clp:ErrorsOnly || exit 1
 
 # --- stand-ins the tests need, stopped again on exit
-cleanup() { :; }
+cleanup() { :; kill "${UPDATESERVER_PID:-}" 2>/dev/null; [ -n "${UPDATESERVER_ROOT:-}" ] && rm -rf "${UPDATESERVER_ROOT%/srv}"; }
 trap cleanup EXIT
+# web update: stubs/UpdateServer on WebUpdateLib's setting (127.0.0.1:8731), one folder per application under $UPDATESERVER_ROOT
+export UPDATESERVER_ROOT="$(mktemp -d)/srv"; mkdir -p "$UPDATESERVER_ROOT"
+dotnet stubs/UpdateServer/bin/Debug/net10.0/UpdateServer.dll "$UPDATESERVER_ROOT" 8731 >/dev/null 2>&1 & UPDATESERVER_PID=$!
+for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/8731) 2>/dev/null && break; sleep 0.2; done
 
 # --- test
 log=$(mktemp)

@@ -1,4 +1,4 @@
-namespace WebUpdate.WebUpdateClient.ws_update {
+namespace WebUpdate.WebUpdateLib.ws_update {
     using System.Diagnostics;
     using System.Xml.Serialization;
     using System;
