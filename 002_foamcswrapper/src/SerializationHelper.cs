@@ -275,12 +275,12 @@ namespace foam_cswrapper
         }
 
         /// <summary>
-        /// This reads the fixed file "foamser.xml" as UTF-16 (Encoding.Unicode). The parameterless
-        /// Write uses a different file name, "foamserialize.xml".
+        /// This reads the fixed file "foamserialize.xml" as UTF-16 (Encoding.Unicode), the file the
+        /// parameterless Write writes.
         /// </summary>
         public FOAMSerializer Read()
         {
-            StreamReader oReader = new StreamReader("foamser.xml", Encoding.Unicode);
+            StreamReader oReader = new StreamReader("foamserialize.xml", Encoding.Unicode);
             FOAMSerializer oObj = ReadFromStream(oReader);
             oReader.Close();
             return oObj;
