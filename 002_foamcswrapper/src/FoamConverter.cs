@@ -84,7 +84,7 @@ namespace foam_cswrapper
                 value is FOAMSerializer
                 )
             {
-                CsFoamDataUnit oData = new CsFoamDataUnit();
+                CsFoamDataUnit oData = new CsFoamDataUnit(true);
                 EnumFoamSer(value as FOAMSerializer, ref oData);
                 return oData;
             }
@@ -397,7 +397,7 @@ namespace foam_cswrapper
                         case FOAM_DATA_TYPE.FoamTypeDataUnit:
                             // convert the serialized data back to a CsFoamDataUnit
                             CsFoamDataUnit oSubUnit = new CsFoamDataUnit(true);
-                            EnumFoamSer(arg_oValue as FOAMSerializer, ref oSubUnit);
+                            EnumFoamSer(new FOAMSerializer() { Data = arg_oValue as System.Collections.Generic.List<SerFoamData> }, ref oSubUnit);
                             arg_oData.insertElementAsSubUnit(ref oSubUnit, sName, iIndex);
                             break;
                     }
@@ -547,18 +547,18 @@ namespace foam_cswrapper
                     return;
 
                 XmlNode xnName = arg_xnXmlElem.SelectSingleNode("Name");
-                string sName = xnName != null ? xnName.Value : string.Empty;
+                string sName = xnName != null ? xnName.InnerText : string.Empty;
 
                 XmlNode xnType = arg_xnXmlElem.SelectSingleNode("Type");
                 // Type is read as the numeric value of FOAM_DATA_TYPE and cast without checks.
                 // Text that is not a number throws FormatException.
-                int iType = xnType != null ? Convert.ToInt32(xnType.Value) : 0;
+                int iType = xnType != null ? Convert.ToInt32(xnType.InnerText) : 0;
 
                 XmlNode xnValue = arg_xnXmlElem.SelectSingleNode("Value");
-                string sValue = xnValue != null ? xnValue.Value : string.Empty;
+                string sValue = xnValue != null ? xnValue.InnerText : string.Empty;
 
                 XmlNode xnIndex = arg_xnXmlElem.SelectSingleNode("Index");
-                int iIndex = xnIndex != null ? Convert.ToInt32(xnIndex.Value) : (int)0;
+                int iIndex = xnIndex != null ? Convert.ToInt32(xnIndex.InnerText) : (int)0;
 
                 // Type 14 marks a nested unit. Its children are parsed into a separate unit, which
                 // is then inserted under sName at iIndex instead of being written into this unit.
@@ -644,16 +644,16 @@ namespace foam_cswrapper
                         return;
 
                     XmlNode xnName = arg_xnXmlElem.SelectSingleNode("Name");
-                    string sName = xnName != null ? xnName.Value : string.Empty;
+                    string sName = xnName != null ? xnName.InnerText : string.Empty;
 
                     XmlNode xnType = arg_xnXmlElem.SelectSingleNode("Type");
-                    int iType = xnType != null ? Convert.ToInt32(xnType.Value) : 0;
+                    int iType = xnType != null ? Convert.ToInt32(xnType.InnerText) : 0;
 
                     XmlNode xnValue = arg_xnXmlElem.SelectSingleNode("Value");
-                    string sDataValue = xnValue != null ? xnValue.Value : string.Empty;
+                    string sDataValue = xnValue != null ? xnValue.InnerText : string.Empty;
 
                     XmlNode xnIndex = arg_xnXmlElem.SelectSingleNode("Index");
-                    int iIndex = xnIndex != null ? Convert.ToInt32(xnIndex.Value) : (int)0;
+                    int iIndex = xnIndex != null ? Convert.ToInt32(xnIndex.InnerText) : (int)0;
 
 
                     // Same handling of type 14 as in ParseXML2SubUnit. The two copies must stay in
@@ -728,7 +728,7 @@ namespace foam_cswrapper
         /// <param name="arg_xnXmlElem">XML Node containing FoamDataConnection.</param>
         private void ParseXML(XmlDocument arg_xdXmlDoc, XmlElement arg_xnXmlElem, ref string arg_sDestination, ref CsFoamDataUnit arg_oData)
         {
-            // Walks the root element and its siblings, and acts only on elements named
+            // Walks the root's first child element and its siblings, and acts only on elements named
             // "Connection" or "Data". If several Connection elements appear, the last one sets the
             // destination.
             while (arg_xnXmlElem != null)
@@ -812,7 +812,7 @@ namespace foam_cswrapper
 
             // Parse XML file for FOAM connection information and data
             string sDestination = null;
-            ParseXML(xdXmlDoc, xnRoot, ref sDestination, ref oData);
+            ParseXML(xdXmlDoc, xnRoot.FirstChild as XmlElement, ref sDestination, ref oData);
 
             // The unit is sent only when the file named a non-empty destination and the caller
             // passed true.
