@@ -1036,13 +1036,13 @@ EXPORT void *FoamConnectTcpTimeout(const char *dest, uint32_t ms)
 	return connect_to(dest, ms ? ms : 1);
 }
 
-typedef struct { Conn *lis; Conn *cli; char peer[80]; } Accepted;
+typedef struct { OnConnect cb; void *arg; Conn *cli; char peer[80]; } Accepted;
 static void *client_thread(void *p)
 {
 	Accepted *a = p;
 	char *peer = a->peer;
 	/* the callback owns the client connection from here on (it disconnects it) */
-	a->lis->cb(&peer, a->cli, a->lis->arg);
+	a->cb(&peer, a->cli, a->arg);
 	free(a);
 	return NULL;
 }
@@ -1060,7 +1060,8 @@ static void *listen_thread(void *p)
 			break;
 		}
 		ac = calloc(1, sizeof *ac);
-		ac->lis = lis;
+		ac->cb = lis->cb;
+		ac->arg = lis->arg;
 		ac->cli = conn_new(C_TCP);
 		ac->cli->fd = fd;
 		sock_names(ac->cli);
@@ -1105,8 +1106,8 @@ EXPORT int FoamDisconnect(void *h)
 {
 	Conn *c = h;
 	if (!conn_ok(c)) return fail(FecFoamInvConnHandle, "invalid connection handle");
+	if (c->fd >= 0) shutdown(c->fd, SHUT_RDWR);
 	if (c->kind == C_LISTEN) {
-		shutdown(c->fd, SHUT_RDWR);
 		if (!pthread_equal(c->thr, pthread_self())) pthread_join(c->thr, NULL);
 	}
 	conn_free(c);
