@@ -53,7 +53,7 @@ namespace WebUpdate.Tests
         static string Read(string folder, string file)
         {
             string path = Path.Combine(folder, file.TrimStart('\\').Replace('\\', '/'));
-            for (int i = 0; i < 600 && !File.Exists(path); i++) Thread.Sleep(100);
+            for (int i = 0; i < 600 && !(File.Exists(path) && new FileInfo(path).Length > 0); i++) Thread.Sleep(100);
             return File.Exists(path) ? File.ReadAllText(path) : null;
         }
 
