@@ -1,4 +1,4 @@
-using foam_cs;
+using foam_cswrapper;
 using foam_cswrapper;
 using System;
 using System.Management.Automation;

@@ -9,7 +9,7 @@ namespace DradeVel
 	/// </summary><remarks>
 	/// It reflects how Windows PowerShell cmdlets construct. 
 	/// </remarks>
-	[Cmdlet(VerbsCommon.Restart, "OmGate")]
+	[Cmdlet(VerbsLifecycle.Restart, "OmGate")]
 	public class RestartOmGate : ZenriliaCmdlet
 	{
 		private bool _Quick;

@@ -122,7 +122,7 @@ namespace ZendaBex
             // getFirstElement and getNextElement share pIterator and dataName by ref. Each call
             // advances the same cursor until END is returned.
             for (dataType = hData.getFirstElement(ref dataName, ref pIterator);
-                 dataType != foam_cswrapper.FOAM_DATA_TYPE.END;
+                 dataType != foam_cswrapper.FOAM_DATA_TYPE.FoamTypeInvalid;
                  dataType = hData.getNextElement(ref dataName, ref pIterator))
             {
                 if (!bFirstTableElement)
@@ -144,7 +144,7 @@ namespace ZendaBex
 
                 switch (dataType)
                 {
-                    case foam_cswrapper.FOAM_DATA_TYPE.FOAM_BOOL:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeBool:
                         if (count == 1)
                         {
                             bValue = hData.getBool(dataName, false, ref outCount);
@@ -195,7 +195,7 @@ namespace ZendaBex
 
                         break;
 
-                    case foam_cswrapper.FOAM_DATA_TYPE.FOAM_CHAR:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeChar:
                         if (count == 1)
                         {
                             cValue = (char)hData.getChar(dataName, ' ', ref outCount);
@@ -241,7 +241,7 @@ namespace ZendaBex
                         }
                         break;
 
-                    case foam_cswrapper.FOAM_DATA_TYPE.FOAM_UCHAR:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeUChar:
                         if (count == 1)
                         {
                             // The byte is formatted as a decimal number inside quotes. For
@@ -288,7 +288,7 @@ namespace ZendaBex
 
                         break;
 
-                    case foam_cswrapper.FOAM_DATA_TYPE.FOAM_SHORT:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeShort:
                         if (count == 1)
                         {
                             shValue = hData.getShort(dataName, (short)0, ref outCount);
@@ -334,7 +334,7 @@ namespace ZendaBex
                         }
                         break;
 
-                    case foam_cswrapper.FOAM_DATA_TYPE.FOAM_USHORT:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeUShort:
                         if (count == 1)
                         {
                             ushValue = hData.getUShort(dataName, (ushort)0, ref outCount);
@@ -377,7 +377,7 @@ namespace ZendaBex
                         }
                         break;
 
-                    case foam_cswrapper.FOAM_DATA_TYPE.FOAM_LONG:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeLong:
                         if (count == 1)
                         {
                             liValue = hData.getLong(dataName, 0, ref outCount);
@@ -425,7 +425,7 @@ namespace ZendaBex
                         }
                         break;
 
-                    case foam_cswrapper.FOAM_DATA_TYPE.FOAM_ULONG:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeULong:
                         if (count == 1)
                         {
                             uliValue = hData.getULong(dataName, 0, ref outCount);
@@ -468,7 +468,7 @@ namespace ZendaBex
                         }
                         break;
 
-                    case foam_cswrapper.FOAM_DATA_TYPE.FOAM_LONGLONG:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeLongLong:
                         if (count == 1)
                         {
                             // getLongLong is stored in the same long variable that the long case
@@ -513,7 +513,7 @@ namespace ZendaBex
                         }
                         break;
 
-                    case foam_cswrapper.FOAM_DATA_TYPE.FOAM_ULONGLONG:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeULongLong:
                         if (count == 1)
                         {
                             uliValue = hData.getULongLong(dataName, (ulong)0L, ref outCount);
@@ -556,7 +556,7 @@ namespace ZendaBex
                         }
                         break;
 
-                    case foam_cswrapper.FOAM_DATA_TYPE.FOAM_FLOAT:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeFloat:
                         if (count == 1)
                         {
                             flValue = hData.getFloat(dataName, 0, ref outCount);
@@ -602,7 +602,7 @@ namespace ZendaBex
                         }
                         break;
 
-                    case foam_cswrapper.FOAM_DATA_TYPE.FOAM_DOUBLE:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeDouble:
                         if (count == 1)
                         {
                             dblValue = hData.getDouble(dataName, 0, ref outCount);
@@ -645,7 +645,7 @@ namespace ZendaBex
                         }
                         break;
 
-                    case foam_cswrapper.FOAM_DATA_TYPE.FOAM_STRING:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeString:
                         if (count == 1)
                         {
                             sValue = hData.getString(dataName, "", ref outCount);
@@ -693,7 +693,7 @@ namespace ZendaBex
                         }
                         break;
 
-                    case foam_cswrapper.FOAM_DATA_TYPE.FOAM_FILE:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeFile:
                         if (count == 1)
                         {
                             // File entries are kept as nil placeholders with a Lua comment line
@@ -752,8 +752,8 @@ namespace ZendaBex
 
                         break;
 
-                    case foam_cswrapper.FOAM_DATA_TYPE.FOAM_STRUCT:
-                    case foam_cswrapper.FOAM_DATA_TYPE.FOAM_TABLE:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeStruct:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeDataUnit:
                         if (count == 1)
                         {
                             csChildDataUnit = new foam_cswrapper.CsFoamDataUnit();
@@ -850,7 +850,7 @@ namespace ZendaBex
                         }
                         break;
 
-                    case foam_cswrapper.FOAM_DATA_TYPE.FOAM_BIN:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeBin:
                         if (count == 1)
                         {
                             Flush("-- unsupported type: 'bin'\n");
@@ -905,7 +905,7 @@ namespace ZendaBex
                         }
                         break;
 
-                    case foam_cswrapper.FOAM_DATA_TYPE.FOAM_SCRYPT:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeStringCrypt:
                         if (count == 1)
                         {
                             Flush("-- unsupported type: 'scrypt'\n");
@@ -962,7 +962,7 @@ namespace ZendaBex
 
                     // This is unreachable, because the for-loop condition already stops at END. It
                     // is listed only to complete the switch.
-                    case foam_cswrapper.FOAM_DATA_TYPE.END:
+                    case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeInvalid:
                         break;
                 }
 

@@ -1,6 +1,6 @@
-using foam_cs;
+using foam_cswrapper;
 using Independentsoft.Sip;
-using Interop.NetFWTypeLib;
+using NetFwTypeLib;
 using System.Collections.Generic;
 using System.Net.Sockets;
 
