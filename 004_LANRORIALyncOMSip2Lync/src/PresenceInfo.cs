@@ -69,6 +69,7 @@ namespace LANRORIA.Lync.OMSip2Lync
             BeRightBack = 12000,
             Away = 15000,
             Offline = 18000,
+            Unknown = -1,
         }
 
         /// <summary>

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Management.Automation;
 using System.Security.Cryptography.X509Certificates;
 using LANRORIA.Logger;
+using Microsoft.Rtc.Signaling;
 
 
 namespace LANRORIA.Lync.OMSip2Lync.Helpers
@@ -23,7 +24,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
             // Basislogger ist kein Singleton --> globale g_log Variable
             if (g_log == null)
             {
-                string logpath = Properties.Settings.Default.AppLogPath;
+                string logpath = Settings.Default.AppLogPath;
                 g_log = new LANRORIALogger(LANRORIALogger.ExecutingAssembly, logpath, "omsip2lyncconfigurator");
             }
 
@@ -291,6 +292,37 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
             return true;
         }
 
+        /// <summary>
+        /// Looks up the caller's USER-AGENT in Settings.SdpUsage (index per user agent, matched as
+        /// a substring ignoring case) and returns the header that tells the outbound leg which SDP
+        /// to use; null when there is no SDP or no entry matches.
+        /// </summary>
+        internal static SignalingHeader DetermineSDPToUse(string sdp, List<SignalingHeader> headers)
+        {
+            List<Settings.SDPUsageSetting> lstSdpUsage = Settings.Default.SdpUsage;
+            if (string.IsNullOrEmpty(sdp) || lstSdpUsage == null || headers == null)
+            {
+                return null;
+            }
+            foreach (SignalingHeader header in headers)
+            {
+                string sUserAgent = header.GetValue();
+                if (string.Compare(header.Name, "USER-AGENT", true) != 0 || sUserAgent == null)
+                {
+                    continue;
+                }
+                foreach (Settings.SDPUsageSetting usage in lstSdpUsage)
+                {
+                    if (!string.IsNullOrEmpty(usage.UserAgent) && sUserAgent.IndexOf(usage.UserAgent, StringComparison.OrdinalIgnoreCase) >= 0)
+                    {
+                        WriteOutput("DetermineSDPToUse: user agent '" + sUserAgent + "' uses SDP " + usage.SDPIndex);
+                        return new SignalingHeader("f-sdpToUse", usage.SDPIndex);
+                    }
+                }
+            }
+            return null;
+        }
+
         private static string g_sBackupPath = null;
 
         /// <summary>
@@ -301,12 +333,12 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
         {
             try
             {
-                if (File.Exists(Path.Combine(Properties.Settings.Default.AppDataPath, "omsip2lync.usersettings.xml")))
+                if (File.Exists(Path.Combine(Settings.Default.AppDataPath, "omsip2lync.usersettings.xml")))
                 {
 
                     if (String.IsNullOrEmpty(g_sBackupPath))
                     {
-                        g_sBackupPath = Path.Combine(Properties.Settings.Default.AppDataPath, "Backup");
+                        g_sBackupPath = Path.Combine(Settings.Default.AppDataPath, "Backup");
                         if (!Directory.Exists(g_sBackupPath))
                         {
                             Directory.CreateDirectory(g_sBackupPath);
@@ -315,10 +347,10 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
                         // The timestamp has one-second resolution, so copies made within the same
                         // second overwrite each other. The default settings file is only backed up
                         // together with the user settings file.
-                        File.Copy(Path.Combine(Properties.Settings.Default.AppDataPath, "omsip2lync.usersettings.xml"), Path.Combine(g_sBackupPath, "omsip2lync.usersettings." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml"), true);
-                        if (File.Exists(Path.Combine(Properties.Settings.Default.AppDataPath, "omsip2lync.defaultusersettings.xml")))
+                        File.Copy(Path.Combine(Settings.Default.AppDataPath, "omsip2lync.usersettings.xml"), Path.Combine(g_sBackupPath, "omsip2lync.usersettings." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml"), true);
+                        if (File.Exists(Path.Combine(Settings.Default.AppDataPath, "omsip2lync.defaultusersettings.xml")))
                         {
-                            File.Copy(Path.Combine(Properties.Settings.Default.AppDataPath, "omsip2lync.defaultusersettings.xml"), Path.Combine(g_sBackupPath, "omsip2lync.defaultusersettings." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml"), true);
+                            File.Copy(Path.Combine(Settings.Default.AppDataPath, "omsip2lync.defaultusersettings.xml"), Path.Combine(g_sBackupPath, "omsip2lync.defaultusersettings." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xml"), true);
                         }
                     }
                     return true;

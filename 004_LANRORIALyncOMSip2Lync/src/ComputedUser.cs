@@ -1,0 +1,100 @@
+using System;
+using System.Xml.Serialization;
+using LANRORIA.Lync.OMSip2Lync.Helpers;
+using Microsoft.Rtc.Collaboration;
+
+namespace LANRORIA.Lync.OMSip2Lync
+{
+    /// <summary>
+    /// A user as the service runs it: every setting stored as "&lt;default&gt;" reads as the value of
+    /// DefaultUser.GlobalDefaultUserSettings, and the user's Lync endpoint and presence are kept
+    /// here. The runtime members are not serialized.
+    /// </summary>
+    [Serializable]
+    public class ComputedUser : User
+    {
+        private const string c_sDefault = "<default>";
+
+        internal ComputedUser(string id) : base(id)
+        {
+        }
+
+        public ComputedUser(User usr) : base(usr)
+        {
+        }
+
+        /// <summary>
+        /// The global default's value when the own value is "&lt;default&gt;".
+        /// </summary>
+        private static string Resolve(string own, Func<User, string> global)
+        {
+            return own == c_sDefault ? global(DefaultUser.GlobalDefaultUserSettings) : own;
+        }
+
+        public override string ServerFqdn { get { return Resolve(base.ServerFqdn, d => d.ServerFqdn); } set { base.ServerFqdn = value; } }
+        public override string ServerPort { get { return Resolve(base.ServerPort, d => d.ServerPort); } set { base.ServerPort = value; } }
+        public override string GatewayFqdn { get { return Resolve(base.GatewayFqdn, d => d.GatewayFqdn); } set { base.GatewayFqdn = value; } }
+        public override string GatewayPort { get { return Resolve(base.GatewayPort, d => d.GatewayPort); } set { base.GatewayPort = value; } }
+        public override string CryptedGateway { get { return Resolve(base.CryptedGateway, d => d.CryptedGateway); } set { base.CryptedGateway = value; } }
+        public override string Enabled { get { return Resolve(base.Enabled, d => d.Enabled); } set { base.Enabled = value; } }
+        public override string DeactivateEarlyProgress { get { return Resolve(base.DeactivateEarlyProgress, d => d.DeactivateEarlyProgress); } set { base.DeactivateEarlyProgress = value; } }
+        public override string RegisterForIMCall { get { return Resolve(base.RegisterForIMCall, d => d.RegisterForIMCall); } set { base.RegisterForIMCall = value; } }
+        public override string ModifyUserPresence { get { return Resolve(base.ModifyUserPresence, d => d.ModifyUserPresence); } set { base.ModifyUserPresence = value; } }
+        public override string PhoneOnlyPresence { get { return Resolve(base.PhoneOnlyPresence, d => d.PhoneOnlyPresence); } set { base.PhoneOnlyPresence = value; } }
+        public override string CallOnlyPresence { get { return Resolve(base.CallOnlyPresence, d => d.CallOnlyPresence); } set { base.CallOnlyPresence = value; } }
+        public override string ForwardRetargetedTeamCall { get { return Resolve(base.ForwardRetargetedTeamCall, d => d.ForwardRetargetedTeamCall); } set { base.ForwardRetargetedTeamCall = value; } }
+        public override string ForwardRetargetedForwardingCall { get { return Resolve(base.ForwardRetargetedForwardingCall, d => d.ForwardRetargetedForwardingCall); } set { base.ForwardRetargetedForwardingCall = value; } }
+        public override string ForwardRetargetedDelegationCall { get { return Resolve(base.ForwardRetargetedDelegationCall, d => d.ForwardRetargetedDelegationCall); } set { base.ForwardRetargetedDelegationCall = value; } }
+        public override string PhoneOfflineTimer { get { return Resolve(base.PhoneOfflineTimer, d => d.PhoneOfflineTimer); } set { base.PhoneOfflineTimer = value; } }
+
+        [XmlIgnore]
+        public bool bEnabled { get { return GetEnabled() == true; } }
+
+        [XmlIgnore]
+        public bool bRegisterForIMCall { get { return GetRegisterForIMCall() == true; } }
+
+        /// <summary>
+        /// Set by the configurator when the licence does not cover this user.
+        /// </summary>
+        [XmlIgnore]
+        public bool DeactivatedByLicense { get; set; }
+
+        [XmlIgnore]
+        public UserEndpoint EndpointLync { get; private set; }
+
+        [XmlIgnore]
+        public PresenceSwitcher Presence { get; private set; }
+
+        [XmlIgnore]
+        public PresenceInfo PresenceInfo { get; set; }
+
+        [XmlIgnore]
+        public PresenceInfo PresenceInfoBeforeTelephone { get; set; }
+
+        /// <summary>
+        /// Creates and establishes the user's endpoint on the platform (once), at the user's
+        /// registrar; null when that fails.
+        /// </summary>
+        public UserEndpoint GetEndpointLync(CollaborationPlatform platform)
+        {
+            if (EndpointLync != null)
+            {
+                return EndpointLync;
+            }
+            try
+            {
+                Helper.WriteOutput("GetEndpointLync(" + Uri + "): establish UserEndpoint at " + ServerFqdn + ":" + GetServerPort());
+                UserEndpoint endpoint = new UserEndpoint(platform, new UserEndpointSettings(Helper.MakeAddress(Uri), ServerFqdn, GetServerPort()));
+                endpoint.EndEstablish(endpoint.BeginEstablish(null, null));
+                Presence = new PresenceSwitcher(endpoint);
+                EndpointLync = endpoint;
+            }
+            catch (Exception ex)
+            {
+                Helper.WriteOutput("GetEndpointLync(" + Uri + "): " + ex.Message);
+                Helper.WriteOutput(ex);
+            }
+            return EndpointLync;
+        }
+    }
+}

@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Xml.Serialization;
+using LANRORIA.Lync.OMSip2Lync.Helpers;
+
+namespace LANRORIA.Lync.OMSip2Lync
+{
+    /// <summary>
+    /// The service host: loads the settings and users, asks the gateway for the licence, starts the
+    /// gateway endpoint and one agent per enabled user, and on stop disposes them.
+    /// </summary>
+    class OMSip2LyncProgram : IDisposable
+    {
+        internal static OMSip2LyncProgram g_program;
+
+        internal Settings Settings { get; set; }
+        internal ComputedUserList UserList { get; set; }
+        internal Gateway2LyncUserAgent GatewayAgent { get; private set; }
+        internal List<Lync2GatewayUserAgent> UserAgents { get; private set; }
+
+        internal OMSip2LyncProgram(Settings settings)
+        {
+            Settings = settings;
+            UserList = new ComputedUserList();
+            UserAgents = new List<Lync2GatewayUserAgent>();
+        }
+
+        /// <summary>
+        /// Runs until Ctrl+C (SIGINT).
+        /// </summary>
+        static int Main(string[] args)
+        {
+            Trace.Listeners.Add(new LogTraceListener());
+            ManualResetEvent evStop = new ManualResetEvent(false);
+            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; evStop.Set(); };
+
+            g_program = new OMSip2LyncProgram(Settings.Default);
+            g_program.LoadUsers();
+            g_program.QueryLicense();
+            g_program.Start();
+            Console.WriteLine("OMSip2Lync running, log in " + Settings.Default.AppLogPath + "; Ctrl+C stops");
+            evStop.WaitOne();
+            g_program.Dispose();
+            Console.WriteLine("OMSip2Lync stopped");
+            return 0;
+        }
+
+        /// <summary>
+        /// Reads the global default user and the users that the configurator wrote to AppDataPath.
+        /// </summary>
+        internal void LoadUsers()
+        {
+            string sDefaults = Path.Combine(Settings.AppDataPath, "omsip2lync.defaultusersettings.xml");
+            if (File.Exists(sDefaults))
+            {
+                using (FileStream fs = new FileStream(sDefaults, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    DefaultUser.GlobalDefaultUserSettings = (DefaultUser)new XmlSerializer(typeof(DefaultUser)).Deserialize(fs);
+                }
+            }
+            string sUsers = Path.Combine(Settings.AppDataPath, "omsip2lync.usersettings.xml");
+            if (File.Exists(sUsers))
+            {
+                using (FileStream fs = new FileStream(sUsers, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    foreach (User usr in (UserList)new XmlSerializer(typeof(UserList)).Deserialize(fs))
+                    {
+                        UserList.Add(new ComputedUser(usr));
+                    }
+                }
+            }
+            Helper.WriteOutput("OMSip2LyncProgram: " + UserList.Count + " users from " + sUsers);
+        }
+
+        /// <summary>
+        /// Asks the gateway module for the licence; a failure leaves the licence unset.
+        /// </summary>
+        internal void QueryLicense()
+        {
+            Helper.WriteOutput("OMSip2LyncProgram: query licence at gateway " + Settings.GatewayFqdn);
+            try
+            {
+                Helper.GetLicense(Settings.GatewayFqdn);
+            }
+            catch (Exception ex)
+            {
+                Helper.WriteOutput("OMSip2LyncProgram: licence query failed: " + ex.Message);
+            }
+            Helper.WriteOutput(string.Format("OMSip2LyncProgram: licence free={0} enabled={1} maxusers={2} datelimit={3}",
+                Helper.LicenseFree, Helper.LicenseEnabled, Helper.LicenseMaxUsers, Helper.LicenseDateLimit));
+        }
+
+        /// <summary>
+        /// Starts the gateway endpoint, then one agent per enabled user on its platform.
+        /// </summary>
+        internal void Start()
+        {
+            Helper.WriteOutput("OMSip2LyncProgram: start on " + Environment.OSVersion + (Type.GetType("Mono.Runtime") != null ? ", Mono " : ", .NET ") + Environment.Version);
+            GatewayAgent = new Gateway2LyncUserAgent();
+            GatewayAgent.run();
+            if (GatewayAgent.EndpointGateway == null)
+            {
+                Helper.WriteOutput("OMSip2LyncProgram: gateway endpoint NOT started, no user agents");
+                return;
+            }
+            foreach (ComputedUser usr in UserList.ToArray())
+            {
+                if (usr.GetEnabled() != true)
+                {
+                    Helper.WriteOutput("OMSip2LyncProgram: user disabled: " + usr.ToString());
+                    continue;
+                }
+                try
+                {
+                    Lync2GatewayUserAgent agent = new Lync2GatewayUserAgent(usr.Id, GatewayAgent.EndpointGateway.Platform, GatewayAgent.EndpointGateway);
+                    agent.run();
+                    UserAgents.Add(agent);
+                }
+                catch (Exception ex)
+                {
+                    Helper.WriteOutput("OMSip2LyncProgram: user agent " + usr.Id + ": " + ex.Message);
+                    Helper.WriteOutput(ex);
+                }
+            }
+            Helper.WriteOutput("OMSip2LyncProgram: started, " + UserAgents.Count + " user agents");
+        }
+
+        public void Dispose()
+        {
+            Helper.WriteOutput("OMSip2LyncProgram: stop");
+            foreach (Lync2GatewayUserAgent agent in UserAgents)
+            {
+                agent.Dispose();
+            }
+            UserAgents.Clear();
+            if (GatewayAgent != null)
+            {
+                GatewayAgent.Dispose();
+                GatewayAgent = null;
+            }
+            UserList.Dispose();
+            Helper.WriteOutput("OMSip2LyncProgram: stopped");
+        }
+
+        /// <summary>
+        /// Hands the platform's trace lines on to the service's log.
+        /// </summary>
+        class LogTraceListener : TraceListener
+        {
+            public override void Write(string message)
+            {
+                Helper.WriteOutput(message);
+            }
+
+            public override void WriteLine(string message)
+            {
+                Helper.WriteOutput(message);
+            }
+        }
+    }
+}
