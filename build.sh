@@ -10,7 +10,7 @@ export MONO_IOMAP=all
 export PATH="$ROOT/.tools:$PATH"
 
 # --- install what is missing (quiet when all is there)
-PACKAGES="mono-complete xvfb xauth gcc libc6-dev"
+PACKAGES="mono-complete xvfb xauth gcc libc6-dev openssh-server sip-tester openssl iproute2 python3"
 missing=""
 for p in $PACKAGES; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
 if [ -n "$missing" ]; then
@@ -31,8 +31,9 @@ done
 dotnet build All.sln -nologo -v q -clp:ErrorsOnly || exit 1
 
 # --- stand-ins the tests need, stopped again on exit
-cleanup() { :; kill "${UPDATESERVER_PID:-}" 2>/dev/null; [ -n "${UPDATESERVER_ROOT:-}" ] && rm -rf "${UPDATESERVER_ROOT%/srv}"; }
+cleanup() { :; stubs/box/stop >/dev/null 2>&1; kill "${UPDATESERVER_PID:-}" 2>/dev/null; [ -n "${UPDATESERVER_ROOT:-}" ] && rm -rf "${UPDATESERVER_ROOT%/srv}"; }
 trap cleanup EXIT
+stubs/box/start || exit 1
 # web update: stubs/UpdateServer on WebUpdateLib's setting (127.0.0.1:8731), one folder per application under $UPDATESERVER_ROOT
 export UPDATESERVER_ROOT="$(mktemp -d)/srv"; mkdir -p "$UPDATESERVER_ROOT"
 dotnet stubs/UpdateServer/bin/Debug/net10.0/UpdateServer.dll "$UPDATESERVER_ROOT" 8731 >/dev/null 2>&1 & UPDATESERVER_PID=$!
