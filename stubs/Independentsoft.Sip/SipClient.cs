@@ -172,6 +172,10 @@ namespace Independentsoft.Sip
                 try
                 {
                     byte[] data = socket.Receive(ref from);
+                    if (m_socket != socket)
+                        return;
+                    if (data.Length == 0)
+                        continue;
                     message = Message.Parse(Encoding.UTF8.GetString(data));
                 }
                 catch (SocketException)
