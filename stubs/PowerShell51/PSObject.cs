@@ -18,6 +18,9 @@ namespace System.Management.Automation
         public string Name { get; private set; }
         public object Value { get; set; }
 
+        /// <summary>The configurator's import reads only gettable properties; every property here carries a value.</summary>
+        public bool IsGettable { get { return true; } }
+
         public override string ToString()
         {
             return Name + "=" + Value;
