@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages;
+using static LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages;
 
 namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
 {

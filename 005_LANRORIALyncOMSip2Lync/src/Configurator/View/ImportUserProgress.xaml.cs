@@ -1,4 +1,3 @@
-using LANRORIA.Lync.OMSip2Lync.Configurator.Helpers;
 using LANRORIA.Lync.OMSip2Lync.Configurator.Model;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,7 @@ using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using System.Windows;
 using System.Windows.Controls;
-using LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages;
+using static LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages;
 using LANRORIA.Lync.OMSip2Lync.Helpers;
 using LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel;
 

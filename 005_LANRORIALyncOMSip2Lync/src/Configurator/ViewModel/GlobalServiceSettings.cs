@@ -1,4 +1,4 @@
-using LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages;
+using static LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages;
 using LANRORIA.Lync.OMSip2Lync.Configurator.View;
 using LANRORIA.Lync.OMSip2Lync.Helpers;
 using GalaSoft.MvvmLight;

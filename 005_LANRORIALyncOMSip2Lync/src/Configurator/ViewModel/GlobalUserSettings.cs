@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Threading;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
-using LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages;
+using static LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages;
 using LANRORIA.Lync.OMSip2Lync.Helpers;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;

@@ -4,8 +4,6 @@ using System.IO;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
-using LANRORIA.Lync.OMSip2Lync.Configurator.Resources;
-using LANRORIA.Lync.OMSip2Lync.Configurator.Resources.DataAccessLayer;
 using LANRORIA.Lync.OMSip2Lync.Helpers;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;

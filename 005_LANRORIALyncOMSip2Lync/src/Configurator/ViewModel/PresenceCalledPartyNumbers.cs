@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using LANRORIA.Lync.OMSip2Lync.Configurator.Model;
 using LANRORIA.Lync.OMSip2Lync.Helpers;
-using LANRORIA.Lync.OMSip2Lync.Configurator.Resources;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Command;
 using System.Windows.Threading;

@@ -8,7 +8,7 @@ using System.IO;
 using System.Xml.Serialization;
 using GalaSoft.MvvmLight.Messaging;
 using LANRORIA.Lync.OMSip2Lync.Helpers;
-using LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages;
+using static LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages;
 
 namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
 {

@@ -4,12 +4,10 @@ using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Threading;
-using LANRORIA.Lync.OMSip2Lync.Configurator.Resources.Misc;
 using LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources;
-using LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages;
+using static LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages;
 using LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.ProcedureDialog;
 using LANRORIA.Lync.OMSip2Lync.Configurator.View;
-using LANRORIA.Lync.OMSip2Lync.Configurator.Wizard;
 using LANRORIA.Lync.OMSip2Lync.Helpers;
 using GalaSoft.MvvmLight;
 
@@ -501,7 +499,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
                 }
                 else
                 {
-                    SimpleUserEdit su = new SimpleUserEdit(user);
+                    View.SimpleUserEdit su = new View.SimpleUserEdit(user);
                     su.ShowDialog();
                 }
             }
@@ -603,7 +601,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
             }
             else
             {
-                SimpleUserEdit su = new SimpleUserEdit(user);
+                View.SimpleUserEdit su = new View.SimpleUserEdit(user);
                 su.ShowDialog();
             }
         }
