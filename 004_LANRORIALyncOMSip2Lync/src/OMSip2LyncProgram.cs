@@ -29,19 +29,20 @@ namespace LANRORIA.Lync.OMSip2Lync
         }
 
         /// <summary>
-        /// Runs until Ctrl+C (SIGINT).
+        /// Runs until Ctrl+C or a line (Enter) on the console; the end of input does not stop it.
         /// </summary>
         static int Main(string[] args)
         {
             Trace.Listeners.Add(new LogTraceListener());
             ManualResetEvent evStop = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; evStop.Set(); };
+            new Thread(() => { if (Console.In.ReadLine() != null) evStop.Set(); }) { IsBackground = true }.Start();
 
             g_program = new OMSip2LyncProgram(Settings.Default);
             g_program.LoadUsers();
             g_program.QueryLicense();
             g_program.Start();
-            Console.WriteLine("OMSip2Lync running, log in " + Settings.Default.AppLogPath + "; Ctrl+C stops");
+            Console.WriteLine("OMSip2Lync running, log in " + Settings.Default.AppLogPath + "; Enter or Ctrl+C stops");
             evStop.WaitOne();
             g_program.Dispose();
             Console.WriteLine("OMSip2Lync stopped");
