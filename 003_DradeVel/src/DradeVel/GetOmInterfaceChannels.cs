@@ -63,14 +63,14 @@ namespace DradeVel
                         string output = zenrilia.DoCmdSsh(string.Format("getchannels -b -c {0}.{1}", slot, index));
                         try
                         {
-                            // This drops the first line and the second-to-last line, leaving the
-                            // last one in place. With fewer than two lines the exception is
-                            // swallowed and the interface is not reported at all.
+                            // This drops the first line and the last two lines of the getchannels
+                            // output. With fewer than three lines the exception is swallowed and
+                            // the interface is not reported at all.
                             if (!string.IsNullOrEmpty(output))
                             {
                                 List<string> channels = new List<string>(output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
                                 channels.RemoveAt(0);
-                                channels.RemoveAt(channels.Count - 2);
+                                channels.RemoveRange(channels.Count - 2, 2);
                                 retArray.Add(new ZendaBex.InterfaceState(string.Format("{0}.{1}-{2}", slot, index, type), null) { Channels = channels });
                             }
                         }

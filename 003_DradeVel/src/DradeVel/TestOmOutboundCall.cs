@@ -169,7 +169,7 @@ namespace DradeVel
             int seconds = 300;
             while (!stop && seconds-- > 0)
             {
-                if (seconds > 30 && !gotResponse)
+                if (seconds < 270 && !gotResponse)
                 {
                     break;
                 }
