@@ -2,6 +2,7 @@ using System;
 using System.Xml.Serialization;
 using LANRORIA.Lync.OMSip2Lync.Helpers;
 using Microsoft.Rtc.Collaboration;
+using Microsoft.Rtc.Collaboration.Presence;
 
 namespace LANRORIA.Lync.OMSip2Lync
 {
@@ -88,6 +89,8 @@ namespace LANRORIA.Lync.OMSip2Lync
                 endpoint.EndEstablish(endpoint.BeginEstablish(null, null));
                 Presence = new PresenceSwitcher(endpoint);
                 EndpointLync = endpoint;
+                endpoint.LocalOwnerPresence.PresenceNotificationReceived += LocalOwnerPresence_PresenceNotificationReceived;
+                endpoint.LocalOwnerPresence.EndSubscribe(endpoint.LocalOwnerPresence.BeginSubscribe(null, null));
             }
             catch (Exception ex)
             {
@@ -95,6 +98,34 @@ namespace LANRORIA.Lync.OMSip2Lync
                 Helper.WriteOutput(ex);
             }
             return EndpointLync;
+        }
+
+        /// <summary>
+        /// Keeps PresenceInfo at the user's aggregated presence; a change that Presence counted as
+        /// its own (on the phone) is skipped.
+        /// </summary>
+        private void LocalOwnerPresence_PresenceNotificationReceived(object sender, LocalPresentityNotificationEventArgs e)
+        {
+            if (Presence != null && Presence.IgnoreNextPresenceChange > 0)
+            {
+                Presence.IgnoreNextPresenceChange--;
+                return;
+            }
+            PresenceInfo.PresenceAvailability availability = PresenceInfo.PresenceAvailability.Unknown;
+            if (e.AggregatedPresenceState != null)
+            {
+                // the highest named value not above the aggregate: 3500 is Online, 18500 Offline
+                availability = PresenceInfo.PresenceAvailability.None;
+                foreach (PresenceInfo.PresenceAvailability a in Enum.GetValues(typeof(PresenceInfo.PresenceAvailability)))
+                {
+                    if ((long)a <= e.AggregatedPresenceState.AvailabilityValue && a > availability)
+                    {
+                        availability = a;
+                    }
+                }
+            }
+            PresenceInfo = new PresenceInfo() { UserUri = Uri, Availability = availability };
+            Helper.WriteOutput("Presence of " + PresenceInfo.ToString());
         }
     }
 }

@@ -85,14 +85,67 @@ namespace Microsoft.Rtc.Collaboration.Presence
         }
     }
 
+    /// <summary>The availability the server computes from an owner's published states.</summary>
+    public class AggregateState
+    {
+        public AggregateState(long availabilityValue)
+        {
+            AvailabilityValue = availabilityValue;
+        }
+
+        public long AvailabilityValue { get; private set; }
+    }
+
+    public class LocalPresentityNotificationEventArgs : EventArgs
+    {
+        public LocalPresentityNotificationEventArgs(AggregateState state)
+        {
+            AggregatedPresenceState = state;
+        }
+
+        public AggregateState AggregatedPresenceState { get; private set; }
+    }
+
+    /// <summary>
+    /// The owner's own presence. The aggregate is the last published user state, else offline
+    /// (18500); subscribers are told it on subscribing and after each change.
+    /// </summary>
     public class LocalOwnerPresence
     {
+        private PresenceState m_userState;
+
         public LocalOwnerPresence(LocalEndpoint endpoint)
         {
             Endpoint = endpoint;
         }
 
         public LocalEndpoint Endpoint { get; private set; }
+
+        public event EventHandler<LocalPresentityNotificationEventArgs> PresenceNotificationReceived;
+
+        private void Notify()
+        {
+            var handler = PresenceNotificationReceived;
+            if (handler != null)
+            {
+                handler(this, new LocalPresentityNotificationEventArgs(new AggregateState(m_userState != null ? m_userState.AvailabilityValue : 18500)));
+            }
+        }
+
+        internal void DeleteUserState()
+        {
+            m_userState = null;
+            Notify();
+        }
+
+        public IAsyncResult BeginSubscribe(AsyncCallback callback, object state)
+        {
+            return CompletedAsyncResult.Run(Notify, callback, state);
+        }
+
+        public void EndSubscribe(IAsyncResult result)
+        {
+        }
 
         public IAsyncResult BeginRefresh(AsyncCallback callback, object state)
         {
@@ -105,7 +158,16 @@ namespace Microsoft.Rtc.Collaboration.Presence
 
         public IAsyncResult BeginPublishPresence(ICollection<PresenceCategory> categories, AsyncCallback callback, object state)
         {
-            return CompletedAsyncResult.Run(() => CompletedAsyncResult.Log("publish presence of " + Endpoint.OwnerUri + ": " + string.Join(", ", categories.Select(c => c.ToString()))), callback, state);
+            return CompletedAsyncResult.Run(() =>
+            {
+                CompletedAsyncResult.Log("publish presence of " + Endpoint.OwnerUri + ": " + string.Join(", ", categories.Select(c => c.ToString())));
+                PresenceState user = categories.OfType<PresenceState>().LastOrDefault(c => c.Kind == "user");
+                if (user != null)
+                {
+                    m_userState = user;
+                    Notify();
+                }
+            }, callback, state);
         }
 
         public void EndPublishPresence(IAsyncResult result)
@@ -114,7 +176,14 @@ namespace Microsoft.Rtc.Collaboration.Presence
 
         public IAsyncResult BeginDeletePresence(ICollection<PresenceCategory> categories, AsyncCallback callback, object state)
         {
-            return CompletedAsyncResult.Run(() => CompletedAsyncResult.Log("delete presence of " + Endpoint.OwnerUri + ": " + string.Join(", ", categories.Select(c => c.ToString()))), callback, state);
+            return CompletedAsyncResult.Run(() =>
+            {
+                CompletedAsyncResult.Log("delete presence of " + Endpoint.OwnerUri + ": " + string.Join(", ", categories.Select(c => c.ToString())));
+                if (categories.OfType<PresenceState>().Any(c => c.Kind == "user"))
+                {
+                    DeleteUserState();
+                }
+            }, callback, state);
         }
 
         public void EndDeletePresence(IAsyncResult result)
@@ -147,7 +216,11 @@ namespace Microsoft.Rtc.Collaboration
 
         public IAsyncResult BeginDeleteUserPresenceState(AsyncCallback callback, object asyncState)
         {
-            return CompletedAsyncResult.Run(() => CompletedAsyncResult.Log("delete user presence state of " + Endpoint.OwnerUri), callback, asyncState);
+            return CompletedAsyncResult.Run(() =>
+            {
+                CompletedAsyncResult.Log("delete user presence state of " + Endpoint.OwnerUri);
+                Endpoint.LocalOwnerPresence.DeleteUserState();
+            }, callback, asyncState);
         }
 
         public void EndDeleteUserPresenceState(IAsyncResult result)

@@ -36,6 +36,7 @@ namespace Service.Tests
             Assert.Single(program.UserAgents);
             Assert.Equal(LocalEndpointState.Established, alice.EndpointLync.State);
             Assert.Equal("registrar.test", alice.EndpointLync.Settings.ServerFqdn);
+            Assert.Equal(PresenceInfo.PresenceAvailability.Offline, alice.PresenceInfo.Availability);
             Assert.Null(bob.EndpointLync);
 
             program.Dispose();
