@@ -106,6 +106,16 @@ namespace Microsoft.Rtc.Collaboration.AudioVideo
         public event EventHandler<AudioVideoCallTransferReceivedEventArgs> TransferReceived;
         public event EventHandler<TransferStateChangedEventArgs> TransferStateChanged;
 
+        /// <summary>A REFER on this call: raises TransferReceived.</summary>
+        internal void RaiseTransferReceived(AudioVideoCallTransferReceivedEventArgs e)
+        {
+            var handler = TransferReceived;
+            if (handler != null)
+            {
+                handler(this, e);
+            }
+        }
+
         /// <summary>Transfers this call onto the target call; completes at once.</summary>
         public IAsyncResult BeginTransfer(Call targetCall, CallTransferOptions options, AsyncCallback callback, object state)
         {

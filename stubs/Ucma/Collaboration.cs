@@ -81,6 +81,8 @@ namespace Microsoft.Rtc.Collaboration
     public class CollaborationPlatform
     {
         private readonly List<LocalEndpoint> m_endpoints = new List<LocalEndpoint>();
+        private readonly List<Call> m_calls = new List<Call>();
+        private SipIntake m_intake;
 
         public CollaborationPlatform(ServerPlatformSettings settings)
         {
@@ -101,11 +103,35 @@ namespace Microsoft.Rtc.Collaboration
             lock (m_endpoints) { m_endpoints.Add(endpoint); }
         }
 
+        /// <summary>Calls of this platform that have not ended, found by Call-ID for BYE, REFER and Replaces.</summary>
+        internal void AddCall(Call call)
+        {
+            lock (m_calls) { m_calls.Add(call); }
+        }
+
+        internal void RemoveCall(Call call)
+        {
+            lock (m_calls) { m_calls.Remove(call); }
+        }
+
+        internal Call FindCall(string callId)
+        {
+            lock (m_calls) { return m_calls.FirstOrDefault(c => c.CallId == callId); }
+        }
+
         public IAsyncResult BeginStartup(AsyncCallback callback, object state)
         {
             return CompletedAsyncResult.Run(() =>
             {
                 if (State != PlatformState.Created) throw new InvalidOperationException("Platform already started");
+                try
+                {
+                    m_intake = new SipIntake(this, Settings.Port);
+                }
+                catch (System.Net.Sockets.SocketException ex)
+                {
+                    throw new ConnectionFailureException("SIP port " + Settings.Port + ": " + ex.Message);
+                }
                 State = PlatformState.Started;
                 CompletedAsyncResult.Log("platform " + Settings.UserAgent + " started on " + Settings.Localhost + ":" + Settings.Port);
             }, callback, state);
@@ -122,6 +148,10 @@ namespace Microsoft.Rtc.Collaboration
                 foreach (LocalEndpoint ep in Endpoints)
                 {
                     ep.EndTerminate(ep.BeginTerminate(null, null));
+                }
+                if (m_intake != null)
+                {
+                    m_intake.Stop();
                 }
                 State = PlatformState.Terminated;
                 CompletedAsyncResult.Log("platform " + Settings.UserAgent + " shut down");
@@ -530,10 +560,11 @@ namespace Microsoft.Rtc.Collaboration
             Conversation = conversation;
             CallId = Guid.NewGuid().ToString();
             RemoteEndpoint = new ParticipantEndpoint(null);
+            conversation.Endpoint.Platform.AddCall(this);
         }
 
         public object ApplicationContext { get; set; }
-        public string CallId { get; private set; }
+        public string CallId { get; internal set; }
         public string OriginalDestinationUri { get; set; }
         public Conversation Conversation { get; private set; }
         public ParticipantEndpoint RemoteEndpoint { get; set; }
@@ -553,6 +584,10 @@ namespace Microsoft.Rtc.Collaboration
         {
             CallState previous = State;
             State = state;
+            if (state == CallState.Terminated)
+            {
+                Conversation.Endpoint.Platform.RemoveCall(this);
+            }
             var handler = StateChanged;
             if (handler != null)
             {
@@ -683,6 +718,8 @@ namespace Microsoft.Rtc.Collaboration
             return CompletedAsyncResult.Run(() =>
             {
                 SetState(BackToBackCallState.Establishing);
+                Call1.StateChanged += Leg_StateChanged;
+                Call2.StateChanged += Leg_StateChanged;
                 Call1.SetState(CallState.Established, null);
                 Call2.BeginEstablish(Settings2.DestinationUri ?? Call2.OriginalDestinationUri, Settings2.CallEstablishOptions, null, null);
                 SetState(BackToBackCallState.Established);
@@ -691,6 +728,18 @@ namespace Microsoft.Rtc.Collaboration
 
         public void EndEstablish(IAsyncResult result)
         {
+        }
+
+        /// <summary>When one leg ends, the back-to-back call ends and takes the other leg down.</summary>
+        private void Leg_StateChanged(object sender, CallStateChangedEventArgs e)
+        {
+            if ((e.State != CallState.Terminating && e.State != CallState.Terminated) || State != BackToBackCallState.Established)
+            {
+                return;
+            }
+            SetState(BackToBackCallState.Terminating);
+            (sender == Call1 ? Call2 : Call1).BeginTerminate(null, null);
+            SetState(BackToBackCallState.Terminated);
         }
     }
 
