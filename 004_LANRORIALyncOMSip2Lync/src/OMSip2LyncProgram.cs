@@ -107,6 +107,16 @@ namespace LANRORIA.Lync.OMSip2Lync
                 Helper.WriteOutput("OMSip2LyncProgram: gateway endpoint NOT started, no user agents");
                 return;
             }
+            StartUserAgents();
+            Settings.UserSettingsChanged += Settings_UserSettingsChanged;
+            Settings.StartUserSettingsChangeNotification();
+        }
+
+        /// <summary>
+        /// One agent per enabled user on the gateway endpoint's platform.
+        /// </summary>
+        void StartUserAgents()
+        {
             foreach (ComputedUser usr in UserList.ToArray())
             {
                 if (usr.GetEnabled() != true)
@@ -129,9 +139,41 @@ namespace LANRORIA.Lync.OMSip2Lync
             Helper.WriteOutput("OMSip2LyncProgram: started, " + UserAgents.Count + " user agents");
         }
 
+        /// <summary>
+        /// The configurator saved the users: the running users' endpoints end, and the users are
+        /// read and started again.
+        /// </summary>
+        void Settings_UserSettingsChanged(object sender)
+        {
+            lock (UserAgents)
+            {
+                Helper.WriteOutput("OMSip2LyncProgram: user settings changed, reload users");
+                foreach (ComputedUser usr in UserList.ToArray())
+                {
+                    if (usr.EndpointLync != null)
+                    {
+                        usr.EndpointLync.EndTerminate(usr.EndpointLync.BeginTerminate(null, null));
+                    }
+                }
+                UserAgents.Clear();
+                UserList.Dispose();
+                try
+                {
+                    LoadUsers();
+                }
+                catch (Exception ex)
+                {
+                    Helper.WriteOutput("OMSip2LyncProgram: reload users: " + ex.Message);
+                }
+                StartUserAgents();
+            }
+        }
+
         public void Dispose()
         {
             Helper.WriteOutput("OMSip2LyncProgram: stop");
+            Settings.UserSettingsChanged -= Settings_UserSettingsChanged;
+            Settings.StopUserSettingsChangeNotification();
             foreach (Lync2GatewayUserAgent agent in UserAgents)
             {
                 agent.Dispose();

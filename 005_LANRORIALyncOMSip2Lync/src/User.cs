@@ -802,13 +802,45 @@ namespace LANRORIA.Lync.OMSip2Lync
         }
         #endregion
 
+        /// <summary>
+        /// Restarts the phone-offline timer with GetPhoneOfflineTimer() seconds (0 stops it); a
+        /// registration or call shows that the phone is still there.
+        /// </summary>
         public void ResetPhoneOfflineTimer(bool arg_bSetPresence)
         {
-            
+            int iSeconds = GetPhoneOfflineTimer();
+            OfflineTimer.Change(iSeconds > 0 ? iSeconds * 1000 : Timeout.Infinite, Timeout.Infinite);
         }
 
+        /// <summary>
+        /// The timer ran out without a new registration: the phone counts as unregistered, as for
+        /// an f-presenceCommand other than register (Offline when the user has phone-only presence).
+        /// </summary>
         void OnTimer(object o)
         {
+            ComputedUser usr = this as ComputedUser;
+            if (usr == null || usr.GetEnabled() != true || usr.GetModifyUserPresence() != true || usr.Presence == null)
+            {
+                return;
+            }
+            if (usr.GetPhoneOnlyPresence() == true)
+            {
+                PresenceInfo presInf = new PresenceInfo();
+                presInf.Availability = PresenceInfo.PresenceAvailability.Offline;
+
+                if (!usr.Presence.PublishPresence(null, true) || !usr.Presence.PublishPresence(presInf, true))
+                {
+                    Helper.WriteOutput("PhoneOfflineTimer: publish presence " + presInf.Availability + " for User " + Id + " failed");
+                }
+                else
+                {
+                    Helper.WriteOutput("PhoneOfflineTimer: publish presence " + presInf.Availability + " for User " + Id + " succeeded");
+                }
+            }
+            else
+            {
+                Helper.WriteOutput("PhoneOfflineTimer: NOT setting presence for: " + Id);
+            }
         }
 
     }
