@@ -75,6 +75,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
             msgHandler.RibbonButtonClicked.Register(this, msgHandler.MessageType.UserSaveClicked, SaveUsers);
             msgHandler.RibbonButtonClicked.Register(this, msgHandler.MessageType.UserFileImportClicked, FileImport);
             msgHandler.RibbonButtonClicked.Register(this, msgHandler.MessageType.UserFileExportClicked, FileExport);
+            msgHandler.RibbonButtonClicked.Register(this, msgHandler.MessageType.UserFilterUri, FilterUri);
             msgHandler.GenericAppMessage.Register(this, msgHandler.MessageType.UserRefresh, RefreshUsers);
             msgHandler.GenericAppMessage.Register(this, msgHandler.MessageType.LicenseRefresh, LicenseRefresh);
         }
@@ -93,6 +94,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
             msgHandler.RibbonButtonClicked.Unregister(this, SaveUsers);
             msgHandler.RibbonButtonClicked.Unregister(this, FileImport);
             msgHandler.RibbonButtonClicked.Unregister(this, FileExport);
+            msgHandler.RibbonButtonClicked.Unregister(this, FilterUri);
             msgHandler.GenericAppMessage.Unregister(this, RefreshUsers);
             msgHandler.GenericAppMessage.Unregister(this, LicenseRefresh);
         }

@@ -33,9 +33,9 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
             {
-            // LogsConfig also listens for ConfigLogsClicked, so one ribbon click refreshes every
-            // log view that is currently loaded. The view is refreshed once immediately as well.
-            AppMessages.RibbonButtonClicked.Register(this, AppMessages.MessageType.ConfigLogsClicked, RefreshState);
+            // The service log button sends ServiceLogsClicked. The view is refreshed once
+            // immediately as well.
+            AppMessages.RibbonButtonClicked.Register(this, AppMessages.MessageType.ServiceLogsClicked, RefreshState);
             (DataContext as ViewModel.LogsService).Refresh(null);
             }
 

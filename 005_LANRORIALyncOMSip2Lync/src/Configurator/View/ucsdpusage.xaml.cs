@@ -48,14 +48,13 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
             var lstSel = lvwSdpUsage.SelectedItems;
             if (lstSel.Count > 1)
                 {
-                // The ids are copied into an array before asking, so the deletes do not read
-                // SelectedItems while entries are being removed. Every selected row must be a
-                // User, or the cast throws.
+                // The ids (user agents) are copied into an array before asking, so the deletes do
+                // not read SelectedItems while entries are being removed.
                 var lstUsages = new string[lstSel.Count];
                 for (int i=0; i< lstUsages.Length; i++)
                     {
-                    User h = (User)lstSel[i];
-                    lstUsages[i] = h.Id;
+                    LANRORIA.Lync.OMSip2Lync.Helpers.Settings.SDPUsageSetting h = (LANRORIA.Lync.OMSip2Lync.Helpers.Settings.SDPUsageSetting)lstSel[i];
+                    lstUsages[i] = h.UserAgent;
                     }
                 if (Xceed.Wpf.Toolkit.MessageBox.Show("Do you really want to delete all selected settings?", "Delete", MessageBoxButton.YesNo, MessageBoxImage.None, MessageBoxResult.Yes, (System.Windows.Style)FindResource("QuestionMessageBox")) == MessageBoxResult.Yes)
                     {

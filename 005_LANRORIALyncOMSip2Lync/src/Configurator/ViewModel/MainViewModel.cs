@@ -797,13 +797,13 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
         private void FileExport(string s)
         {
             SwitchView("UsersList");
-            LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages.RibbonButtonClicked.Send(s, LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages.MessageType.UserFileImportClicked);
+            LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages.RibbonButtonClicked.Send(s, LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages.MessageType.UserFileExportClicked);
 
         }
         private void FileImport(string s)
         {
             SwitchView("UsersList");
-            LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages.RibbonButtonClicked.Send(s, LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages.MessageType.UserFileExportClicked);
+            LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages.RibbonButtonClicked.Send(s, LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.AppMessages.MessageType.UserFileImportClicked);
 
         }
 
