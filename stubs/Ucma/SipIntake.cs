@@ -32,7 +32,6 @@ namespace Microsoft.Rtc.Collaboration
         {
             m_platform = platform;
             m_listener = new TcpListener(IPAddress.Loopback, port);
-            m_listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             m_listener.Start();
             new Thread(AcceptLoop) { IsBackground = true, Name = "SipIntake" }.Start();
         }
@@ -151,19 +150,27 @@ namespace Microsoft.Rtc.Collaboration
             Call toReplace = replaces == null ? null : m_platform.FindCall(replaces.Split(';')[0].Trim());
             string transferredBy = Uri(Value(headers, "REFERRED-BY"));
 
-            Call call;
+            Call call = null;
             bool delivered;
-            if (body.Contains("m=message"))
+            try
             {
-                var im = new InstantMessagingCall(new Conversation(endpoint));
-                call = Prepare(im, headers, requestUri, remote);
-                delivered = endpoint.DeliverIncomingCall(new CallReceivedEventArgs<InstantMessagingCall>(im, requestData, remote, toReplace as InstantMessagingCall, transferredBy));
+                if (body.Contains("m=message"))
+                {
+                    var im = new InstantMessagingCall(new Conversation(endpoint));
+                    call = Prepare(im, headers, remote);
+                    delivered = endpoint.DeliverIncomingCall(new CallReceivedEventArgs<InstantMessagingCall>(im, requestData, remote, toReplace as InstantMessagingCall, transferredBy));
+                }
+                else
+                {
+                    var av = new AudioVideoCall(new Conversation(endpoint));
+                    call = Prepare(av, headers, remote);
+                    delivered = endpoint.DeliverIncomingCall(new CallReceivedEventArgs<AudioVideoCall>(av, requestData, remote, toReplace as AudioVideoCall, transferredBy));
+                }
             }
-            else
+            catch (Exception ex)
             {
-                var av = new AudioVideoCall(new Conversation(endpoint));
-                call = Prepare(av, headers, requestUri, remote);
-                delivered = endpoint.DeliverIncomingCall(new CallReceivedEventArgs<AudioVideoCall>(av, requestData, remote, toReplace as AudioVideoCall, transferredBy));
+                CompletedAsyncResult.Log("INVITE " + requestUri + ": the incoming-call delegate threw " + ex);
+                return 500;
             }
             int code = !delivered ? 480
                 : call.DeclineCode.HasValue ? call.DeclineCode.Value
@@ -174,10 +181,11 @@ namespace Microsoft.Rtc.Collaboration
             return code;
         }
 
-        private static Call Prepare(Call call, List<SignalingHeader> headers, string requestUri, ConversationParticipant remote)
+        /// <summary>An incoming call's original destination starts as its remote participant (the caller).</summary>
+        private static Call Prepare(Call call, List<SignalingHeader> headers, ConversationParticipant remote)
         {
             call.CallId = Value(headers, "CALL-ID") ?? call.CallId;
-            call.OriginalDestinationUri = requestUri;
+            call.OriginalDestinationUri = remote.Uri;
             call.RemoteEndpoint = new ParticipantEndpoint(remote);
             call.SetState(CallState.Incoming, null);
             return call;
@@ -212,6 +220,7 @@ namespace Microsoft.Rtc.Collaboration
                 case 481: return "Call/Transaction Does Not Exist";
                 case 487: return "Request Terminated";
                 case 488: return "Not Acceptable Here";
+                case 500: return "Server Internal Error";
                 case 501: return "Not Implemented";
                 case 603: return "Decline";
                 default: return "Response";
