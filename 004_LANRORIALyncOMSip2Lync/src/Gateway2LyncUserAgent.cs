@@ -603,7 +603,7 @@ namespace LANRORIA.Lync.OMSip2Lync
                     usr = OMSip2LyncProgram.g_program.UserList.FindUserByAddress(e.RemoteParticipant.DisplayName);
                     if (usr == null)
                     {
-                        string s = Helpers.Helper.WithoutLeadingZeros(e.RemoteParticipant.DisplayName);
+                        string s = Helpers.Helper.WithoutLeadingZeros(e.RemoteParticipant.DisplayName ?? "");
 
                         Helpers.Helper.WriteOutput("onCallReceivedFromGateway(" + sShortendFrom + " -> " + sShortendTo + "): Didn't find User to associate with: " + e.RemoteParticipant.DisplayName + ", trying " + s);
 
