@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -36,6 +37,10 @@ namespace Service.Tests
             Helper.LicenseFree = null;
             Helper.LicenseEnabled = true;
             Helper.LicenseDateLimit = DateTime.Today.AddDays(30);
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            Settings.Default.TrustedAppPort = ((IPEndPoint)free.LocalEndpoint).Port - 1; // the platform takes the port after it
+            free.Stop();
             m_program = new OMSip2LyncProgram(Settings.Default);
             OMSip2LyncProgram.g_program = m_program;
             m_alice = new ComputedUser(new User { Id = "1", Uri = "sip:alice@example.test", FromAddress = "tel:301234", ForwardAddress = "tel:+49301234" });
@@ -98,10 +103,12 @@ namespace Service.Tests
             Assert.Equal(200, FromGateway("0301234", "4930777", "g1"));
             Assert.Equal(200, FromGateway("9999", "4930778", null, "Diversion: <sip:0301234@gateway.test>;reason=unconditional"));
             Assert.Equal(403, FromGateway("555", "4930779"));
+            Assert.Equal(200, Send("INVITE", "sip:4930780@localhost", "<sip:0301234@gateway.test>", "<sip:4930780@localhost>", "g4", Sdp, Gateway));
 
             Assert.Single(Traced("outgoing call from sip:alice@example.test to tel:4930777", "f-S2L: true"));
             Assert.Single(Traced("outgoing call from sip:alice@example.test to tel:4930778", "Diversion: <sip:0301234@gateway.test>"));
             Assert.Empty(Traced("to tel:4930779"));
+            Assert.Single(Traced("outgoing call from sip:alice@example.test to tel:4930780"));
             Assert.Contains(Gateway2LyncUserAgent.g_dicCallsFromGateway.Values, c => c.CallId == "g1");
         }
 
@@ -234,6 +241,11 @@ namespace Service.Tests
             Assert.Equal(200, Send("BYE", "sip:alice@example.test", "<sip:carol@example.test>", "<sip:alice@example.test>", "p1", ""));
             Assert.EndsWith("userState(9500)", Traced("publish presence of sip:alice@example.test").Last());
             Assert.Null(m_alice.PresenceInfoBeforeTelephone);
+
+            Assert.Equal(200, FromGateway("301234", "4930777", "p2"));
+            Assert.EndsWith("userState(6500, on-the-phone[0-0])", Traced("publish presence of sip:alice@example.test").Last());
+            Assert.Equal(200, Send("BYE", "sip:4930777@localhost", "<sip:301234@gateway.test>", "<sip:4930777@localhost>", "p2", ""));
+            Assert.EndsWith("userState(9500)", Traced("publish presence of sip:alice@example.test").Last());
         }
 
         [Fact]
