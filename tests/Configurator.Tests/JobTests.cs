@@ -131,6 +131,22 @@ namespace Configurator.Tests
         }
 
         [Fact]
+        public void PhoneRegexDialogPreviewsAndOkTakesOnlyAValidPatternWithAastraGroups()
+        {
+            var vm = new ImportUserPhoneRegex();
+            vm.PreviewBefore = "+49301234";
+            vm.RegExprDisplay = @"^\+49(\d+)$";
+            vm.RegExprReplaceDisplay = @"0\1";
+            Assert.Equal("0301234", vm.PreviewAfter);
+
+            vm.OkCommand.Execute(null);
+            vm.RegExprDisplay = "(";
+            vm.OkCommand.Execute(null);
+            Assert.Equal(@"^\+49(\d+)$", vm.RegExpr);
+            Assert.Equal("0$1", vm.RegExprReplace);
+        }
+
+        [Fact]
         public void ServiceLogViewReadsTodaysLogTheServiceWrites()
         {
             using (var log = new LANRORIALogger(LANRORIALogger.ExecutingAssembly, ConfiguratorSetup.LogPath, "omsip2lync"))
