@@ -110,6 +110,8 @@ namespace LANRORIA.Lync.OMSip2Lync
             StartUserAgents();
             Settings.UserSettingsChanged += Settings_UserSettingsChanged;
             Settings.StartUserSettingsChangeNotification();
+            // the gateways answer with a register command per registered phone
+            GatewayAgent.GetRegisteredPhones();
         }
 
         /// <summary>

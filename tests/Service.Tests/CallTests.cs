@@ -264,7 +264,7 @@ namespace Service.Tests
         }
 
         [Fact]
-        public void ImCallsAreDeclinedAndRegisteredPhonesAreAskedOncePerGateway()
+        public void ImCallsAreDeclinedAndTheStartAsksEachGatewayOnceForItsRegisteredPhones()
         {
             m_alice.RegisterForIMCall = "True";
             m_alice.GatewayFqdn = "gw1.test";
@@ -275,7 +275,6 @@ namespace Service.Tests
 
             Assert.Equal(488, Send("INVITE", "sip:x@localhost", "<sip:0301234@gateway.test>", "<sip:x@localhost>", "i1", im, Gateway));
             Assert.Equal(488, FromLync("i2", im));
-            m_program.GatewayAgent.GetRegisteredPhones();
 
             Assert.Equal(2, Traced("to sip:givemetheregisteredphones@omsip2lync.lan").Count);
             Assert.Single(Traced("to sip:givemetheregisteredphones@omsip2lync.lan", "via gw1.test:"));
