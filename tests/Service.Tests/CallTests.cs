@@ -261,6 +261,12 @@ namespace Service.Tests
 
             Assert.Equal(200, FromGateway("0301234", "4930777", "t2", "Replaces: t1;to-tag=1;from-tag=2"));
             Assert.Single(Traced("outgoing call from sip:alice@example.test to sip:eve@example.test"));
+
+            Assert.Equal(200, FromLync("t3", Sdp));
+            string toGateway = Lync2GatewayUserAgent.g_dicCallsToGateway["t3"].CallId;
+            Assert.Equal(202, Send("REFER", "sip:alice@example.test", "<sip:carol@example.test>", "<sip:alice@example.test>", "t3", "",
+                "Refer-To: <sip:frank@example.test>", "Referred-By: <sip:carol@example.test>"));
+            Assert.Single(Traced("transfer of call " + toGateway + " onto call " + toGateway, "f-transfer-to: sip:frank@example.test"));
         }
 
         [Fact]
