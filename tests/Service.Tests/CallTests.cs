@@ -115,7 +115,12 @@ namespace Service.Tests
         [Fact]
         public void LicenceRefusesCallsWhenExpiredOrDisabledButNotWhenFree()
         {
+            Helper.LicenseEnabled = null;
+            Helper.LicenseDateLimit = null;
+            m_program.QueryLicense(); // as the start asks the gateway: no licence here
             Start();
+            Assert.Equal(408, FromGateway("0301234", "4930000"));
+            Helper.LicenseEnabled = true;
 
             Helper.LicenseDateLimit = DateTime.Today.AddDays(-1);
             Assert.Equal(408, FromGateway("0301234", "4930001"));
@@ -127,6 +132,7 @@ namespace Service.Tests
             Helper.LicenseFree = true;
             Assert.Equal(200, FromGateway("0301234", "4930004"));
 
+            Assert.Empty(Traced("to tel:4930000"));
             Assert.Empty(Traced("to tel:4930001"));
             Assert.Empty(Traced("to tel:4930002"));
             Assert.Empty(Traced("outgoing call from sip:carol@example.test"));
