@@ -106,10 +106,10 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
             // Bug in Workflow, another call can set it to null again before end
             FileContent = new ObservableCollection<string>();
 
-            // The using blocks dispose the reader when Refresh returns, so watch_Changed reads
-            // from a closed reader and its exception is swallowed; later lines are not appended.
-            using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (sr = new StreamReader(fs))
+            // The reader is kept open (as in LogsConfig) so watch_Changed can carry on from the
+            // last line read.
+            FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            sr = new StreamReader(fs);
             {
                 string s = sr.ReadLine();
                 while (s != null)
