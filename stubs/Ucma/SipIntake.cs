@@ -91,7 +91,7 @@ namespace Microsoft.Rtc.Collaboration
                         int code = Handle(parts[0], parts.Length > 1 ? parts[1] : "", headers, Encoding.UTF8.GetString(body));
                         if (code > 0)
                         {
-                            byte[] response = Encoding.UTF8.GetBytes(Response(code, headers));
+                            byte[] response = Encoding.UTF8.GetBytes(Response(code, headers, (IPEndPoint)m_listener.LocalEndpoint));
                             stream.Write(response, 0, response.Length);
                         }
                     }
@@ -191,7 +191,7 @@ namespace Microsoft.Rtc.Collaboration
             return call;
         }
 
-        private static string Response(int code, List<SignalingHeader> headers)
+        private static string Response(int code, List<SignalingHeader> headers, IPEndPoint local)
         {
             var sb = new StringBuilder("SIP/2.0 " + code + " " + Reason(code) + "\r\n");
             foreach (SignalingHeader h in headers.Where(h => h.Name == "VIA"))
@@ -203,6 +203,10 @@ namespace Microsoft.Rtc.Collaboration
             sb.Append("To: " + to + (to.Contains(";tag=") ? "" : ";tag=" + Math.Abs(to.GetHashCode())) + "\r\n");
             sb.Append("Call-ID: " + Value(headers, "CALL-ID") + "\r\n");
             sb.Append("CSeq: " + Value(headers, "CSEQ") + "\r\n");
+            if (code / 100 == 2)
+            {
+                sb.Append("Contact: <sip:" + local.Address + ":" + local.Port + ";transport=tcp>\r\n");
+            }
             sb.Append("Content-Length: 0\r\n\r\n");
             return sb.ToString();
         }
