@@ -22,12 +22,7 @@ if [ ! -x .tools/pwsh ]; then
 fi
 
 # --- build
-# native stand-in of the FOAM library (stubs/foam), when missing or older than its source
-for so in libfoam64.so libfoam.so; do
-	if [ ! -f stubs/foam/$so ] || [ stubs/foam/foam.c -nt stubs/foam/$so ]; then
-		gcc -std=gnu11 -O2 -shared -fPIC -fvisibility=hidden -o stubs/foam/$so stubs/foam/foam.c -lpthread || exit 1
-	fi
-done
+# (foamcswrapper.csproj builds the native FOAM stand-in, stubs/foam, with gcc first)
 dotnet build All.sln -nologo -v q -clp:ErrorsOnly || exit 1
 
 # --- stand-ins the tests need, stopped again on exit
