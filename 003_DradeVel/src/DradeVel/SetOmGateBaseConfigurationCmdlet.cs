@@ -1,5 +1,4 @@
 using foam_cswrapper;
-using foam_cswrapper;
 using ZendaBex;
 using System;
 using System.Text;
