@@ -58,7 +58,7 @@ namespace WebUpdate.Tests
         }
 
         [Fact]
-        public void Job1_GetNumberToUpdate_counts_outdated_files_and_lists_them()
+        public void GetNumberToUpdateCountsTheOutdatedFilesAndListsThem()
         {
             string app = ServerApp(@"\a.txt", @"\sub\b.txt", @"\old.txt", @"\WebUpdateLib.dll", @"\ICSharpCode.SharpZipLib.dll", @"\CompressionExtension.dll", @"..\escape.txt");
             string local = LocalFolder();
@@ -72,7 +72,7 @@ namespace WebUpdate.Tests
         }
 
         [Fact]
-        public void GetNumberToUpdate_unknown_app_is_minus_one_empty_name_asks_PUBLIC()
+        public void GetNumberToUpdateIsMinusOneForAnUnknownAppAndAsksPublicForAnEmptyName()
         {
             string local = LocalFolder();
             Assert.Equal(-1, new Lib("NoSuchApp" + Guid.NewGuid().ToString("N"), local).GetNumberToUpdate());
@@ -96,7 +96,7 @@ namespace WebUpdate.Tests
         }
 
         [Fact]
-        public void Job2_StartWebUpdateClient_asks_then_starts_the_client()
+        public void StartWebUpdateClientAsksThenStartsTheClient()
         {
             string local = ClientFolder();
             Lib lib = new Lib(ServerApp(@"\a.txt"), local);
@@ -118,7 +118,7 @@ namespace WebUpdate.Tests
         }
 
         [Fact]
-        public void Job2_StartWebUpdateClient_unattended_bootstraps_and_starts_the_client()
+        public void StartWebUpdateClientUnattendedBootstrapsAndStartsTheClient()
         {
             string local = ClientFolder();
             Lib lib = new Lib(ServerApp(@"\a.txt", @"\WebUpdateNotes.txt"), local);
@@ -142,7 +142,7 @@ namespace WebUpdate.Tests
         }
 
         [Fact]
-        public void Job3_StartUpdate_downloads_outdated_files_into_the_folder()
+        public void StartUpdateDownloadsTheOutdatedFilesIntoTheFolder()
         {
             string app = ServerApp(@"\a.txt", @"\sub\deep\b.txt", @"\WebUpdate.exe", @"\WebUpdateLib.dll", @"..\escape.txt");
             string local = LocalFolder();
@@ -162,7 +162,7 @@ namespace WebUpdate.Tests
         }
 
         [Fact]
-        public void StartUpdate_reports_unknown_and_empty_apps_and_failed_files()
+        public void StartUpdateReportsUnknownAndEmptyAppsAndFailedFiles()
         {
             string local = LocalFolder();
             List<string> messages = new List<string>();
@@ -184,7 +184,7 @@ namespace WebUpdate.Tests
         }
 
         [Fact]
-        public void Job4_Bootstrapper_writes_the_updaters_own_outdated_files()
+        public void BootstrapperWritesTheUpdatersOwnOutdatedFiles()
         {
             string app = ServerApp(@"\WebUpdateNotes.txt", @"\WebUpdateOld.txt", @"\WebUpdate.exe", @"\a.txt");
             string local = LocalFolder();
