@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Xml.Serialization;
+using LANRORIA.Logger;
 using LANRORIA.Lync.OMSip2Lync.Helpers;
 
 namespace LANRORIA.Lync.OMSip2Lync
@@ -33,6 +34,8 @@ namespace LANRORIA.Lync.OMSip2Lync
         /// </summary>
         static int Main(string[] args)
         {
+            // the service's own log, omsip2lync.<day>.log, which the configurator's service log view reads
+            Helper.g_log = new LANRORIALogger(LANRORIALogger.ExecutingAssembly, Settings.Default.AppLogPath, "omsip2lync");
             Trace.Listeners.Add(new LogTraceListener());
             ManualResetEvent evStop = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; evStop.Set(); };

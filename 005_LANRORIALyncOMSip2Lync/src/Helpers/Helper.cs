@@ -25,7 +25,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
             if (g_log == null)
             {
                 string logpath = Settings.Default.AppLogPath;
-                g_log = new LANRORIALogger(LANRORIALogger.ExecutingAssembly, logpath, LANRORIALogger.ExecutingAssembly.GetName().Name == "OMSip2Lync" ? "omsip2lync" : "omsip2lyncconfigurator");
+                g_log = new LANRORIALogger(LANRORIALogger.ExecutingAssembly, logpath, "omsip2lyncconfigurator");
             }
 
             try
