@@ -1738,11 +1738,12 @@ namespace foam_cswrapper
             String[] sTmpArr = null;
             try
             {
-                int iIndex = 0;
+                int iIndex = 0, iTest = 0;
                 System.Collections.ArrayList alStringArray = new System.Collections.ArrayList();
                 // Each index is fetched twice, once to test for null and once to store. The loop
                 // ends at the first index whose result is null.
-                while (getStringCrypt(arg_sName, null, ref arg_piErrStore, iIndex) != null)
+                arg_piErrStore = 0;
+                while (getStringCrypt(arg_sName, null, ref iTest, iIndex) != null)
                 {
                     alStringArray.Add(getStringCrypt(arg_sName, null, ref arg_piErrStore, iIndex));
                     iIndex += 1;

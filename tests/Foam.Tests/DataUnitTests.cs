@@ -87,6 +87,18 @@ namespace Foam.Tests
         }
 
         [Fact]
+        public void StringCryptArrayReadsUpToTheFirstGap()
+        {
+            using var u = new CsFoamDataUnit(true);
+            int err = 0;
+            u.setStringCrypt("sc", "a", 0); u.setStringCrypt("sc", "b", 1); u.setStringCrypt("sc", "d", 3);
+            Assert.Equal(new[] { "a", "b" }, u.getStringCryptArray("sc", null, ref err));
+            Assert.NotEqual(0, err);
+            Assert.Equal(new[] { "x" }, u.getStringCryptArray("none", new[] { "x" }, ref err));
+            Assert.Equal(0, err);
+        }
+
+        [Fact]
         public void ElementEnumerationSurvivesPackingAndRemoval()
         {
             // Cfg2Lua counts (packs) each member while it enumerates; SetOmGateBaseDialplan empties
