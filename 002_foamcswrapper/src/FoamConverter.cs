@@ -53,7 +53,7 @@ namespace foam_cswrapper
         {
             if (value is FOAMSerializer && value != null)
             {
-                CsFoamDataUnit oData = new CsFoamDataUnit();
+                CsFoamDataUnit oData = new CsFoamDataUnit(true);
                 EnumFoamSer(value as FOAMSerializer, ref oData);
                 return oData;
             }

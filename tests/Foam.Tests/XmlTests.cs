@@ -65,6 +65,16 @@ namespace Foam.Tests
             Assert.Equal(true, backSub[0].Value);
         }
 
+        [Fact]
+        public void ConvertFromFillsANativeUnit()
+        {
+            var ser = new FOAMSerializer();
+            ser.Data.Add(new SerFoamData("Codec", FOAM_DATA_TYPE.FoamTypeLong, 18, 1));
+            using var unit = (CsFoamDataUnit)new FoamConverter().ConvertFrom(ser);
+            int err = 0;
+            Assert.Equal(18, unit.getLong("Codec", 0, ref err, 1));
+        }
+
         private const string Layout =
             "<?xml version=\"1.0\"?>\n" +
             "<FOAMSerializer xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">\n" +
