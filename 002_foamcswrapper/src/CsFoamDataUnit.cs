@@ -1909,6 +1909,7 @@ namespace foam_cswrapper
             // name, and for a name that ends in ']' without a '[' after its first character, e.g.
             // "[3]" or "a]". Any other name comes back unchanged, with arg_iFuzzyIndex stored in
             // arg_riCorrectIndexStorage. A null name throws on Length.
+            // With arg_iFuzzyIndex -1 the index is the bracket text; one that is no number ("a[x]") gives null.
             if (arg_sFuzzyMemberName.Length > 0)
             {
                 string sRetval = arg_sFuzzyMemberName;
@@ -1926,7 +1927,8 @@ namespace foam_cswrapper
                             sRetval = arg_sFuzzyMemberName.Substring(0, iTmeIndex) + '\0';
                             if (arg_iFuzzyIndex == -1)
                             {
-                                arg_iFuzzyIndex = Int32.Parse(arg_sFuzzyMemberName.Substring(iTmeIndex + 1, arg_sFuzzyMemberName.Length - iTmeIndex - 2));
+                                if (!Int32.TryParse(arg_sFuzzyMemberName.Substring(iTmeIndex + 1, arg_sFuzzyMemberName.Length - iTmeIndex - 2), out arg_iFuzzyIndex))
+                                    return null;
                             }
                         }
                         else

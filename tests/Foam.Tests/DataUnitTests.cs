@@ -163,6 +163,17 @@ namespace Foam.Tests
         }
 
         [Fact]
+        public void BracketTextThatIsNoNumberNamesNoMember()
+        {
+            using var src = new CsFoamDataUnit(true);
+            using var dst = new CsFoamDataUnit(true);
+            src.setLong("Chan", 5, 2);
+            Assert.False(src.isElementSet("Chan[x]", -1));
+            var s = src;
+            Assert.False(dst.copyElementFrom(ref s, "Chan[x]"));
+        }
+
+        [Fact]
         public void DupAndBufferMakeIndependentUnits()
         {
             using var u = new CsFoamDataUnit(true);
