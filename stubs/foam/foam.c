@@ -42,6 +42,7 @@
 #include <errno.h>
 #include <fcntl.h>
 #include <locale.h>
+#include <math.h>
 #include <netdb.h>
 #include <netinet/in.h>
 #include <poll.h>
@@ -492,8 +493,9 @@ static int parse_value(Parser *p, Mem *m, Val *v, Unit *u)
 	case T_SHORT: case T_LONG: case T_LONGLONG: v->n.i = strtoll(tmp, &end, 10); break;
 	case T_USHORT: case T_ULONG: case T_ULONGLONG: v->n.u = strtoull(tmp, &end, 10); break;
 	case T_CHAR: case T_UCHAR: v->c[0] = (char)strtol(tmp, &end, 10); break;
-	case T_FLOAT: v->n.f = strtof(tmp, &end); break;
-	case T_DOUBLE: v->n.d = strtod(tmp, &end); break;
+	/* ERANGE: an underflow (a subnormal or 0) is kept, only an overflow (inf) is refused */
+	case T_FLOAT: v->n.f = strtof(tmp, &end); if (!isinf(v->n.f)) errno = 0; break;
+	case T_DOUBLE: v->n.d = strtod(tmp, &end); if (!isinf(v->n.d)) errno = 0; break;
 	default: return 0;
 	}
 	return *end == 0 && errno == 0;

@@ -50,6 +50,24 @@ namespace Foam.Tests
         }
 
         [Fact]
+        public void SubnormalValuesReadBackAnOverflowDoesNot()
+        {
+            string path = Path.Combine(m_sDir, "tiny.cfg");
+            int err = 0;
+            using (var u = new CsFoamDataUnit(true))
+            {
+                u.setFloat("f", 1e-40f); u.setDouble("d", double.Epsilon);
+                Assert.True(u.writeData(path));
+            }
+            using var r = new CsFoamDataUnit(true);
+            Assert.True(r.readData(path));
+            Assert.Equal(1e-40f, r.getFloat("f", 0, ref err));
+            Assert.Equal(double.Epsilon, r.getDouble("d", 0, ref err));
+            File.WriteAllText(path, "( DOUBLE d: 1e999 ; )");
+            Assert.False(r.readData(path));
+        }
+
+        [Fact]
         public void FileMemberRoundTrips()
         {
             string src = Path.Combine(m_sDir, "in.bin"), dst = Path.Combine(m_sDir, "out.bin");
