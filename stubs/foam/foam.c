@@ -1,7 +1,7 @@
 /*
  * Stand-in for the native FOAM library ("foam" / "foam64") that 002_foamcswrapper calls through
  * DllImport. Written from the C# callers only (CsFoamDataUnit.cs, foam_csWrapper.cs,
- * CsFoamInit.cs). Built by build.sh into libfoam64.so and libfoam.so.
+ * CsFoamInit.cs). Built by foamcswrapper.csproj (gcc) into libfoam64.so, the 64-bit "foam64".
  *
  * Data unit: a tree. A unit holds named members in insertion order; each member has one type
  * (FOAM_DATA_TYPE numbering) and values at integer indices; STRUCT/DATAUNIT values are child
