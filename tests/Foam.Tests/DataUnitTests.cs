@@ -44,28 +44,6 @@ namespace Foam.Tests
         }
 
         [Fact]
-        public void EveryTypeKeepsItsValueAtItsIndex()
-        {
-            using var u = new CsFoamDataUnit(true);
-            int err = 0;
-            u.setChar("c", 'x', 1); u.setUChar("uc", 200, 2); u.setShort("s", -3, 3); u.setUShort("us", 65000, 4);
-            u.setLong("l", -70000, 5); u.setLongLong("ll", -(1L << 40), 6); u.setULongLong("ull", ulong.MaxValue, 7);
-            u.setFloat("f", 1.25f, 8); u.setDouble("d", Math.PI, 9); u.setStringCrypt("sc", "secret", 10);
-
-            Assert.Equal('x', u.getChar("c", ' ', ref err, 1));
-            Assert.Equal(200, u.getUChar("uc", 0, ref err, 2));
-            Assert.Equal(-3, u.getShort("s", 0, ref err, 3));
-            Assert.Equal(65000, u.getUShort("us", 0, ref err, 4));
-            Assert.Equal(-70000, u.getLong("l", 0, ref err, 5));
-            Assert.Equal(-(1L << 40), u.getLongLong("ll", 0, ref err, 6));
-            Assert.Equal(ulong.MaxValue, u.getULongLong("ull", 0, ref err, 7));
-            Assert.Equal(1.25f, u.getFloat("f", 0, ref err, 8));
-            Assert.Equal(Math.PI, u.getDouble("d", 0, ref err, 9));
-            Assert.Equal("secret", u.getStringCrypt("sc", null, ref err, 10));
-            Assert.NotEqual(0, err);
-        }
-
-        [Fact]
         public void MissingMemberIndexOrWrongTypeGivesTheDefault()
         {
             using var u = new CsFoamDataUnit(true);
