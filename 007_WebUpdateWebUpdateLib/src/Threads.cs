@@ -94,6 +94,7 @@ namespace WebUpdate.WebUpdateLib
 
                 //dunno why, but seems that a file gets updated everytime, if the time isnt set
                 File.SetCreationTimeUtc(StartupPath + updateInfos.filepath, updateInfosCompressed.time.ToUniversalTime().AddMinutes(5));
+                File.SetLastWriteTimeUtc(StartupPath + updateInfos.filepath, updateInfosCompressed.time.ToUniversalTime().AddMinutes(5));
               }
             }
             outputDelegate.Invoke(Properties.Resources.ResourceManager.GetString("Status.UpdateFor") + updateInfos.filepath + "' @ " + updateInfos.time.ToUniversalTime() + Properties.Resources.ResourceManager.GetString("Status.Installed") + " \r\n");

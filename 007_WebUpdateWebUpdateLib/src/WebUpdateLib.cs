@@ -415,6 +415,7 @@ namespace WebUpdate.WebUpdateLib
 
                 //dunno why, but seems that a file gets updated everytime, if the time isnt set
                 File.SetCreationTimeUtc(ApplicationStartupPath + updateInfos.filepath, updateInfosCompressed.time.AddMinutes(5));
+                File.SetLastWriteTimeUtc(ApplicationStartupPath + updateInfos.filepath, updateInfosCompressed.time.AddMinutes(5));
               }
               catch
               {

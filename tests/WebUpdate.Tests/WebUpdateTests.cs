@@ -184,6 +184,24 @@ namespace WebUpdate.Tests
         }
 
         [Fact]
+        public void AServerVersionNewerThanTheDownloadedOneIsFound()
+        {
+            string app = ServerApp(@"\a.txt", @"\WebUpdateNotes.txt");
+            string local = LocalFolder();
+            Lib lib = new Lib(app, local);
+            Update(lib, new List<string>(), new List<string>(), new List<string>());
+            lib.Bootstrapper(true);
+
+            // both change on the server after their downloaded versions, before the download
+            string folder = Path.Combine(Environment.GetEnvironmentVariable("UPDATESERVER_ROOT"), app);
+            Put(folder, @"\a.txt", "second", Old.AddDays(1));
+            Put(folder, @"\WebUpdateNotes.txt", "second", Old.AddDays(1));
+            Assert.Equal(1, lib.GetNumberToUpdate());
+            lib.Bootstrapper(true);
+            Assert.Equal("second", File.ReadAllText(Path.Combine(local, "WebUpdateNotes.txt")));
+        }
+
+        [Fact]
         public void BootstrapperWritesTheUpdatersOwnOutdatedFiles()
         {
             string app = ServerApp(@"\WebUpdateNotes.txt", @"\WebUpdateOld.txt", @"\WebUpdate.exe", @"\a.txt");
