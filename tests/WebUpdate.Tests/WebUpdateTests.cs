@@ -129,6 +129,22 @@ namespace WebUpdate.Tests
             Assert.Equal(@"server \a.txt", Read(local, @"\a.txt"));
         }
 
+        [Fact]
+        public void StartWebUpdateClientPassesAnEmptyNameAsPublicAndANameOfSeveralWords()
+        {
+            string root = Environment.GetEnvironmentVariable("UPDATESERVER_ROOT");
+            Put(Path.Combine(root, "PUBLIC"), @"\p.txt", "public", Old);
+            string local = ClientFolder();
+            Assert.True(new Lib("", local).StartWebUpdateClient(true));
+            Assert.Equal("public", Read(local, @"\p.txt"));
+
+            string app = "My App " + Guid.NewGuid().ToString("N");
+            Put(Path.Combine(root, app), @"\s.txt", "several words", Old);
+            local = ClientFolder();
+            Assert.True(new Lib(app, local).StartWebUpdateClient(true));
+            Assert.Equal("several words", Read(local, @"\s.txt"));
+        }
+
         /// <summary>Runs StartUpdate and waits for the update thread's last progress call.</summary>
         static int Update(Lib lib, List<string> text, List<string> errors, List<string> progress)
         {

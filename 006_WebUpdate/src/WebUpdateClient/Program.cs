@@ -16,7 +16,9 @@ namespace WebUpdate.WebUpdateClient
         {
             bool bUnattended = args.Length > 0 && args[0] == "unattended";
             int iVersion = Array.IndexOf(args, "version");
-            string sApplication = (iVersion >= 0 && iVersion + 1 < args.Length) ? args[iVersion + 1] : "";
+            // the library passes the name unquoted: all words after "version"; none is PUBLIC, as its check asks
+            string sApplication = (iVersion >= 0) ? String.Join(" ", args, iVersion + 1, args.Length - iVersion - 1) : "";
+            if (sApplication.Length == 0) sApplication = "PUBLIC";
 
             WebUpdateLib.WebUpdateLib webUpdate = new WebUpdateLib.WebUpdateLib(sApplication,
                 AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
