@@ -145,6 +145,35 @@ namespace WebUpdate.Tests
             Assert.Equal("several words", Read(local, @"\s.txt"));
         }
 
+        /// <summary>Runs WebUpdateClient.exe in its folder; returns its exit code and its output.</summary>
+        static int RunClient(string folder, string arguments, out string output)
+        {
+            System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo(Path.Combine(folder, "WebUpdateClient.exe"), arguments)
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = folder };
+            using (System.Diagnostics.Process client = System.Diagnostics.Process.Start(start))
+            {
+                output = client.StandardOutput.ReadToEnd() + client.StandardError.ReadToEnd();
+                client.WaitForExit();
+                return client.ExitCode;
+            }
+        }
+
+        [Fact]
+        public void WebUpdateClientUnattendedReportsAFailedUpdateWithExitCodeOne()
+        {
+            string local = ClientFolder(), output;
+            string app = ServerApp(@"\a.txt");
+            Assert.Equal(0, RunClient(local, "unattended version " + app, out output));
+            Assert.Equal(1, RunClient(local, "unattended version NoSuchApp" + Guid.NewGuid().ToString("N"), out output));
+            Assert.Contains("Error: The update server knows no such application.", output);
+
+            // a server that does not answer
+            string config = Path.Combine(local, "WebUpdateClient.exe.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("127.0.0.1:8731", "127.0.0.1:1"));
+            Assert.Equal(1, RunClient(local, "unattended version " + app, out output));
+            Assert.StartsWith("Error: ", output);
+        }
+
         /// <summary>Runs StartUpdate and waits for the update thread's last progress call.</summary>
         static int Update(Lib lib, List<string> text, List<string> errors, List<string> progress)
         {
