@@ -129,6 +129,51 @@ namespace WebUpdate.Tests
             Assert.Equal(@"server \a.txt", Read(local, @"\a.txt"));
         }
 
+        [Fact]
+        public void StartWebUpdateClientPassesAnEmptyNameAsPublicAndANameOfSeveralWords()
+        {
+            string root = Environment.GetEnvironmentVariable("UPDATESERVER_ROOT");
+            Put(Path.Combine(root, "PUBLIC"), @"\p.txt", "public", Old);
+            string local = ClientFolder();
+            Assert.True(new Lib("", local).StartWebUpdateClient(true));
+            Assert.Equal("public", Read(local, @"\p.txt"));
+
+            string app = "My App " + Guid.NewGuid().ToString("N");
+            Put(Path.Combine(root, app), @"\s.txt", "several words", Old);
+            local = ClientFolder();
+            Assert.True(new Lib(app, local).StartWebUpdateClient(true));
+            Assert.Equal("several words", Read(local, @"\s.txt"));
+        }
+
+        /// <summary>Runs WebUpdateClient.exe in its folder; returns its exit code and its output.</summary>
+        static int RunClient(string folder, string arguments, out string output)
+        {
+            System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo(Path.Combine(folder, "WebUpdateClient.exe"), arguments)
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = folder };
+            using (System.Diagnostics.Process client = System.Diagnostics.Process.Start(start))
+            {
+                output = client.StandardOutput.ReadToEnd() + client.StandardError.ReadToEnd();
+                client.WaitForExit();
+                return client.ExitCode;
+            }
+        }
+
+        [Fact]
+        public void WebUpdateClientUnattendedReportsAFailedUpdateWithExitCodeOne()
+        {
+            string local = ClientFolder(), output;
+            string app = ServerApp(@"\a.txt");
+            Assert.Equal(0, RunClient(local, "unattended version " + app, out output));
+            Assert.Equal(1, RunClient(local, "unattended version NoSuchApp" + Guid.NewGuid().ToString("N"), out output));
+            Assert.Contains("Error: The update server knows no such application.", output);
+
+            // a server that does not answer
+            string config = Path.Combine(local, "WebUpdateClient.exe.config");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("127.0.0.1:8731", "127.0.0.1:1"));
+            Assert.Equal(1, RunClient(local, "unattended version " + app, out output));
+            Assert.StartsWith("Error: ", output);
+        }
+
         /// <summary>Runs StartUpdate and waits for the update thread's last progress call.</summary>
         static int Update(Lib lib, List<string> text, List<string> errors, List<string> progress)
         {
@@ -181,6 +226,24 @@ namespace WebUpdate.Tests
             Assert.Single(errors);
             Assert.Equal("local file", File.ReadAllText(Path.Combine(local, "blocked")));
             Assert.Equal(@"server \a.txt", File.ReadAllText(Path.Combine(local, "a.txt")));
+        }
+
+        [Fact]
+        public void AServerVersionNewerThanTheDownloadedOneIsFound()
+        {
+            string app = ServerApp(@"\a.txt", @"\WebUpdateNotes.txt");
+            string local = LocalFolder();
+            Lib lib = new Lib(app, local);
+            Update(lib, new List<string>(), new List<string>(), new List<string>());
+            lib.Bootstrapper(true);
+
+            // both change on the server after their downloaded versions, before the download
+            string folder = Path.Combine(Environment.GetEnvironmentVariable("UPDATESERVER_ROOT"), app);
+            Put(folder, @"\a.txt", "second", Old.AddDays(1));
+            Put(folder, @"\WebUpdateNotes.txt", "second", Old.AddDays(1));
+            Assert.Equal(1, lib.GetNumberToUpdate());
+            lib.Bootstrapper(true);
+            Assert.Equal("second", File.ReadAllText(Path.Combine(local, "WebUpdateNotes.txt")));
         }
 
         [Fact]
