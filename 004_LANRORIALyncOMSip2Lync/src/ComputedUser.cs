@@ -8,7 +8,7 @@ namespace LANRORIA.Lync.OMSip2Lync
 {
     /// <summary>
     /// A user as the service runs it: every setting stored as "&lt;default&gt;" reads as the value of
-    /// DefaultUser.GlobalDefaultUserSettings, and the user's Lync endpoint and presence are kept
+    /// DefaultUser.GlobalDefaultUserSettings, the addresses with their codes resolved, and the user's Lync endpoint and presence are kept
     /// here. The runtime members are not serialized.
     /// </summary>
     [Serializable]
@@ -32,6 +32,18 @@ namespace LANRORIA.Lync.OMSip2Lync
             return own == c_sDefault ? global(DefaultUser.GlobalDefaultUserSettings) : own;
         }
 
+        /// <summary>
+        /// An address as the configurator stores it, [&lt;prefix&gt;]value-or-&lt;empty&gt;[&lt;postfix&gt;],
+        /// with the global default's prefix and postfix and "&lt;empty&gt;" as nothing.
+        /// </summary>
+        private static string ResolveCodes(string own, string prefix, string postfix)
+        {
+            return own == null ? null : own.Replace("<prefix>", prefix).Replace("<postfix>", postfix).Replace("<empty>", "");
+        }
+
+        public override string Uri { get { DefaultUser d = DefaultUser.GlobalDefaultUserSettings; return ResolveCodes(base.Uri, d.UriPrefix, d.UriPostfix); } set { base.Uri = value; } }
+        public override string FromAddress { get { DefaultUser d = DefaultUser.GlobalDefaultUserSettings; return ResolveCodes(base.FromAddress, d.FromAddressPrefix, d.FromAddressPostfix); } set { base.FromAddress = value; } }
+        public override string ForwardAddress { get { DefaultUser d = DefaultUser.GlobalDefaultUserSettings; return ResolveCodes(base.ForwardAddress, d.ForwardAddressPrefix, d.ForwardAddressPostfix); } set { base.ForwardAddress = value; } }
         public override string ServerFqdn { get { return Resolve(base.ServerFqdn, d => d.ServerFqdn); } set { base.ServerFqdn = value; } }
         public override string ServerPort { get { return Resolve(base.ServerPort, d => d.ServerPort); } set { base.ServerPort = value; } }
         public override string GatewayFqdn { get { return Resolve(base.GatewayFqdn, d => d.GatewayFqdn); } set { base.GatewayFqdn = value; } }

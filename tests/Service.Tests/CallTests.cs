@@ -113,6 +113,20 @@ namespace Service.Tests
         }
 
         [Fact]
+        public void UserStoredWithAddressCodesIsFoundByTheFullAddresses()
+        {
+            DefaultUser.GlobalDefaultUserSettings = new DefaultUser { UriPrefix = "sip:", UriPostfix = "@example.test", FromAddressPrefix = "tel:+4930", ForwardAddressPrefix = "tel:+4930" };
+            m_program.UserList.Add(new ComputedUser(new User { Id = "4", Uri = "<prefix>4711<postfix>", FromAddress = "<prefix>4711<postfix>", ForwardAddress = "<prefix>4711" }));
+            Start();
+
+            Assert.Equal(200, Send("INVITE", "sip:4711@example.test", "<sip:carol@example.test>", "<sip:4711@example.test>", "a1", Sdp));
+            Assert.Equal(200, FromGateway("+49304711", "4930777"));
+
+            Assert.Single(Traced("outgoing call from sip:carol@example.test to tel:+49304711"));
+            Assert.Single(Traced("outgoing call from sip:4711@example.test to tel:4930777"));
+        }
+
+        [Fact]
         public void LicenceRefusesCallsWhenExpiredOrDisabledButNotWhenFree()
         {
             Helper.LicenseEnabled = null;
