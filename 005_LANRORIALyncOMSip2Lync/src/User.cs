@@ -804,10 +804,19 @@ namespace LANRORIA.Lync.OMSip2Lync
 
         /// <summary>
         /// Restarts the phone-offline timer with GetPhoneOfflineTimer() seconds (0 stops it); a
-        /// registration or call shows that the phone is still there.
+        /// registration or call shows that the phone is still there. With arg_bSetPresence, a user
+        /// shown Offline or Unknown is published Online first, as a registration does.
         /// </summary>
         public void ResetPhoneOfflineTimer(bool arg_bSetPresence)
         {
+            ComputedUser usr = this as ComputedUser;
+            if (arg_bSetPresence && usr != null && usr.GetEnabled() == true && usr.GetModifyUserPresence() == true && usr.Presence != null && usr.PresenceInfo != null
+                && (usr.PresenceInfo.Availability == PresenceInfo.PresenceAvailability.Offline || usr.PresenceInfo.Availability == PresenceInfo.PresenceAvailability.Unknown))
+            {
+                PresenceInfo presInf = new PresenceInfo();
+                presInf.Availability = PresenceInfo.PresenceAvailability.Online;
+                Helper.WriteOutput("PhoneOfflineTimer: publish presence " + presInf.Availability + " for User " + Id + (usr.Presence.PublishPresence(presInf, usr.GetCallOnlyPresence() == true) ? " succeeded" : " failed"));
+            }
             int iSeconds = GetPhoneOfflineTimer();
             OfflineTimer.Change(iSeconds > 0 ? iSeconds * 1000 : Timeout.Infinite, Timeout.Infinite);
         }

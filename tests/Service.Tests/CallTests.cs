@@ -212,6 +212,19 @@ namespace Service.Tests
             Assert.Equal(PresenceInfo.PresenceAvailability.Offline, m_alice.PresenceInfo.Availability);
         }
 
+        [Fact]
+        public void CallFromThePhoneOfAnOfflineUserPublishesHerOnline()
+        {
+            m_alice.PhoneOnlyPresence = "True";
+            Start();
+            Assert.Equal(PresenceInfo.PresenceAvailability.Offline, m_alice.PresenceInfo.Availability);
+
+            Assert.Equal(200, FromGateway("0301234", "4930777", "o1"));
+            Assert.Equal(200, Send("BYE", "sip:4930777@localhost", "<sip:0301234@gateway.test>", "<sip:4930777@localhost>", "o1", ""));
+
+            Assert.Equal(PresenceInfo.PresenceAvailability.Online, m_alice.PresenceInfo.Availability);
+        }
+
         /// <summary>A call from Lync to alice; the other headers as given.</summary>
         static int FromLync(string callId, string body, params string[] headers)
         {
