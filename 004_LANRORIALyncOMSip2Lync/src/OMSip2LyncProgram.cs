@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Xml.Serialization;
@@ -36,7 +35,6 @@ namespace LANRORIA.Lync.OMSip2Lync
         {
             // the service's own log, omsip2lync.<day>.log, which the configurator's service log view reads
             Helper.g_log = new LANRORIALogger(LANRORIALogger.ExecutingAssembly, Settings.Default.AppLogPath, "omsip2lync");
-            Trace.Listeners.Add(new LogTraceListener());
             ManualResetEvent evStop = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; evStop.Set(); };
             new Thread(() => { if (Console.In.ReadLine() != null) evStop.Set(); }) { IsBackground = true }.Start();
@@ -102,7 +100,6 @@ namespace LANRORIA.Lync.OMSip2Lync
         /// </summary>
         internal void Start()
         {
-            Helper.WriteOutput("OMSip2LyncProgram: start on " + Environment.OSVersion + (Type.GetType("Mono.Runtime") != null ? ", Mono " : ", .NET ") + Environment.Version);
             GatewayAgent = new Gateway2LyncUserAgent();
             GatewayAgent.run();
             if (GatewayAgent.EndpointGateway == null)
@@ -191,22 +188,6 @@ namespace LANRORIA.Lync.OMSip2Lync
             }
             UserList.Dispose();
             Helper.WriteOutput("OMSip2LyncProgram: stopped");
-        }
-
-        /// <summary>
-        /// Hands the platform's trace lines on to the service's log.
-        /// </summary>
-        class LogTraceListener : TraceListener
-        {
-            public override void Write(string message)
-            {
-                Helper.WriteOutput(message);
-            }
-
-            public override void WriteLine(string message)
-            {
-                Helper.WriteOutput(message);
-            }
         }
     }
 }

@@ -1,8 +1,9 @@
 // Stand-in for Microsoft.Rtc.Collaboration (UCMA): platform, endpoints, conversations, calls and
 // back-to-back calls. Written from the service's calls. Begin/End pairs complete at once and call
-// the callback; outgoing legs and state changes are written to System.Diagnostics.Trace, which the
-// service hands on to its log. The platform keeps its endpoints and each endpoint its registered
-// incoming-call delegates, so a listener on ServerPlatformSettings' port can hand calls over.
+// the callback; outgoing legs and state changes are written to System.Diagnostics.Trace, which Mono
+// writes to the console with MONO_TRACE_LISTENER=Console.Out. The platform keeps its endpoints and
+// each endpoint its registered incoming-call delegates, so a listener on ServerPlatformSettings'
+// port can hand calls over.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

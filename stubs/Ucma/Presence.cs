@@ -1,6 +1,6 @@
 // Stand-in for Microsoft.Rtc.Collaboration.Presence and Microsoft.Rtc.Internal.Collaboration
 // (UCMA): presence states, activities and routing categories, and the publishing services of an
-// endpoint. Written from the service's calls; each publication is written to Trace (the log).
+// endpoint. Written from the service's calls; each publication is written to Trace.
 using System;
 using System.Collections.Generic;
 using System.Linq;
