@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.ServiceProcess;
 using System.Threading;
 using System.Xml.Serialization;
 using LANRORIA.Logger;
@@ -29,25 +31,53 @@ namespace LANRORIA.Lync.OMSip2Lync
         }
 
         /// <summary>
-        /// Runs until Ctrl+C or a line (Enter) on the console; the end of input does not stop it.
+        /// Started by the service manager, runs as the service OMSip2Lync; otherwise until Ctrl+C
+        /// or a line (Enter) on the console; the end of input does not stop it.
         /// </summary>
         static int Main(string[] args)
         {
             // the service's own log, omsip2lync.<day>.log, which the configurator's service log view reads
             Helper.g_log = new LANRORIALogger(LANRORIALogger.ExecutingAssembly, Settings.Default.AppLogPath, "omsip2lync");
+            if (StartedAsService())
+            {
+                ServiceBase.Run(new OMSip2LyncService());
+                return 0;
+            }
             ManualResetEvent evStop = new ManualResetEvent(false);
             Console.CancelKeyPress += (sender, e) => { e.Cancel = true; evStop.Set(); };
             new Thread(() => { if (Console.In.ReadLine() != null) evStop.Set(); }) { IsBackground = true }.Start();
 
-            g_program = new OMSip2LyncProgram(Settings.Default);
-            g_program.LoadUsers();
-            g_program.QueryLicense();
-            g_program.Start();
+            StartProgram();
             Console.WriteLine("OMSip2Lync running, log in " + Settings.Default.AppLogPath + "; Enter or Ctrl+C stops");
             evStop.WaitOne();
             g_program.Dispose();
             Console.WriteLine("OMSip2Lync stopped");
             return 0;
+        }
+
+        /// <summary>
+        /// Windows's service manager starts the program not user-interactive; Mono's mono-service
+        /// (Mono's UserInteractive is always false) hands ServiceBase its RunService callback first.
+        /// </summary>
+        static bool StartedAsService()
+        {
+            if (Type.GetType("Mono.Runtime") == null)
+            {
+                return !Environment.UserInteractive;
+            }
+            FieldInfo fi = typeof(ServiceBase).GetField("RunService", BindingFlags.Static | BindingFlags.NonPublic);
+            return fi != null && fi.GetValue(null) != null;
+        }
+
+        /// <summary>
+        /// The start of the console and of the service: users, licence, endpoints and agents.
+        /// </summary>
+        static void StartProgram()
+        {
+            g_program = new OMSip2LyncProgram(Settings.Default);
+            g_program.LoadUsers();
+            g_program.QueryLicense();
+            g_program.Start();
         }
 
         /// <summary>
@@ -188,6 +218,27 @@ namespace LANRORIA.Lync.OMSip2Lync
             }
             UserList.Dispose();
             Helper.WriteOutput("OMSip2LyncProgram: stopped");
+        }
+
+        /// <summary>
+        /// The service under the name the configurator installs and controls (sc.exe, ServiceController).
+        /// </summary>
+        class OMSip2LyncService : ServiceBase
+        {
+            internal OMSip2LyncService()
+            {
+                ServiceName = "OMSip2Lync";
+            }
+
+            protected override void OnStart(string[] args)
+            {
+                StartProgram();
+            }
+
+            protected override void OnStop()
+            {
+                g_program.Dispose();
+            }
         }
     }
 }
