@@ -10,11 +10,11 @@ using DnsClient;
 
 namespace DnDns.Enums
 {
-    public enum NsType { A = 1, SRV = 33 }
+    public enum NsType { SRV = 33 }
 
-    public enum NsClass { INET = 1, ANY = 255 }
+    public enum NsClass { ANY = 255 }
 
-    public enum RCode { NoError = 0, FormatError = 1, ServerFailure = 2, NameError = 3, NotImplemented = 4, Refused = 5 }
+    public enum RCode { NoError = 0 }
 }
 
 namespace DnDns.Records
@@ -26,18 +26,16 @@ namespace DnDns.Records
 
     public class SrvRecord : IDnsRecord
     {
-        public SrvRecord(string name, ushort priority, ushort weight, ushort port, string hostName)
+        public SrvRecord(string name, ushort priority, ushort port, string hostName)
         {
             Name = name;
             Priority = priority;
-            Weight = weight;
             Port = port;
             HostName = hostName;
         }
 
         public string Name { get; private set; }
         public ushort Priority { get; private set; }
-        public ushort Weight { get; private set; }
         public ushort Port { get; private set; }
         public string HostName { get; private set; }
     }
@@ -66,7 +64,7 @@ namespace DnDns.Query
             var client = new LookupClient(new LookupClientOptions { UseTcpOnly = protocol == ProtocolType.Tcp });
             IDnsQueryResponse response = client.Query(host, QueryType.SRV, (QueryClass)(int)nsClass);
             IDnsRecord[] answers = response.Answers.SrvRecords()
-                .Select(r => (IDnsRecord)new SrvRecord(r.DomainName.Value, r.Priority, r.Weight, r.Port, r.Target.Value))
+                .Select(r => (IDnsRecord)new SrvRecord(r.DomainName.Value, r.Priority, r.Port, r.Target.Value))
                 .ToArray();
             return new DnsQueryResponse((RCode)(int)response.Header.ResponseCode, answers);
         }

@@ -78,12 +78,7 @@ namespace System.Management.Automation
         }
     }
 
-    public class RuntimeException : Exception
-    {
-        public RuntimeException(string message) : base(message) { }
-    }
-
-    public class CmdletInvocationException : RuntimeException
+    public class CmdletInvocationException : Exception
     {
         public CmdletInvocationException(string message) : base(message) { }
     }

@@ -1,9 +1,9 @@
 // Stand-in for Microsoft.Rtc.Collaboration (UCMA): platform, endpoints, conversations, calls and
 // back-to-back calls. Written from the service's calls. Begin/End pairs complete at once and call
-// the callback; outgoing legs and state changes are written to System.Diagnostics.Trace, which Mono
-// writes to the console with MONO_TRACE_LISTENER=Console.Out. The platform keeps its endpoints and
-// each endpoint its registered incoming-call delegates, so a listener on ServerPlatformSettings'
-// port can hand calls over.
+// the callback; outgoing legs (with their Call-ID) and state changes are written to
+// System.Diagnostics.Trace, which Mono writes to the console with MONO_TRACE_LISTENER=Console.Out.
+// The platform keeps its endpoints and each endpoint its registered incoming-call delegates, so a
+// listener on ServerPlatformSettings' port can hand calls over.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -65,14 +65,12 @@ namespace Microsoft.Rtc.Collaboration
             UserAgent = userAgent;
             Localhost = localhost;
             Port = port;
-            Gruu = gruu;
             Certificate = certificate;
         }
 
         public string UserAgent { get; private set; }
         public string Localhost { get; private set; }
         public int Port { get; private set; }
-        public string Gruu { get; private set; }
         public X509Certificate Certificate { get; private set; }
         public TrustedDomainMode TrustedDomainModeForTcp { get; set; }
     }
@@ -184,12 +182,8 @@ namespace Microsoft.Rtc.Collaboration
 
         public ApplicationEndpointSettings(string ownerUri, string proxyHost, int proxyPort) : base(ownerUri)
         {
-            ProxyHost = proxyHost;
-            ProxyPort = proxyPort;
         }
 
-        public string ProxyHost { get; private set; }
-        public int ProxyPort { get; private set; }
         public bool ProvisioningDataQueryDisabled { get; set; }
     }
 
@@ -613,7 +607,7 @@ namespace Microsoft.Rtc.Collaboration
             return CompletedAsyncResult.Run(() =>
             {
                 OriginalDestinationUri = destinationUri;
-                CompletedAsyncResult.Log("outgoing call from " + Conversation.LocalParticipant.Uri + " to " + destinationUri
+                CompletedAsyncResult.Log("outgoing call from " + Conversation.LocalParticipant.Uri + " to " + destinationUri + ", Call-ID " + CallId
                     + (options != null && options.ConnectionContext != null ? " via " + options.ConnectionContext : "")
                     + (options != null ? " headers: " + string.Join(", ", options.Headers.Select(h => h.ToString())) : ""));
                 SetState(CallState.Establishing, null);

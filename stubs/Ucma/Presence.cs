@@ -35,10 +35,8 @@ namespace Microsoft.Rtc.Collaboration.Presence
     {
         public PresenceActivity(IEnumerable<LocalizedString> customTokens)
         {
-            CustomTokens = new List<LocalizedString>(customTokens ?? new LocalizedString[0]);
         }
 
-        public List<LocalizedString> CustomTokens { get; private set; }
         public string ActivityToken { get; set; }
         public int MinimumAvailability { get; private set; }
         public int MaximumAvailability { get; private set; }
