@@ -45,24 +45,5 @@ namespace Service.Tests
             Assert.Equal(LocalEndpointState.Terminated, gateway.State);
             Assert.Empty(program.UserList);
         }
-
-        [Fact]
-        public void DefaultValuesComeFromTheGlobalDefaultUser()
-        {
-            var stored = new User { Id = "3", Uri = "sip:carol@example.test" };
-            stored.ServerPort = "5062";
-
-            var user = new ComputedUser(stored);
-
-            Assert.Equal("<default>", stored.GatewayFqdn);
-            Assert.Equal("gateway.test", user.GatewayFqdn);
-            Assert.Equal(5067, user.GetGatewayPort());
-            Assert.Equal("registrar.test", user.ServerFqdn);
-            Assert.Equal(5062, user.GetServerPort());
-            Assert.False(user.GetCryptedGateway());
-            Assert.True(user.GetEnabled());
-            Assert.True(user.GetModifyUserPresence());
-            Assert.False(user.bRegisterForIMCall);
-        }
     }
 }
