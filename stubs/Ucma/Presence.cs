@@ -1,6 +1,6 @@
 // Stand-in for Microsoft.Rtc.Collaboration.Presence and Microsoft.Rtc.Internal.Collaboration
 // (UCMA): presence states, activities and routing categories, and the publishing services of an
-// endpoint. Written from the service's calls; each publication is written to Trace (the log).
+// endpoint. Written from the service's calls; each publication is written to Trace.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,10 +35,8 @@ namespace Microsoft.Rtc.Collaboration.Presence
     {
         public PresenceActivity(IEnumerable<LocalizedString> customTokens)
         {
-            CustomTokens = new List<LocalizedString>(customTokens ?? new LocalizedString[0]);
         }
 
-        public List<LocalizedString> CustomTokens { get; private set; }
         public string ActivityToken { get; set; }
         public int MinimumAvailability { get; private set; }
         public int MaximumAvailability { get; private set; }
