@@ -366,8 +366,15 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.ProcedureDialog
             progressComponent.ProcedureCompleteDelegates.Add(new ProcedureCompleteDelegate(this.finishProcess));
         }
 
+        /// <summary>
+        /// The pages' wait-screen messages are received while the window is open (Window_Closing
+        /// unregisters them), and the buttons are set for the first page.
+        /// </summary>
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            ShowWizardWaitScreen.Register(this, OnShowWaitScreen);
+            CloseWizardWaitScreen.Register(this, OnCloseWaitScreen);
+            updateButtons();
         }
 
         private void backButton_Click(object sender, RoutedEventArgs e)
