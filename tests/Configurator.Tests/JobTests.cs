@@ -91,6 +91,26 @@ namespace Configurator.Tests
         }
 
         [Fact]
+        public void UserDefaultsCancelReloadsTheSavedDefaultsAndShowsTheirEnabledFlags()
+        {
+            var vm = new GlobalUserSettings();
+            vm.LoadSettings();
+            vm.UriPrefix = "sip:saved.";
+            vm.UserEnabled = false;
+            vm.SaveCommand.Execute(null);
+            vm.UriPrefix = "sip:cancelled.";
+            vm.UserEnabled = true;
+            var changed = new List<string>();
+            vm.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            vm.CancelCommand.Execute(null);
+
+            Assert.Equal("sip:saved.", vm.UriPrefix);
+            Assert.False(vm.UserEnabled);
+            Assert.Contains("UserEnabled", changed);
+            Assert.Contains("RegisterForIMCall", changed);
+        }
+
+        [Fact]
         public void UsersListShowsUsersBeyondTheLicenceDeactivatedAndDisableDeleteSaveWithBackup()
         {
             var list = new UserList { NewUser("u1", "sip:alice@test", true), NewUser("u2", "sip:bob@test", true), NewUser("u3", "sip:carol@test", false) };

@@ -65,6 +65,8 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
                     this.RaisePropertyChanged("ForwardRetargetedTeamCall");
                     this.RaisePropertyChanged("ForwardRetargetedForwardingCall");
                     this.RaisePropertyChanged("PhoneOfflineTimer");
+                    this.RaisePropertyChanged("UserEnabled");
+                    this.RaisePropertyChanged("RegisterForIMCall");
                 }
             }
         }
@@ -542,9 +544,10 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
         }
         private void Cancel(string s)
         {
-            // Restores the instance last published by Save or LoadSettings. The setter only raises
-            // notifications when that is a different object reference from the one being edited.
-            DefaultUserSetting = DefaultUser.GlobalDefaultUserSettings;
+            // Reloads the stored defaults into a new instance, as the other settings pages do: the
+            // global default is the very object being edited, so it cannot restore anything.
+            DefaultUserSetting = new DefaultUser();
+            LoadSettings();
         }
 
         internal void LoadSettings()
