@@ -47,9 +47,11 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
                 // Swapping the whole settings object changes every value the wrapper properties
                 // read, so each bound name is raised here. A new wrapper property needs its name
                 // added to this list, or its control keeps showing the old object's value after
-                // Cancel or LoadSettings. GatewayPort and GatewayFqdn are not in the list.
+                // Cancel or LoadSettings.
                 RaisePropertyChanged(DefaultServerSettingPropertyName);
                 RaisePropertyChanged("TrustedAppPort");
+                RaisePropertyChanged("GatewayPort");
+                RaisePropertyChanged("GatewayFqdn");
                 RaisePropertyChanged("RegistrarPort");
                 RaisePropertyChanged("ApplicationID");
                 RaisePropertyChanged("ApplicationPoolID");
