@@ -78,6 +78,21 @@ namespace Configurator.Tests
         }
 
         [Fact]
+        public void ServiceSettingsCancelRefreshesTheGatewayBoxes()
+        {
+            var vm = new GlobalServiceSettings();
+            vm.LoadSettings();
+            vm.GatewayFqdn = "unsaved.gateway.test";
+            vm.GatewayPort = 5999;
+            var changed = new List<string>();
+            vm.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            vm.CancelCommand.Execute(null);
+
+            Assert.Contains("GatewayFqdn", changed);
+            Assert.Contains("GatewayPort", changed);
+        }
+
+        [Fact]
         public void UserDefaultsSavedAreLoadedAgain()
         {
             var vm = new GlobalUserSettings();
@@ -206,6 +221,19 @@ namespace Configurator.Tests
             using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(ConfiguratorSetup.Key))
                 Assert.Equal("*99", rk.GetValue("PresenceAwayCalledPartyNumber"));
             Assert.Contains("*99", File.ReadAllText(ConfiguratorSetup.DataFile("presence.xml")));
+        }
+
+        [Fact]
+        public void PresenceNumbersCancelRefreshesTheLeadingZeroBox()
+        {
+            var vm = new PresenceCalledPartyNumbers();
+            vm.LoadSettings();
+            vm.ForwardCalledPartyNumberReplaceLeadiongZero = "+41";
+            var changed = new List<string>();
+            vm.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            vm.CancelCommand.Execute(null);
+
+            Assert.Contains("ForwardCalledPartyNumberReplaceLeadiongZero", changed);
         }
 
         [Fact]

@@ -84,8 +84,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
                 RaisePropertyChanged("PresenceDndCalledPartyNumber");
                 RaisePropertyChanged("PresenceOfflineCalledPartyNumber");
                 RaisePropertyChanged("PresenceResetCalledPartyNumber");
-                // ForwardCalledPartyNumberReplaceLeadiongZero is not in this list, so its field
-                // keeps its old value after a reload until something else refreshes it.
+                RaisePropertyChanged("ForwardCalledPartyNumberReplaceLeadiongZero");
                 RaisePropertyChanged("ForwardCalledPartyNumber");
                 RaisePropertyChanged("SimRingCalledPartyNumber");
                 RaisePropertyChanged("DisableForwardCalledPartyNumber");
