@@ -154,6 +154,29 @@ namespace Configurator.Tests
         }
 
         [Fact]
+        public void UsersRefreshAfterAFileImportOrACancelledEditLetsTheNextSaveKeepTheFile()
+        {
+            var list = new UserList { NewUser("r1", "sip:erin@test", true) };
+            using (var fs = File.Create(ConfiguratorSetup.DataFile("omsip2lync.usersettings.xml")))
+                new XmlSerializer(typeof(UserList)).Serialize(fs, list);
+            var vm = new UsersList();
+            vm.FilterList("", null);
+            // A cancelled simple edit leaves its pages' values in the page's own User; a file
+            // import copies another users file in place.
+            vm.UserList.FindUserById("r1").Uri = "sip:cancelled@test";
+            list.Add(NewUser("r2", "sip:imported@test", true));
+            using (var fs = File.Create(ConfiguratorSetup.DataFile("omsip2lync.usersettings.xml")))
+                new XmlSerializer(typeof(UserList)).Serialize(fs, list);
+
+            // What the page does on UserRefresh.
+            vm.FillList();
+            vm.FilterList(null, null);
+            vm.SaveUsers();
+
+            Assert.Equal(new[] { "sip:erin@test", "sip:imported@test" }, ReadUsers().Select(u => u.Uri));
+        }
+
+        [Fact]
         public void SimpleEditorAddsANewUserAndReplacesAnEditedOne()
         {
             var vm = new SimpleUserEdit();

@@ -294,6 +294,8 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
                             Xceed.Wpf.Toolkit.MessageBox.Show("File '" + System.IO.Path.Combine(sourcePath, "omsip2lync.defaultusersettings.xml") + "' not found.", "File not found",
                                                               MessageBoxButton.OK, MessageBoxImage.None, (Style)this.FindResource("ExclamationMessageBox"));
                         }
+                        // The page reads the copied users again, so its next save keeps them.
+                        msgHandler.GenericAppMessage.Send(null, msgHandler.MessageType.UserRefresh);
                     }
                     catch (Exception x)
                     {

@@ -603,6 +603,8 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
             {
                 View.SimpleUserEdit su = new View.SimpleUserEdit(user);
                 su.ShowDialog();
+                // The editor's pages wrote into this page's own User, also on Cancel: read again.
+                GenericAppMessage.Send(null, MessageType.UserRefresh);
             }
         }
 
