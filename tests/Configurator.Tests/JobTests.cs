@@ -234,6 +234,19 @@ namespace Configurator.Tests
         }
 
         [Fact]
+        public void SdpUsageCancelReloadsTheSavedList()
+        {
+            var vm = new SdpUsage();
+            vm.FillList();
+            int saved = vm.SdpUsageListDisplay.Count;
+            vm.SdpUsageListDisplay.Add(new Settings.SDPUsageSetting { UserAgent = "cancelled agent", SDPIndex = "1" });
+            vm.CancelCommand.Execute(null);
+
+            Assert.Equal(saved, vm.SdpUsageListDisplay.Count);
+            Assert.DoesNotContain(vm.SdpUsageListDisplay, u => u.UserAgent == "cancelled agent");
+        }
+
+        [Fact]
         public void PresenceNumbersAreSavedToTheRegistryAndThePhoneMenu()
         {
             var vm = new PresenceCalledPartyNumbers();

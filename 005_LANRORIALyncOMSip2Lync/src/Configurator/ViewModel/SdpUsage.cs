@@ -308,6 +308,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
 
         private void Cancel(string s)
         {
+            FillList();
         }
 
         public string GetSelectedUseSdp()
