@@ -13,13 +13,6 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator
 	/// </summary>
 	public partial class MainWindow : Window
 	{
-		/// <summary>
-		/// The certificate request page has no ViewTypes name and no ViewHolder entry.
-		/// </summary>
-		public const string AppPoolCertificateView = "AppPoolCertificate";
-
-		private RequestAppPoolCertificate m_certView;
-
 		public MainWindow()
 		{
 			InitializeComponent();
@@ -68,9 +61,6 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator
 					break;
 				case AppMessages.ViewTypes.AboutView:
 					view = ViewHolder.AboutView;
-					break;
-				case AppPoolCertificateView:
-					view = WithModel<ViewModel.RequestAppPoolCertificate>(m_certView ?? (m_certView = new RequestAppPoolCertificate()));
 					break;
 				default:
 					return;
