@@ -5,18 +5,15 @@ using GalaSoft.MvvmLight;
 namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
 {
     /// <summary>
-    /// Installation check: which Lync server product this machine holds, read from the build
-    /// number CmdletHelper.GetVersion finds in the registry (the same limits CmdletHelper uses to
-    /// pick the management module).
+    /// Installation check: the build number of the Lync server this machine holds, as
+    /// CmdletHelper.GetVersion finds it in the registry.
     /// </summary>
     public class LyncInstall : ViewModelBase
     {
         public const string ProductVersionPropertyName = "ProductVersion";
-        public const string ProductNamePropertyName = "ProductName";
         public const string InstalledPropertyName = "Installed";
 
         private int _productVersion;
-        private string _productName;
         private bool _installed;
 
         /// <summary>
@@ -31,18 +28,6 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
                     return;
                 _productVersion = value;
                 RaisePropertyChanged(ProductVersionPropertyName);
-            }
-        }
-
-        public string ProductName
-        {
-            get { return _productName; }
-            set
-            {
-                if (_productName == value)
-                    return;
-                _productName = value;
-                RaisePropertyChanged(ProductNamePropertyName);
             }
         }
 
@@ -65,17 +50,9 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
         {
             ProductVersion = CmdletHelper.GetVersion();
             Installed = ProductVersion > 0;
-            if (ProductVersion >= 9319)
-                ProductName = "Skype for Business Server";
-            else if (ProductVersion >= 7457)
-                ProductName = "Lync Server";
-            else if (ProductVersion > 0)
-                ProductName = "Office Communications Server";
-            else
-                ProductName = "not installed";
 
             if (bLog)
-                Helper.WriteOutput("LyncInstall: " + ProductName + " (build " + ProductVersion + ")");
+                Helper.WriteOutput("LyncInstall: build " + ProductVersion);
         }
     }
 }
