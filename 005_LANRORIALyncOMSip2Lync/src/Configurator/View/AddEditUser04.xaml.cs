@@ -35,20 +35,50 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
 
 		public string Headline
 		{
-			get { return m_headline; }
-			set { SetField(ref m_headline, value, "Headline"); }
+			get
+			{
+				return this.m_headline;
+			}
+			set
+			{
+				if (this.m_headline != value)
+				{
+					this.m_headline = value;
+					this.OnPropertyChanged("Headline");
+				}
+			}
 		}
 
 		public string Message
 		{
-			get { return m_message; }
-			set { SetField(ref m_message, value, "Message"); }
+			get
+			{
+				return this.m_message;
+			}
+			set
+			{
+				if (this.m_message != value)
+				{
+					this.m_message = value;
+					this.OnPropertyChanged("Message");
+				}
+			}
 		}
 
 		public string KeyText
 		{
-			get { return m_keyText; }
-			set { SetField(ref m_keyText, value, "KeyText"); }
+			get
+			{
+				return this.m_keyText;
+			}
+			set
+			{
+				if (this.m_keyText != value)
+				{
+					this.m_keyText = value;
+					this.OnPropertyChanged("KeyText");
+				}
+			}
 		}
 
 		public bool IsValid
@@ -68,15 +98,6 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
 			if (PropertyChanged != null)
 			{
 				PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
-			}
-		}
-
-		private void SetField<T>(ref T field, T value, string propertyName)
-		{
-			if (!Equals(field, value))
-			{
-				field = value;
-				OnPropertyChanged(propertyName);
 			}
 		}
 
@@ -103,22 +124,213 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
 		#endregion
 
 		#region properties
-		public bool UseDefaultModifyUserPresence { get { return m_bUseDefaultModifyUserPresence; } set { SetField(ref m_bUseDefaultModifyUserPresence, value, "UseDefaultModifyUserPresence"); } }
-		public bool ModifyUserPresence { get { return m_bModifyUserPresence; } set { SetField(ref m_bModifyUserPresence, value, "ModifyUserPresence"); } }
-		public bool UseDefaultPhoneOnlyPresence { get { return m_bUseDefaultPhoneOnlyPresence; } set { SetField(ref m_bUseDefaultPhoneOnlyPresence, value, "UseDefaultPhoneOnlyPresence"); } }
-		public bool PhoneOnlyPresence { get { return m_bPhoneOnlyPresence; } set { SetField(ref m_bPhoneOnlyPresence, value, "PhoneOnlyPresence"); } }
-		public bool UseDefaultCallOnlyPresence { get { return m_bUseDefaultCallOnlyPresence; } set { SetField(ref m_bUseDefaultCallOnlyPresence, value, "UseDefaultCallOnlyPresence"); } }
-		public bool CallOnlyPresence { get { return m_bCallOnlyPresence; } set { SetField(ref m_bCallOnlyPresence, value, "CallOnlyPresence"); } }
-		public bool UseDefaultDeactivateEarlyProgress { get { return m_bUseDefaultDeactivateEarlyProgress; } set { SetField(ref m_bUseDefaultDeactivateEarlyProgress, value, "UseDefaultDeactivateEarlyProgress"); } }
-		public bool DeactivateEarlyProgress { get { return m_bDeactivateEarlyProgress; } set { SetField(ref m_bDeactivateEarlyProgress, value, "DeactivateEarlyProgress"); } }
-		public bool UseDefaultForwardRetargetedTeamCall { get { return m_bUseDefaultForwardRetargetedTeamCall; } set { SetField(ref m_bUseDefaultForwardRetargetedTeamCall, value, "UseDefaultForwardRetargetedTeamCall"); } }
-		public bool ForwardRetargetedTeamCall { get { return m_bForwardRetargetedTeamCall; } set { SetField(ref m_bForwardRetargetedTeamCall, value, "ForwardRetargetedTeamCall"); } }
-		public bool UseDefaultForwardRetargetedForwardingCall { get { return m_bUseDefaultForwardRetargetedForwardingCall; } set { SetField(ref m_bUseDefaultForwardRetargetedForwardingCall, value, "UseDefaultForwardRetargetedForwardingCall"); } }
-		public bool ForwardRetargetedForwardingCall { get { return m_bForwardRetargetedForwardingCall; } set { SetField(ref m_bForwardRetargetedForwardingCall, value, "ForwardRetargetedForwardingCall"); } }
-		public bool UseDefaultForwardRetargetedDelegationCall { get { return m_bUseDefaultForwardRetargetedDelegationCall; } set { SetField(ref m_bUseDefaultForwardRetargetedDelegationCall, value, "UseDefaultForwardRetargetedDelegationCall"); } }
-		public bool ForwardRetargetedDelegationCall { get { return m_bForwardRetargetedDelegationCall; } set { SetField(ref m_bForwardRetargetedDelegationCall, value, "ForwardRetargetedDelegationCall"); } }
-		public bool UseDefaultPhoneOfflineTimer { get { return m_bUseDefaultPhoneOfflineTimer; } set { SetField(ref m_bUseDefaultPhoneOfflineTimer, value, "UseDefaultPhoneOfflineTimer"); } }
-		public string PhoneOfflineTimer { get { return m_sPhoneOfflineTimer; } set { SetField(ref m_sPhoneOfflineTimer, value, "PhoneOfflineTimer"); } }
+		public bool UseDefaultModifyUserPresence
+		{
+			get { return m_bUseDefaultModifyUserPresence; }
+			set
+			{
+				if (m_bUseDefaultModifyUserPresence != value)
+				{
+					m_bUseDefaultModifyUserPresence = value;
+					OnPropertyChanged("UseDefaultModifyUserPresence");
+				}
+			}
+		}
+
+		public bool ModifyUserPresence
+		{
+			get { return m_bModifyUserPresence; }
+			set
+			{
+				if (m_bModifyUserPresence != value)
+				{
+					m_bModifyUserPresence = value;
+					OnPropertyChanged("ModifyUserPresence");
+				}
+			}
+		}
+
+		public bool UseDefaultPhoneOnlyPresence
+		{
+			get { return m_bUseDefaultPhoneOnlyPresence; }
+			set
+			{
+				if (m_bUseDefaultPhoneOnlyPresence != value)
+				{
+					m_bUseDefaultPhoneOnlyPresence = value;
+					OnPropertyChanged("UseDefaultPhoneOnlyPresence");
+				}
+			}
+		}
+
+		public bool PhoneOnlyPresence
+		{
+			get { return m_bPhoneOnlyPresence; }
+			set
+			{
+				if (m_bPhoneOnlyPresence != value)
+				{
+					m_bPhoneOnlyPresence = value;
+					OnPropertyChanged("PhoneOnlyPresence");
+				}
+			}
+		}
+
+		public bool UseDefaultCallOnlyPresence
+		{
+			get { return m_bUseDefaultCallOnlyPresence; }
+			set
+			{
+				if (m_bUseDefaultCallOnlyPresence != value)
+				{
+					m_bUseDefaultCallOnlyPresence = value;
+					OnPropertyChanged("UseDefaultCallOnlyPresence");
+				}
+			}
+		}
+
+		public bool CallOnlyPresence
+		{
+			get { return m_bCallOnlyPresence; }
+			set
+			{
+				if (m_bCallOnlyPresence != value)
+				{
+					m_bCallOnlyPresence = value;
+					OnPropertyChanged("CallOnlyPresence");
+				}
+			}
+		}
+
+		public bool UseDefaultDeactivateEarlyProgress
+		{
+			get { return m_bUseDefaultDeactivateEarlyProgress; }
+			set
+			{
+				if (m_bUseDefaultDeactivateEarlyProgress != value)
+				{
+					m_bUseDefaultDeactivateEarlyProgress = value;
+					OnPropertyChanged("UseDefaultDeactivateEarlyProgress");
+				}
+			}
+		}
+
+		public bool DeactivateEarlyProgress
+		{
+			get { return m_bDeactivateEarlyProgress; }
+			set
+			{
+				if (m_bDeactivateEarlyProgress != value)
+				{
+					m_bDeactivateEarlyProgress = value;
+					OnPropertyChanged("DeactivateEarlyProgress");
+				}
+			}
+		}
+
+		public bool UseDefaultForwardRetargetedTeamCall
+		{
+			get { return m_bUseDefaultForwardRetargetedTeamCall; }
+			set
+			{
+				if (m_bUseDefaultForwardRetargetedTeamCall != value)
+				{
+					m_bUseDefaultForwardRetargetedTeamCall = value;
+					OnPropertyChanged("UseDefaultForwardRetargetedTeamCall");
+				}
+			}
+		}
+
+		public bool ForwardRetargetedTeamCall
+		{
+			get { return m_bForwardRetargetedTeamCall; }
+			set
+			{
+				if (m_bForwardRetargetedTeamCall != value)
+				{
+					m_bForwardRetargetedTeamCall = value;
+					OnPropertyChanged("ForwardRetargetedTeamCall");
+				}
+			}
+		}
+
+		public bool UseDefaultForwardRetargetedForwardingCall
+		{
+			get { return m_bUseDefaultForwardRetargetedForwardingCall; }
+			set
+			{
+				if (m_bUseDefaultForwardRetargetedForwardingCall != value)
+				{
+					m_bUseDefaultForwardRetargetedForwardingCall = value;
+					OnPropertyChanged("UseDefaultForwardRetargetedForwardingCall");
+				}
+			}
+		}
+
+		public bool ForwardRetargetedForwardingCall
+		{
+			get { return m_bForwardRetargetedForwardingCall; }
+			set
+			{
+				if (m_bForwardRetargetedForwardingCall != value)
+				{
+					m_bForwardRetargetedForwardingCall = value;
+					OnPropertyChanged("ForwardRetargetedForwardingCall");
+				}
+			}
+		}
+
+		public bool UseDefaultForwardRetargetedDelegationCall
+		{
+			get { return m_bUseDefaultForwardRetargetedDelegationCall; }
+			set
+			{
+				if (m_bUseDefaultForwardRetargetedDelegationCall != value)
+				{
+					m_bUseDefaultForwardRetargetedDelegationCall = value;
+					OnPropertyChanged("UseDefaultForwardRetargetedDelegationCall");
+				}
+			}
+		}
+
+		public bool ForwardRetargetedDelegationCall
+		{
+			get { return m_bForwardRetargetedDelegationCall; }
+			set
+			{
+				if (m_bForwardRetargetedDelegationCall != value)
+				{
+					m_bForwardRetargetedDelegationCall = value;
+					OnPropertyChanged("ForwardRetargetedDelegationCall");
+				}
+			}
+		}
+
+		public bool UseDefaultPhoneOfflineTimer
+		{
+			get { return m_bUseDefaultPhoneOfflineTimer; }
+			set
+			{
+				if (m_bUseDefaultPhoneOfflineTimer != value)
+				{
+					m_bUseDefaultPhoneOfflineTimer = value;
+					OnPropertyChanged("UseDefaultPhoneOfflineTimer");
+				}
+			}
+		}
+
+		public string PhoneOfflineTimer
+		{
+			get { return m_sPhoneOfflineTimer; }
+			set
+			{
+				if (m_sPhoneOfflineTimer != value)
+				{
+					m_sPhoneOfflineTimer = value;
+					OnPropertyChanged("PhoneOfflineTimer");
+				}
+			}
+		}
 		#endregion
 
 		/// <summary>
