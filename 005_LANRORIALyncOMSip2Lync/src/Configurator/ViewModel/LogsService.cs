@@ -110,22 +110,20 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
             // last line read.
             FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             sr = new StreamReader(fs);
+            string s = sr.ReadLine();
+            while (s != null)
             {
-                string s = sr.ReadLine();
-                while (s != null)
+                if (string.IsNullOrWhiteSpace(s) == false)
                 {
-                    if (string.IsNullOrWhiteSpace(s) == false)
-                    {
-                        FileContent.Add(s);
-                    }
-
-                    s = sr.ReadLine();
+                    FileContent.Add(s);
                 }
-                //get file watcher
-                watch = new FileSystemWatcher(Helpers.Settings.Default.AppLogPath, "*.log");
-                watch.Changed += watch_Changed;
-                watch.EnableRaisingEvents = true;
+
+                s = sr.ReadLine();
             }
+            //get file watcher
+            watch = new FileSystemWatcher(Helpers.Settings.Default.AppLogPath, "*.log");
+            watch.Changed += watch_Changed;
+            watch.EnableRaisingEvents = true;
         }
         #endregion
 
