@@ -33,8 +33,8 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
             {
-            // LogsService also listens for ConfigLogsClicked, so one ribbon click refreshes every
-            // log view that is currently loaded. The view is refreshed once immediately as well.
+            // The configurator log button (ConfigLogsClicked) refreshes this view while it is
+            // loaded. The view is refreshed once immediately as well.
             AppMessages.RibbonButtonClicked.Register(this, AppMessages.MessageType.ConfigLogsClicked, RefreshState);
             (DataContext as ViewModel.LogsConfig).Refresh(null);
             }
