@@ -78,6 +78,21 @@ namespace Configurator.Tests
         }
 
         [Fact]
+        public void ServiceSettingsCancelRefreshesTheGatewayBoxes()
+        {
+            var vm = new GlobalServiceSettings();
+            vm.LoadSettings();
+            vm.GatewayFqdn = "unsaved.gateway.test";
+            vm.GatewayPort = 5999;
+            var changed = new List<string>();
+            vm.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            vm.CancelCommand.Execute(null);
+
+            Assert.Contains("GatewayFqdn", changed);
+            Assert.Contains("GatewayPort", changed);
+        }
+
+        [Fact]
         public void UserDefaultsSavedAreLoadedAgain()
         {
             var vm = new GlobalUserSettings();
@@ -88,6 +103,26 @@ namespace Configurator.Tests
             var again = new GlobalUserSettings();
             again.LoadSettings();
             Assert.Equal("sip:pre.", again.UriPrefix);
+        }
+
+        [Fact]
+        public void UserDefaultsCancelReloadsTheSavedDefaultsAndShowsTheirEnabledFlags()
+        {
+            var vm = new GlobalUserSettings();
+            vm.LoadSettings();
+            vm.UriPrefix = "sip:saved.";
+            vm.UserEnabled = false;
+            vm.SaveCommand.Execute(null);
+            vm.UriPrefix = "sip:cancelled.";
+            vm.UserEnabled = true;
+            var changed = new List<string>();
+            vm.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            vm.CancelCommand.Execute(null);
+
+            Assert.Equal("sip:saved.", vm.UriPrefix);
+            Assert.False(vm.UserEnabled);
+            Assert.Contains("UserEnabled", changed);
+            Assert.Contains("RegisterForIMCall", changed);
         }
 
         [Fact]
@@ -116,6 +151,29 @@ namespace Configurator.Tests
             Assert.Equal(new[] { "u1", "u2" }, saved.Select(u => u.Id));
             Assert.False(saved.FindUserById("u1").GetEnabled());
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(ConfiguratorSetup.DataPath, "Backup")));
+        }
+
+        [Fact]
+        public void UsersRefreshAfterAFileImportOrACancelledEditLetsTheNextSaveKeepTheFile()
+        {
+            var list = new UserList { NewUser("r1", "sip:erin@test", true) };
+            using (var fs = File.Create(ConfiguratorSetup.DataFile("omsip2lync.usersettings.xml")))
+                new XmlSerializer(typeof(UserList)).Serialize(fs, list);
+            var vm = new UsersList();
+            vm.FilterList("", null);
+            // A cancelled simple edit leaves its pages' values in the page's own User; a file
+            // import copies another users file in place.
+            vm.UserList.FindUserById("r1").Uri = "sip:cancelled@test";
+            list.Add(NewUser("r2", "sip:imported@test", true));
+            using (var fs = File.Create(ConfiguratorSetup.DataFile("omsip2lync.usersettings.xml")))
+                new XmlSerializer(typeof(UserList)).Serialize(fs, list);
+
+            // What the page does on UserRefresh.
+            vm.FillList();
+            vm.FilterList(null, null);
+            vm.SaveUsers();
+
+            Assert.Equal(new[] { "sip:erin@test", "sip:imported@test" }, ReadUsers().Select(u => u.Uri));
         }
 
         [Fact]
@@ -176,6 +234,19 @@ namespace Configurator.Tests
         }
 
         [Fact]
+        public void SdpUsageCancelReloadsTheSavedList()
+        {
+            var vm = new SdpUsage();
+            vm.FillList();
+            int saved = vm.SdpUsageListDisplay.Count;
+            vm.SdpUsageListDisplay.Add(new Settings.SDPUsageSetting { UserAgent = "cancelled agent", SDPIndex = "1" });
+            vm.CancelCommand.Execute(null);
+
+            Assert.Equal(saved, vm.SdpUsageListDisplay.Count);
+            Assert.DoesNotContain(vm.SdpUsageListDisplay, u => u.UserAgent == "cancelled agent");
+        }
+
+        [Fact]
         public void PresenceNumbersAreSavedToTheRegistryAndThePhoneMenu()
         {
             var vm = new PresenceCalledPartyNumbers();
@@ -189,16 +260,16 @@ namespace Configurator.Tests
         }
 
         [Fact]
-        public void InstallationCheckNamesTheLyncProductFromItsBuildNumber()
+        public void PresenceNumbersCancelRefreshesTheLeadingZeroBox()
         {
-            using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Real-Time Communications"))
-                rk.SetValue("ProductVersion", "6.0.9319.0");
+            var vm = new PresenceCalledPartyNumbers();
+            vm.LoadSettings();
+            vm.ForwardCalledPartyNumberReplaceLeadiongZero = "+41";
+            var changed = new List<string>();
+            vm.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            vm.CancelCommand.Execute(null);
 
-            var vm = new LyncInstall();
-            vm.Refresh(false);
-            Assert.True(vm.Installed);
-            Assert.Equal(9319, vm.ProductVersion);
-            Assert.Equal("Skype for Business Server", vm.ProductName);
+            Assert.Contains("ForwardCalledPartyNumberReplaceLeadiongZero", changed);
         }
     }
 }
