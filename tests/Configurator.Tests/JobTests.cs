@@ -271,5 +271,17 @@ namespace Configurator.Tests
 
             Assert.Contains("ForwardCalledPartyNumberReplaceLeadiongZero", changed);
         }
+
+        [Fact]
+        public void InstallationCheckFindsTheLyncBuildNumber()
+        {
+            using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Real-Time Communications"))
+                rk.SetValue("ProductVersion", "6.0.9319.0");
+
+            var vm = new LyncInstall();
+            vm.Refresh(false);
+            Assert.True(vm.Installed);
+            Assert.Equal(9319, vm.ProductVersion);
+        }
     }
 }
