@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 
 namespace ZendaBex
 {
@@ -14,7 +15,10 @@ namespace ZendaBex
         private const string ZONE_TAB = "/usr/share/zoneinfo/zone.tab";
 
         /// <summary>
-        /// All zones in the order of zone.tab (by country code). Empty when the data is missing.
+        /// All zones, first those a Windows id stands for, then the others; each group first the zones
+        /// whose offset stays the same all year, then in the order of zone.tab (by country code). So
+        /// for each Windows id and each offset, the first match is the zone the id stands for, and
+        /// a +0 host gets a zone at +0 all year. Empty when the data is missing.
         /// </summary>
         public static readonly List<ZoneInfo> simple_time_zone_map = ReadZoneTab();
 
@@ -33,10 +37,11 @@ namespace ZendaBex
 
         private static List<ZoneInfo> ReadZoneTab()
         {
-            List<ZoneInfo> zones = new List<ZoneInfo>();
+            List<KeyValuePair<int, ZoneInfo>> zones = new List<KeyValuePair<int, ZoneInfo>>();
+            int year = DateTime.Now.Year;
             if (!File.Exists(ZONE_TAB))
             {
-                return zones;
+                return new List<ZoneInfo>();
             }
             foreach (string line in File.ReadAllLines(ZONE_TAB))
             {
@@ -68,9 +73,15 @@ namespace ZendaBex
                 {
                     winid = null;
                 }
-                zones.Add(new ZoneInfo(fields[0], Offset(tz.BaseUtcOffset), region, zone, link, winid));
+                string iana;
+                int rank = winid != null && TimeZoneInfo.TryConvertWindowsIdToIanaId(winid, out iana) && iana == link ? 0 : 2;
+                if (tz.GetUtcOffset(new DateTime(year, 1, 1)) != tz.GetUtcOffset(new DateTime(year, 7, 1)))
+                {
+                    rank++;
+                }
+                zones.Add(new KeyValuePair<int, ZoneInfo>(rank, new ZoneInfo(fields[0], Offset(tz.BaseUtcOffset), region, zone, link, winid)));
             }
-            return zones;
+            return zones.OrderBy(z => z.Key).Select(z => z.Value).ToList();
         }
 
         /// <summary>
