@@ -1293,7 +1293,7 @@ namespace ZendaBex
                 }
                 catch (Exception e)
                 {
-                    Close();
+                    DeinitSSH();
                     throw (e);
                 }
             }
