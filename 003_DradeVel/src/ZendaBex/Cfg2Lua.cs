@@ -120,7 +120,7 @@ namespace ZendaBex
             }
 
             // getFirstElement and getNextElement share pIterator and dataName by ref. Each call
-            // advances the same cursor until END is returned.
+            // advances the same cursor until FoamTypeInvalid is returned.
             for (dataType = hData.getFirstElement(ref dataName, ref pIterator);
                  dataType != foam_cswrapper.FOAM_DATA_TYPE.FoamTypeInvalid;
                  dataType = hData.getNextElement(ref dataName, ref pIterator))
@@ -960,8 +960,8 @@ namespace ZendaBex
                         }
                         break;
 
-                    // This is unreachable, because the for-loop condition already stops at END. It
-                    // is listed only to complete the switch.
+                    // This is unreachable, because the for-loop condition already stops at
+                    // FoamTypeInvalid. It is listed only to complete the switch.
                     case foam_cswrapper.FOAM_DATA_TYPE.FoamTypeInvalid:
                         break;
                 }
