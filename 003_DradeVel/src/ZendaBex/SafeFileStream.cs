@@ -15,21 +15,11 @@ namespace ZendaBex
         /// <param name="prefix">Start of the file name</param>
         public static string GetTempFile(string prefix)
         {
-            while (true)
+            string path = Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N") + ".tmp");
+            using (new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
-                string path = Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N") + ".tmp");
-                try
-                {
-                    using (new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-                    {
-                    }
-                    return path;
-                }
-                catch (IOException) when (File.Exists(path))
-                {
-                    // name already taken: try another one
-                }
             }
+            return path;
         }
     }
 }
