@@ -1,6 +1,7 @@
 // Stand-in for the Windows Firewall COM type library (NetFwTypeLib, HNetCfg.FwPolicy2 and
-// HNetCfg.FWRule): the types that 003's Firewall class uses, so that it compiles. Types only: the
-// firewall is part of Windows, and no ProgID for it is registered on this machine.
+// HNetCfg.FWRule): the types that 003's Firewall class uses, so that it compiles. Types only, with
+// no COM identity: the firewall is part of Windows, and no ProgID for it is registered on this
+// machine. On Windows the module is built against the system's NetFwTypeLib interop instead.
 namespace NetFwTypeLib
 {
     public enum NET_FW_IP_PROTOCOL_
@@ -12,14 +13,12 @@ namespace NetFwTypeLib
 
     public enum NET_FW_ACTION_
     {
-        NET_FW_ACTION_BLOCK = 0,
         NET_FW_ACTION_ALLOW = 1
     }
 
     public enum NET_FW_RULE_DIRECTION_
     {
-        NET_FW_RULE_DIR_IN = 1,
-        NET_FW_RULE_DIR_OUT = 2
+        NET_FW_RULE_DIR_IN = 1
     }
 
     /// <summary>
