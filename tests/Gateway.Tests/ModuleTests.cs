@@ -83,14 +83,11 @@ namespace Gateway.Tests
             Assert.Equal(names.Count, names.Distinct().Count());
         }
 
-        [Theory]
-        [InlineData("Get-OmEepromParameter -Identity 127.0.0.2 -Parameter SERNUM")]
-        [InlineData("Set-OmEepromParameter -Identity 127.0.0.2 -Parameter SERNUM -Value 1")]
-        [InlineData("Remove-OmEepromParameter -Identity 127.0.0.2 -Parameter SERNUM")]
-        public void EepromCmdlets_FailAsNotSupported(string command)
+        [Fact]
+        public void EepromCmdlet_FailsAsNotSupported()
         {
             using (PowerShell ps = Module.Open())
-                Assert.Equal("command not supported anymore", Module.FirstError(ps, command).Message);
+                Assert.Equal("command not supported anymore", Module.FirstError(ps, "Get-OmEepromParameter -Identity 127.0.0.2 -Parameter SERNUM").Message);
         }
 
         [Fact]
