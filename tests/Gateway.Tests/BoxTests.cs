@@ -150,6 +150,32 @@ namespace Gateway.Tests
         }
 
         [Fact]
+        public void DateTime_SetWithoutZoneGivesAZoneAtTheHostsOffsetAllYear()
+        {
+            // this machine runs at UTC: its zone name is no Windows id, so the zone is picked by offset
+            try
+            {
+                Box.Run("Set-OmDateTime $b -DateTime (Get-Date)");
+                string zone = System.Text.RegularExpressions.Regex.Match(File.ReadAllText(Path.Combine(Box.Root, "data", "config.cfg")), "TimeZone: \"([^\"]+)\"").Groups[1].Value;
+                TimeZoneInfo tz = TimeZoneInfo.FindSystemTimeZoneById(zone);
+                TimeSpan host = TimeZoneInfo.Local.GetUtcOffset(DateTime.Now);
+                Assert.Equal(new[] { host, host }, new[] { 1, 7 }.Select(m => tz.GetUtcOffset(new DateTime(DateTime.Now.Year, m, 1))));
+                Assert.Equal(File.ReadAllBytes("/usr/share/zoneinfo/" + zone), File.ReadAllBytes(Path.Combine(Box.Root, "etc", "localtime")));
+            }
+            finally
+            {
+                Box.Run("Set-OmDateTime $b -DateTime (Get-Date) -Timezone Etc/UTC");
+                Box.RestoreConfig();
+            }
+        }
+
+        [Fact]
+        public void EnvironmentVariable_AfterAFailedSshLoginComesOverUdp()
+        {
+            Assert.Equal(new[] { "12345" }, Box.Pairs("Get-OmEnvironmentVariable $b SERNUM -UserPassword wrong -Timeout 2000").Values);
+        }
+
+        [Fact]
         public void Configuration_SetThenGetGivesTheNewValues()
         {
             try
