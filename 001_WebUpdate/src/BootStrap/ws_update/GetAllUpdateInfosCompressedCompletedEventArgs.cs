@@ -33,7 +33,7 @@ namespace WebUpdate.BootStrap.ws_update
             get
             {
                 this.RaiseExceptionIfNecessary();
-                return this.resultsField;
+                return ((object[])(this.resultsField[0]));
             }
         }
     }
