@@ -846,6 +846,7 @@ namespace foam_cswrapper
     internal struct FecErrInf
     {
       private FecErr code;
+      private details detail;
       [StructLayout(LayoutKind.Explicit)]
       public struct details
       {

@@ -72,7 +72,7 @@ enum { FecSuccess = 0, FecAnsiErr = 1, FecSockErr = 3, FecNoMemory = 4096, FecIn
 	FecFoamInvType = 12297, FecFoamWriteStream = 12298, FecFoamSyntaxErr = 12299, FecFoamEof = 12300,
 	FecFoamBreakRequested = 12302, FecFoamConnBroken = 12303, FecFoamTimeout = 12306, FecInitAgain = 14336 };
 
-typedef struct { int code; } FecErrInf;
+typedef struct { int code; union { int ansi; int snfs; unsigned win; } detail; } FecErrInf;
 
 typedef struct Unit Unit;
 typedef struct Val {
