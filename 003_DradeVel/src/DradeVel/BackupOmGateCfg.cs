@@ -104,7 +104,10 @@ namespace DradeVel
                         {
                             // The file is read back from the gateway, so config.lua is built from
                             // what was actually stored.
-                            zenrilia.SftpDownloadFile("/data/", "config.cfg", tmpFile);
+                            if (!zenrilia.SftpDownloadFile("/data/", "config.cfg", tmpFile))
+                            {
+                                throw new IOException("Reading config.cfg back from the gateway failed.");
+                            }
                             CsFoamDataUnit cfgRoot = new CsFoamDataUnit(true);
                             cfgRoot.readData(tmpFile);
 
