@@ -62,13 +62,20 @@ namespace DradeVel
                         @"openssl pkcs7 -inform PEM -in tmpca.pem -print_certs -out dummy.pem; if test $? -eq 0; then mv dummy.pem tmpca.pem; echo 'P7B PEM'; " +
                         @"else echo 'PEM'; fi; fi;"
                     );
-                    // Skip evaluation: root CA doesn't have CN=
-                    message = zenrilia.DoCmdSsh(
-                        @"echo OPENSSL_VERIFYROOTCA_EXIT:=0"
-                    );
-                    // This result depends only on the fixed marker, so it is false only when the
-                    // upload itself failed.
-                    message = zenrilia.Cert_HandleMessage(message, out result);
+                    // The echoed command holds the word too, so only a whole output line counts.
+                    if (message != null && Array.IndexOf(message.Split(new string[] { "\r\n" }, StringSplitOptions.None), "Unknown") >= 0)
+                    {
+                        message = @"import failed: unknown certificate format";
+                    } else
+                    {
+                        // Skip evaluation: root CA doesn't have CN=
+                        message = zenrilia.DoCmdSsh(
+                            @"echo OPENSSL_VERIFYROOTCA_EXIT:=0"
+                        );
+                        // This result depends only on the fixed marker; unknown formats are
+                        // rejected above.
+                        message = zenrilia.Cert_HandleMessage(message, out result);
+                    }
                 }
             }
             catch (Exception e)
