@@ -234,7 +234,7 @@ namespace DradeVel
                 // The echoed OPENSSL_NEWREQUEST_EXIT marker carries openssl's exit code for
                 // Cert_HandleMessage to read.
                 response = zenrilia.DoCmdSsh(
-                    @"cd /data; openssl req -new -newkey rsa:1024 -nodes -keyout tmpkey.pem -out req.pem -config cert.config; echo OPENSSL_NEWREQUEST_EXIT:=$?;"
+                    @"cd /data; openssl req -new -newkey rsa:2048 -nodes -keyout tmpkey.pem -out req.pem -config cert.config; echo OPENSSL_NEWREQUEST_EXIT:=$?;"
                     );
             }
             bool requestSuccess = false;
