@@ -34,9 +34,9 @@ namespace DradeVel
                     DateTime date;
                     // Parsers are tried in order and the first success wins. The last one uses the
                     // local culture of the host.
-                    if ( !(DateTime.TryParseExact(dateString, "yyyy/MM/dd hh:mm:ss", 
+                    if ( !(DateTime.TryParseExact(dateString, "yyyy/MM/dd HH:mm:ss", 
                         culture, System.Globalization.DateTimeStyles.None, out date))
-                        && !(DateTime.TryParseExact(dateString, "MMM d hh:mm:ss yyyy", 
+                        && !(DateTime.TryParseExact(dateString, "MMM d HH:mm:ss yyyy", 
                         culture, System.Globalization.DateTimeStyles.None, out date))
                         && !(DateTime.TryParse(dateString, out date)) )
                     {
