@@ -241,8 +241,11 @@ namespace DradeVel
 						{
 							if (i < _NumberOfPri)
 								tmpData.setBool("CfgValid", true);
-							else
+							else if (_NumberOfPri >= 0)
 								tmpData.setBool("CfgValid", false);
+
+							if (pri < 0)
+								continue;
 
 							tmpData.setUShort("BChannelNum", (UInt16)pri);
 
@@ -275,7 +278,7 @@ namespace DradeVel
 						{
 							if (i < _NumberOfBri + 2)
 								tmpData.setBool("CfgValid", true);
-							else
+							else if (_NumberOfBri >= 0)
 								tmpData.setBool("CfgValid", false);
 
 							tmpData.setUShort("BChannelNum", (UInt16)2);
