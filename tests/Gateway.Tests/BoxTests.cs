@@ -90,7 +90,7 @@ namespace Gateway.Tests
             Assert.Contains("serial 10.77.1.2", lines);
             Assert.Contains("sn 10.77.1.2", lines);
             Assert.Contains("ip 10.77.1.2", lines);
-            Assert.Contains("unknown", lines);
+            Assert.Contains(lines, l => l.Contains("no connection to gateway"));
             Assert.Equal(new[] { Box.Ip }, Box.Lines("Get-OmIpAddress $b"));
         }
 

@@ -156,14 +156,14 @@ namespace DradeVel
             }
             catch (Exception ex)
             {
-                // Connection failures are written to stderr and not rethrown. In that case zenrilia may
-                // be null or unconnected when Run executes, so Run must cope with that.
+                // Connection failures end the cmdlet with a terminating error, so Run never executes
+                // with a null or unconnected zenrilia.
                 if (Zenrilia.g_udpClient != null)
                 {
                     Zenrilia.g_udpClient.Close();
                     Zenrilia.g_udpClient = null;
                 }
-                Console.Error.Write(ex.ToString());
+                ThrowTerminatingError(new ErrorRecord(ex, "ZenriliaConnectionFailed", ErrorCategory.ConnectionError, Identity));
             }
         }
 
