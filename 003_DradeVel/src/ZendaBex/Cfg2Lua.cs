@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 
 namespace ZendaBex
@@ -25,7 +26,7 @@ namespace ZendaBex
             // This runs after backslashes are doubled. Otherwise the backslash added here would be
             // doubled again, giving \\" and ending the literal early.
             string s2 = s1.Replace(@"""", @"\""");
-            string ret = s2.Replace(@"'", @"\'");
+            string ret = s2.Replace(@"'", @"\'").Replace("\r", @"\r").Replace("\n", @"\n");
             return ret;
         }
 
@@ -200,9 +201,8 @@ namespace ZendaBex
                         {
                             cValue = (char)hData.getChar(dataName, ' ', ref outCount);
 
-                            // The char is inserted into the quotes without escaping. A quote or
-                            // backslash value would break the literal.
-                            Flush("char_{0} = \"{1}\"", dataName, cValue);
+                            // The char is escaped before it is inserted into the quotes.
+                            Flush("char_{0} = \"{1}\"", dataName, EscapeCharacters(cValue.ToString()));
                         }
                         else
                         {
@@ -226,7 +226,7 @@ namespace ZendaBex
                                 }
 
                                 cValue = (char)hData.getChar(dataName, ' ', ref outCount, i);
-                                Flush("[{0}] = \"{1}\"", i + 1, cValue);
+                                Flush("[{0}] = \"{1}\"", i + 1, EscapeCharacters(cValue.ToString()));
                             }
 
                             iLevel--;
@@ -560,10 +560,9 @@ namespace ZendaBex
                         if (count == 1)
                         {
                             flValue = hData.getFloat(dataName, 0, ref outCount);
-                            // Floats and doubles are formatted with the current culture. Where the
-                            // decimal separator is a comma, 1.5 becomes "1,5", which Lua reads as
-                            // two separate table items.
-                            Flush("float_{0} = {1}", dataName, flValue);
+                            // Floats and doubles are formatted with the invariant culture, so the
+                            // decimal separator is always a point.
+                            Flush("float_{0} = {1}", dataName, flValue.ToString(CultureInfo.InvariantCulture));
                         }
                         else
                         {
@@ -587,7 +586,7 @@ namespace ZendaBex
                                 }
 
                                 flValue = hData.getFloat(dataName, 0, ref outCount, i);
-                                Flush("[{0}] = {1}", i + 1, flValue);
+                                Flush("[{0}] = {1}", i + 1, flValue.ToString(CultureInfo.InvariantCulture));
                             }
 
                             iLevel--;
@@ -606,7 +605,7 @@ namespace ZendaBex
                         if (count == 1)
                         {
                             dblValue = hData.getDouble(dataName, 0, ref outCount);
-                            Flush("double_{0} = {1}", dataName, dblValue);
+                            Flush("double_{0} = {1}", dataName, dblValue.ToString(CultureInfo.InvariantCulture));
                         }
                         else
                         {
@@ -630,7 +629,7 @@ namespace ZendaBex
                                 }
 
                                 dblValue = hData.getDouble(dataName, 0, ref outCount, i);
-                                Flush("[{0}] = {1}", i + 1, dblValue);
+                                Flush("[{0}] = {1}", i + 1, dblValue.ToString(CultureInfo.InvariantCulture));
                             }
 
                             iLevel--;
