@@ -163,15 +163,15 @@ namespace ZendaBex
 		void VerifyFWRule(int port, NET_FW_IP_PROTOCOL_ protocol)
 		{
 			string fwRuleName = Name(port, protocol);
-			try {FindFWRule(fwRuleName);}
-			catch(System.IO.FileNotFoundException) {}
+			FindFWRule(fwRuleName);
 		}
   
 		internal void VerifyFWRule(string name, string appName)
 		{
 			string fwRuleName = Name(name);
-			try {FindFWRule(fwRuleName);}
-			catch(System.IO.FileNotFoundException) {}
+			INetFwRule rule = FindFWRule(fwRuleName);
+			if(rule != null && !string.Equals(rule.ApplicationName, appName, StringComparison.OrdinalIgnoreCase))
+				throw new InvalidOperationException("Firewall rule " + fwRuleName + " does not apply to " + appName);
 		}
 
 		internal void VerifyTCPFWRule(int port)
