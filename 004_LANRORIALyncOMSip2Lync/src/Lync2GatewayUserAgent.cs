@@ -566,7 +566,7 @@ namespace LANRORIA.Lync.OMSip2Lync
                     callLeg1.ApplicationContext = callLeg2.CallId;
 
                     // to identify the call for selftransfer
-                    g_dicCallsToGateway.Add(callLeg1.CallId, callLeg2);
+                    lock (g_dicCallsToGateway) g_dicCallsToGateway.Add(callLeg1.CallId, callLeg2);
                    
                     // True is passed here, as in the state handler when presence was not published
                     // by this code.
@@ -644,9 +644,14 @@ namespace LANRORIA.Lync.OMSip2Lync
                 {
                     // Only calls recorded in g_dicCallsToGateway can be self-transferred. For any
                     // other call the transfer is accepted but nothing further happens.
-                    if (g_dicCallsToGateway.ContainsKey((sender as AudioVideoCall).CallId))
+                    AudioVideoCall newSenderCallToGateway = null;
+                    lock (g_dicCallsToGateway)
                     {
-                        var newSenderCallToGateway = g_dicCallsToGateway[(sender as AudioVideoCall).CallId];
+                        if (g_dicCallsToGateway.ContainsKey((sender as AudioVideoCall).CallId))
+                            newSenderCallToGateway = g_dicCallsToGateway[(sender as AudioVideoCall).CallId];
+                    }
+                    if (newSenderCallToGateway != null)
+                    {
                         // Swap the contexts: the new transfer call inherits the Lync leg's call
                         // id, and the gateway leg now points at the transfer call. The termination
                         // cleanup depends on exactly this shape.
@@ -906,6 +911,7 @@ namespace LANRORIA.Lync.OMSip2Lync
                 case CallState.Terminating:
                 case CallState.Terminated:
                     // when the call to the gateway ends, it is no longer available for selftransfer
+                    lock (g_dicCallsToGateway)
                     if (g_dicCallsToGateway.ContainsValue(sender as AudioVideoCall))
                     {
                         // After a self-transfer the gateway leg's ApplicationContext no longer
