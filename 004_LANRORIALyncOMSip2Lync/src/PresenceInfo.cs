@@ -158,9 +158,9 @@ namespace LANRORIA.Lync.OMSip2Lync
         {
             get
             {
-                // The note is inserted unchanged into the body element; a null note yields an
+                // The note is XML-escaped and inserted into the body element; a null note yields an
                 // empty body.
-                return String.Format(c_noteXml, m_sNote);
+                return String.Format(c_noteXml, System.Security.SecurityElement.Escape(m_sNote));
             }
         }
 
@@ -180,7 +180,7 @@ namespace LANRORIA.Lync.OMSip2Lync
             get
             {
                 // Same as NoteXml, but the body is typed as an out-of-office note.
-                return String.Format(c_outofofficenoteXml, m_sOutOfOfficeNote);
+                return String.Format(c_outofofficenoteXml, System.Security.SecurityElement.Escape(m_sOutOfOfficeNote));
             }
         }
 
