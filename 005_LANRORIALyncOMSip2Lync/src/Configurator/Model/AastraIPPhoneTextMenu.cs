@@ -208,6 +208,10 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.Model
                     x.Serialize(fs.UnderlyingStream, this.Menu);
                     fs.Close();
                 }
+                else
+                {
+                    return false;
+                }
             }
             return true;
         }
