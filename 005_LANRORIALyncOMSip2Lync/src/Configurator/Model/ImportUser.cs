@@ -163,7 +163,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.Model
             {
                 // Only the lower-case "tel:" prefix is removed, e.g. "tel:+4930123" gives
                 // "+4930123"; any other value is returned as it is.
-                return LineURI.StartsWith("tel:") ? LineURI.Substring(4) : LineURI;
+                return LineURI != null && LineURI.StartsWith("tel:") ? LineURI.Substring(4) : LineURI;
             }
             set
             {
@@ -181,7 +181,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.Model
         {
             get
             {
-                return SipAddress.StartsWith("sip:") ? SipAddress.Substring(4) : SipAddress;
+                return SipAddress != null && SipAddress.StartsWith("sip:") ? SipAddress.Substring(4) : SipAddress;
             }
             set
             {
