@@ -103,7 +103,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.ProcedureDialog
                 if (m_headline != value)
                 {
                     m_headline = value;
-                    OnPropertyChanged("HeadLine");
+                    OnPropertyChanged("Headline");
                 }
             }
         }
@@ -498,7 +498,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.ProcedureDialog
             // only shows the results page, and from the results page it closes the window.
             if (currentComponent == confirmationComponent)
             {
-                if (ShowProcessWarning && MessageBox.Show(this, "Are you sure you wish to continue?\r\n\r\nPerforming this operation may not be reversable or cancellable, and may take considerable time.", Title, MessageBoxButton.YesNo, MessageBoxImage.None, MessageBoxResult.Cancel, (Style)FindResource("QuestionMessageBox")) == MessageBoxResult.Cancel)
+                if (ShowProcessWarning && MessageBox.Show(this, "Are you sure you wish to continue?\r\n\r\nPerforming this operation may not be reversable or cancellable, and may take considerable time.", Title, MessageBoxButton.YesNo, MessageBoxImage.None, MessageBoxResult.Cancel, (Style)FindResource("QuestionMessageBox")) != MessageBoxResult.Yes)
                 {
                     return;
                 }
