@@ -31,7 +31,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources.ProcedureDialog
                 if (this.m_headline != value)
                 {
                     this.m_headline = value;
-                    this.OnPropertyChanged("HeadLine");
+                    this.OnPropertyChanged("Headline");
                 }
             }
         }
