@@ -139,6 +139,8 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
 							XmlSerializer serialReader = new XmlSerializer(typeof(UserList));
 							userList = (UserList)serialReader.Deserialize(safeFileStream.UnderlyingStream);
 							safeFileStream.Close();
+						} else {
+							throw new IOException("Could not open user settings file for reading.");
 						}
 					}
 				} else {
@@ -171,6 +173,8 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
 						XmlSerializer serialWriter = new XmlSerializer(typeof(UserList));
 						serialWriter.Serialize(safeFileStream.UnderlyingStream, userList);
 						safeFileStream.Close();
+					} else {
+						throw new IOException("Could not open user settings file for writing.");
 					}
 				}
 				if (counter < MaximumProgress) {
@@ -225,7 +229,8 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
 				updateFinished();
 			}
 			this.counter = 0;
-				this.progressBar.Maximum = 5;
+			MaximumProgress = 5;
+			this.progressBar.Maximum = MaximumProgress;
 			if ((this.MaximumProgress == 0))
 			{
 				updateFinished();
