@@ -143,7 +143,8 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
             counter = 0;
             // One step for loading, one per imported user, and further steps for saving and
             // finishing. Guarded increments stop at MaximumProgress.
-            this.progressBar.Maximum = 5 + ImportUserList.Count;
+            MaximumProgress = 5 + ImportUserList.Count;
+            this.progressBar.Maximum = MaximumProgress;
 
             // With a zero maximum no guarded step can advance the counter, so completion is
             // signalled right away.
