@@ -233,7 +233,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
     private void UserControl_Loaded(object sender, RoutedEventArgs e)
     {
       // Loads only when empty, so coming back to this step keeps the loaded list and its marks.
-      if (ImportUserList.Count == 0)
+      if (ImportUserList != null && ImportUserList.Count == 0)
         btnRefresh_Click(sender, e);
     }
 
@@ -355,7 +355,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
                   // Slots 3 to 10 are read only when a selection past SipAddress asked for them;
                   // m_bGotAllADFields then lets later selection changes reuse them without another
                   // load.
-                  if (m_bGetAllADFields)
+                  if (m_bGetAllADFields || cboPhoneSelectedIndex >= 3)
                   {
                     impusr.TelephoneNumberOriginals[3] = oADS.GetAttributeRefreshed("otherTelephoneNumber");
                     impusr.TelephoneNumberOriginals[4] = oADS.GetAttributeRefreshed("homePhone");
@@ -397,8 +397,9 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
               // thread.
               ThreadSafe_AddUserToList(impusr);
             }
-          // Reset so the next plain refresh reads only telephoneNumber again; reached only when
-          // Get-CsUser succeeds.
+          // Reset so the next plain refresh reads only the fields the selection needs; reached only
+          // when Get-CsUser succeeds.
+          m_bGotAllADFields = m_bGetAllADFields || cboPhoneSelectedIndex >= 3;
           m_bGetAllADFields = false;
         }
         else
