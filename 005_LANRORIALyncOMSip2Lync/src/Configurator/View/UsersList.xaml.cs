@@ -294,8 +294,6 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
                             Xceed.Wpf.Toolkit.MessageBox.Show("File '" + System.IO.Path.Combine(sourcePath, "omsip2lync.defaultusersettings.xml") + "' not found.", "File not found",
                                                               MessageBoxButton.OK, MessageBoxImage.None, (Style)this.FindResource("ExclamationMessageBox"));
                         }
-                        // The page reads the copied users again, so its next save keeps them.
-                        msgHandler.GenericAppMessage.Send(null, msgHandler.MessageType.UserRefresh);
                     }
                     catch (Exception x)
                     {
@@ -303,6 +301,9 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
                         // leaves the second one as it was.
                         Xceed.Wpf.Toolkit.MessageBox.Show(x.Message, "Exception", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, (Style)this.FindResource("ExclamationMessageBox"));
                     }
+                    // The page reads the copied users again, also after a failed second copy, so
+                    // its next save keeps them.
+                    msgHandler.GenericAppMessage.Send(null, msgHandler.MessageType.UserRefresh);
                 }
             }
         }
