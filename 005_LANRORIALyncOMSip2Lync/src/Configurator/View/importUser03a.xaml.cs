@@ -547,6 +547,13 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
                     UseDefaultForwardAddressPostfix = EditableUser.ForwardAddress.EndsWith("<postfix>");
                     ForwardAddress = EditableUser.ForwardAddress.Replace("<prefix>", "").Replace("<postfix>", "").Replace("<empty>", "");
                 }
+                if (!string.IsNullOrEmpty(EditableUser.Enabled))
+                {
+                    UseDefaultUserEnabled = EditableUser.Enabled == "<default>";
+                    bool _bEnabled;
+                    if (!UseDefaultUserEnabled && bool.TryParse(EditableUser.Enabled, out _bEnabled))
+                        UserEnabled = _bEnabled;
+                }
             }
         }
         /// <summary>
