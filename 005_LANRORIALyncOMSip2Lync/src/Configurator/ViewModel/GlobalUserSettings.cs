@@ -57,6 +57,8 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
                     this.RaisePropertyChanged("FromAddressPrefix");
                     this.RaisePropertyChanged("ForwardAddressPostfix");
                     this.RaisePropertyChanged("ForwardAddressPrefix");
+                    this.RaisePropertyChanged("UserEnabled");
+                    this.RaisePropertyChanged("RegisterForIMCall");
                     this.RaisePropertyChanged("DeactivateEarlyProgress");
                     this.RaisePropertyChanged("ModifyUserPresence");
                     this.RaisePropertyChanged("PhoneOnlyPresence");
@@ -65,8 +67,6 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
                     this.RaisePropertyChanged("ForwardRetargetedTeamCall");
                     this.RaisePropertyChanged("ForwardRetargetedForwardingCall");
                     this.RaisePropertyChanged("PhoneOfflineTimer");
-                    this.RaisePropertyChanged("UserEnabled");
-                    this.RaisePropertyChanged("RegisterForIMCall");
                 }
             }
         }
