@@ -366,6 +366,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
 
                 _previewBefore = value;
                 RaisePropertyChanged(PreviewBeforePropertyName);
+                UpdatePreview();
             }
         }
 
