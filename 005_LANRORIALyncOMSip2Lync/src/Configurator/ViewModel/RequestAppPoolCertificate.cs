@@ -524,6 +524,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
 			}
 			catch (Exception ex)
 			{
+				e.Result = new object[] { ex.Message, null };
 				Helper.WriteOutput(ex);
 			}
 		}
@@ -545,6 +546,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
 			}
 			catch (Exception ex)
 			{
+				e.Result = new object[] { ex.Message };
 				Helper.WriteOutput(ex);
 			}
 		}
