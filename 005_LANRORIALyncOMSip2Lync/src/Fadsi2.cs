@@ -66,6 +66,11 @@ public class Fadsi2 : IDisposable
         // A new entry replaces any earlier one without closing it first, so callers reusing an
         // instance should call CloseObject before opening another object.
         m_entry = new DirectoryEntry();
+        if (m_Username != null)
+        {
+            m_entry.Username = m_Username;
+            m_entry.Password = m_Password;
+        }
         try
         {
             m_entry.Path = Path;
@@ -899,7 +904,7 @@ public class Fadsi2 : IDisposable
 
     /// <summary>
     /// The chosen attribute holds several "name=value" entries joined by "##". This returns the
-    /// value of the first entry that contains AttributeName followed by "=", or an empty string.
+    /// value of the first entry that starts with AttributeName followed by "=", or an empty string.
     /// </summary>
     public string GetPrirozaAttribute(string AttributeName)
     {
@@ -954,9 +959,9 @@ public class Fadsi2 : IDisposable
             string[] array2 = array;
             foreach (string text2 in array2)
             {
-                if (text2.Contains(AttributeName + "="))
+                if (text2.StartsWith(AttributeName + "="))
                 {
-                    return text2.Substring(4);
+                    return text2.Substring(AttributeName.Length + 1);
                 }
             }
         }
@@ -973,6 +978,18 @@ public class Fadsi2 : IDisposable
         {
             m_ErrorMessage = ex.Message.ToString();
             m_iError = 1;
+            return false;
+        }
+        catch (DirectoryServicesCOMException ex2)
+        {
+            m_ErrorMessage = ex2.Message.ToString();
+            m_iError = ex2.ErrorCode;
+            return false;
+        }
+        catch
+        {
+            m_ErrorMessage = "An unknown error occured.";
+            m_iError = -1;
             return false;
         }
         return true;
@@ -1005,6 +1022,7 @@ public class Fadsi2 : IDisposable
                 {
                     m_ErrorMessage = ex.Message.ToString();
                     m_iError = ex.ErrorCode;
+                    return false;
                 }
                 catch
                 {
@@ -1023,6 +1041,7 @@ public class Fadsi2 : IDisposable
             {
                 m_ErrorMessage = "Get former values: " + ex3.Message.ToString();
                 m_iError = ex3.ErrorCode;
+                return false;
             }
             catch (UnauthorizedAccessException ex4)
             {
@@ -1046,13 +1065,13 @@ public class Fadsi2 : IDisposable
             string[] array = text.Split(new string[1] { "##" }, StringSplitOptions.RemoveEmptyEntries);
             // Example: "A=1##B=2" with B set to 3 becomes "A=1##B=3". Empty pieces from "##" pairs
             // next to each other are dropped during the rebuild.
-            if (text.Contains(AttributeName + "="))
+            if (Array.Exists(array, s => s.StartsWith(AttributeName + "=")))
             {
                 text = "";
                 string[] array2 = array;
                 foreach (string text2 in array2)
                 {
-                    if (text2.Contains(AttributeName + "="))
+                    if (text2.StartsWith(AttributeName + "="))
                     {
                         if (text.Length > 0)
                         {
@@ -1269,8 +1288,10 @@ public class Fadsi2 : IDisposable
             if (BaseDN == "GC:")
             {
                 string rootDomainName = GetRootDomainName();
+                directoryEntry.Dispose();
                 directoryEntry = new DirectoryEntry("GC://" + rootDomainName);
             }
+            using (directoryEntry)
             using (DirectorySearcher directorySearcher = new DirectorySearcher(directoryEntry))
             {
                 directorySearcher.SearchScope = Scope;
@@ -1278,29 +1299,31 @@ public class Fadsi2 : IDisposable
                 // SizeLimit caps the number of results. Results beyond it are dropped without
                 // error, so a full page does not mean the list is complete.
                 directorySearcher.SizeLimit = MaximumItems;
-                SearchResultCollection searchResultCollection = directorySearcher.FindAll();
-                array = new string[searchResultCollection.Count];
-                int num = 0;
-                foreach (object item in searchResultCollection)
+                using (SearchResultCollection searchResultCollection = directorySearcher.FindAll())
                 {
-                    string text = ((SearchResult)item).Path;
-                    if (text.Contains("LDAP://"))
+                    array = new string[searchResultCollection.Count];
+                    int num = 0;
+                    foreach (object item in searchResultCollection)
                     {
-                        text = text.Substring(7);
+                        string text = ((SearchResult)item).Path;
+                        if (text.Contains("LDAP://"))
+                        {
+                            text = text.Substring(7);
+                        }
+                        if (text.Contains("GC://"))
+                        {
+                            text = text.Substring(5);
+                        }
+                        if (Prefix.Length > 0)
+                        {
+                            array[num] = Prefix + text;
+                        }
+                        else
+                        {
+                            array[num] = text;
+                        }
+                        num++;
                     }
-                    if (text.Contains("GC://"))
-                    {
-                        text = text.Substring(5);
-                    }
-                    if (Prefix.Length > 0)
-                    {
-                        array[num] = Prefix + text;
-                    }
-                    else
-                    {
-                        array[num] = text;
-                    }
-                    num++;
                 }
             }
         }
