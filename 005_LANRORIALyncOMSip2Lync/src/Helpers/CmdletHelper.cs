@@ -404,9 +404,9 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
           // GetPipeline call builds and imports a new one. The mutex taken in GetPipeline must
           // still be released here, or later calls wait 55 s and get null.
           if (ocs)
-          { currentRunspaceOcs = null; currentRunspaceConfigurationOcs = null; }
+          { if (currentRunspaceOcs != null) { currentRunspaceOcs.Close(); } currentRunspaceOcs = null; currentRunspaceConfigurationOcs = null; }
           else
-          { currentPipelineZenrilia = null; currentRunspaceConfigurationZenrilia = null; }
+          { if (currentRunspaceZenrilia != null) { currentRunspaceZenrilia.Close(); } currentRunspaceZenrilia = null; currentRunspaceConfigurationZenrilia = null; }
           if (ocs)
           { mxOcs.ReleaseMutex(); }
           else
@@ -419,9 +419,9 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
           // Same reset and mutex release as the branch above, for any other failure during
           // invocation.
           if (ocs)
-          { Helpers.Helper.WriteOutput("Cmdlet: Exception " + ex.Message); currentRunspaceOcs = null; currentRunspaceConfigurationOcs = null; }
+          { Helpers.Helper.WriteOutput("Cmdlet: Exception " + ex.Message); if (currentRunspaceOcs != null) { currentRunspaceOcs.Close(); } currentRunspaceOcs = null; currentRunspaceConfigurationOcs = null; }
           else
-          { currentPipelineZenrilia = null; currentRunspaceConfigurationZenrilia = null; }
+          { if (currentRunspaceZenrilia != null) { currentRunspaceZenrilia.Close(); } currentRunspaceZenrilia = null; currentRunspaceConfigurationZenrilia = null; }
           command = null;
           outputstring = ex.Message;
           if (ocs)
@@ -526,19 +526,19 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
             Helpers.Helper.WriteOutput("Cmdlet: returnobjects: " + objects.Count);
             foreach (PSObject outputitem in objects)
             {
-              outputobjects.Add(objects);
+              outputobjects.Add(outputitem);
               sb_return.AppendLine(outputitem.ToString());
             }
             Helpers.Helper.WriteOutput("Cmdlet: errorobjects: " + pipelineReaderErr.Count);
             foreach (object outputitem in pipelineReaderErr.ReadToEnd())
             {
-              outputobjects.Add(objects);
+              outputobjects.Add(outputitem);
               sb_return.AppendLine(outputitem.ToString());
             }
             Helpers.Helper.WriteOutput("Cmdlet: outputobjects: " + pipelineReaderOut.Count);
             foreach (PSObject outputitem in pipelineReaderOut.ReadToEnd())
             {
-              outputobjects.Add(objects);
+              outputobjects.Add(outputitem);
               sb_return.AppendLine(outputitem.ToString());
             }
             pipelineReaderOut.Close();
