@@ -636,7 +636,8 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
                 { 
                     try
                     {
-                        m_RegistrarPort = Convert.ToInt32(this["RegistrarPort", (int)5061]);
+                        object oRegPort = this["RegistrarPort", (object)null];
+                        m_RegistrarPort = Convert.ToInt32(oRegPort ?? (int)5061);
                         // optimize DNS query
                         try
                         {
@@ -665,7 +666,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
                                             if (res.Priority <= iMinPriority)
                                             {
                                                 iMinPriority = res.Priority;
-                                                m_RegistrarPort = Convert.ToInt32(this["RegistrarPort", (int)res.Port]);
+                                                m_RegistrarPort = Convert.ToInt32(oRegPort ?? (int)res.Port);
                                                 RegistrarPort = m_RegistrarPort;
                                             }
                                         }
@@ -847,7 +848,8 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
                 {
                     try
                     {
-                        m_RegistrarFQDN = Convert.ToString(this["RegistrarFQDN", (string)null]);
+                        object oRegFqdn = this["RegistrarFQDN", (string)null];
+                        m_RegistrarFQDN = Convert.ToString(oRegFqdn);
                         // optimize DNS query
                         Domain currentDomain = Domain.GetComputerDomain();
                         // create request
@@ -869,7 +871,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
                                         if (res.Priority <= iMinPriority)
                                         {
                                             iMinPriority = res.Priority;
-                                            m_RegistrarFQDN = Convert.ToString(this["RegistrarFQDN", (string)res.HostName]);
+                                            m_RegistrarFQDN = Convert.ToString(oRegFqdn ?? (string)res.HostName);
                                             // SRV targets are absolute names ending in "."; the
                                             // trailing dots are trimmed, so "pool.corp.local."
                                             // becomes "pool.corp.local".
