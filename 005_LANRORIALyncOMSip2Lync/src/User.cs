@@ -699,14 +699,14 @@ namespace LANRORIA.Lync.OMSip2Lync
 
         public override int GetHashCode()
         {
-            // When Id is blank, the hash falls back to the reference identity.
-            if (string.IsNullOrWhiteSpace(Id))
+            // When Id is null, every such User shares the same hash.
+            if (Id == null)
             {
-                return base.GetHashCode();
+                return 0;
             }
             else
             {
-                return Id.GetHashCode();
+                return StringComparer.CurrentCultureIgnoreCase.GetHashCode(Id);
             }
         }
 
