@@ -185,6 +185,10 @@ namespace Gateway.Tests
                 var base_ = Box.Pairs("Get-OmGateBaseConfiguration $b");
                 Assert.Equal("T1 2 23 10 1 0 10.77.0.9 255.255.0.0 10.77.0.3", string.Join(" ", new[] { "PriType", "NumberOfPri", "Pri1Channels",
                     "Pri2Channels", "NumberOfBri", "UseDhcp", "IpAddress", "IpMask", "IpDns2" }.Select(k => base_[k])));
+                // parameters left out leave the ISDN units as they are
+                Box.Run("Set-OmGateBaseConfiguration $b -SyslogIp 10.77.0.1");
+                var kept = Box.Pairs("Get-OmGateBaseConfiguration $b");
+                Assert.Equal("2 23 10 1", string.Join(" ", new[] { "NumberOfPri", "Pri1Channels", "Pri2Channels", "NumberOfBri" }.Select(k => kept[k])));
                 string[] data = Directory.GetFiles(Path.Combine(Box.Root, "data")).Select(Path.GetFileName).ToArray();
                 Assert.Contains("config.cfg.bak", data);
                 Assert.Contains("config.lua.bak", data);
@@ -272,6 +276,7 @@ namespace Gateway.Tests
                     Assert.IsType<DirectoryNotFoundException>(Module.FirstError(ps, "Import-OmCertificate " + Box.Ip + " -UserName root -UserPassword omc -ShellPrompt '#' -CertificateFile /nonexistent/cert.pem"));
                 Assert.Equal("certificate verified", Box.Pairs("Import-OmCertificate $b -CertificateFile '" + Path.Combine(dir, "cert.pem") + "'")["Result"]);
                 Assert.Equal(File.ReadAllText(Path.Combine(dir, "cert.pem")), File.ReadAllText(Path.Combine(Box.Root, "data", "cert.pem")));
+                Assert.Equal("False", Box.Pairs("Import-OmRootCertificate $b -CertificateFile '" + Path.Combine(dir, "ca.key") + "'")["OK"]);
                 Assert.Equal("True", Box.Pairs("Import-OmRootCertificate $b -CertificateFile '" + Path.Combine(dir, "ca.pem") + "'")["OK"]);
 
                 server = Process.Start(new ProcessStartInfo("openssl", "s_server -accept 10.77.0.1:4433 -cert srv.pem -key srv.key -www")
