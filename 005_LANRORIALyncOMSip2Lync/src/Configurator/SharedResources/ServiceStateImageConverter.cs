@@ -3,8 +3,9 @@ using System;
 namespace LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources
 {
     /// <summary>
-    /// Maps an integer service state to an image path. Only 1 shows the running image, 2 and 3 both
-    /// show the stopped image, and any other integer shows the not-installed image.
+    /// Maps an integer service state to an image path. Only StateRunning shows the running image,
+    /// StateStopped and StatePending show the stopped image, and any other integer shows the
+    /// not-installed image.
     /// </summary>
     class ServiceStateImageConverter : System.Windows.Data.IValueConverter
     {
@@ -21,11 +22,11 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.SharedResources
             {
                 switch ((int)o)
                 {
-                    case 1:
+                    case ViewModel.Service.StateRunning:
                         return "/SharedResources/images/servicerunning.png";
-                    case 2:
+                    case ViewModel.Service.StateStopped:
                         return "/SharedResources/images/servicestop.png";
-                    case 3:
+                    case ViewModel.Service.StatePending:
                         return "/SharedResources/images/servicestop.png";
                     default:
                         return "/SharedResources/images/servicenotinstalled.png";
