@@ -558,7 +558,7 @@ namespace foam_cswrapper
                 string sValue = xnValue != null ? xnValue.InnerText : string.Empty;
 
                 XmlNode xnIndex = arg_xnXmlElem.SelectSingleNode("Index");
-                int iIndex = xnIndex != null ? Convert.ToInt32(xnIndex.InnerText) : (int)0;
+                int iIndex = xnIndex != null ? Convert.ToInt32(xnIndex.InnerText) : 0;
 
                 // Type 14 marks a nested unit. Its children are parsed into a separate unit, which
                 // is then inserted under sName at iIndex instead of being written into this unit.
@@ -653,7 +653,7 @@ namespace foam_cswrapper
                     string sDataValue = xnValue != null ? xnValue.InnerText : string.Empty;
 
                     XmlNode xnIndex = arg_xnXmlElem.SelectSingleNode("Index");
-                    int iIndex = xnIndex != null ? Convert.ToInt32(xnIndex.InnerText) : (int)0;
+                    int iIndex = xnIndex != null ? Convert.ToInt32(xnIndex.InnerText) : 0;
 
 
                     // Same handling of type 14 as in ParseXML2SubUnit. The two copies must stay in

@@ -401,7 +401,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
         {
             get
             {
-                return Convert.ToInt32(this["GatewayPort", (int)5061]);
+                return Convert.ToInt32(this["GatewayPort", 5061]);
             }
             set
             {
@@ -413,7 +413,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
         {
             get
             {
-                return Convert.ToString(this["GatewayFqdn", (string)null]);
+                return Convert.ToString(this["GatewayFqdn", null]);
             }
             set
             {
@@ -425,7 +425,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
         {
             get
             {
-                return Convert.ToInt32(this["TrustedAppPort", (int)8000]);
+                return Convert.ToInt32(this["TrustedAppPort", 8000]);
             }
             set
             {
@@ -565,7 +565,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
         {
             get
             {
-                return Convert.ToBoolean(this["PresenceShowUnregisteredPhonesAsOffline", (bool)false]);
+                return Convert.ToBoolean(this["PresenceShowUnregisteredPhonesAsOffline", false]);
             }
             set
             {
@@ -577,7 +577,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
         {
             get
             {
-                return Convert.ToBoolean(this["ConnectionContextLync2Gateway", (bool)false]);
+                return Convert.ToBoolean(this["ConnectionContextLync2Gateway", false]);
             }
             set
             {
@@ -589,7 +589,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
         {
             get
             {
-                return Convert.ToBoolean(this["ConnectionContextGateway2Lync", (bool)true]);
+                return Convert.ToBoolean(this["ConnectionContextGateway2Lync", true]);
             }
             set
             {
@@ -601,7 +601,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
         {
             get
             {
-                return Convert.ToBoolean(this["UseGatewayEndpointProxy", (bool)true]);
+                return Convert.ToBoolean(this["UseGatewayEndpointProxy", true]);
             }
             set
             {
@@ -613,7 +613,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
         {
             get
             {
-                return Convert.ToBoolean(this["UcmaEarlyMediaEnabled", (bool)false]);
+                return Convert.ToBoolean(this["UcmaEarlyMediaEnabled", false]);
             }
             set
             {
@@ -636,8 +636,8 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
                 { 
                     try
                     {
-                        object oRegPort = this["RegistrarPort", (object)null];
-                        m_RegistrarPort = Convert.ToInt32(oRegPort ?? (int)5061);
+                        object oRegPort = this["RegistrarPort", null];
+                        m_RegistrarPort = Convert.ToInt32(oRegPort ?? 5061);
                         // optimize DNS query
                         try
                         {
@@ -666,7 +666,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
                                             if (res.Priority <= iMinPriority)
                                             {
                                                 iMinPriority = res.Priority;
-                                                m_RegistrarPort = Convert.ToInt32(oRegPort ?? (int)res.Port);
+                                                m_RegistrarPort = Convert.ToInt32(oRegPort ?? res.Port);
                                                 RegistrarPort = m_RegistrarPort;
                                             }
                                         }
@@ -681,7 +681,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
                     }
                     catch
                     {
-                        m_RegistrarPort = Convert.ToInt32(this["RegistrarPort", (int)5061]);
+                        m_RegistrarPort = Convert.ToInt32(this["RegistrarPort", 5061]);
                         return m_RegistrarPort;
                     }
                 }
@@ -776,7 +776,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
         {
             get
             {
-                return Convert.ToString(this["TrustedAppComputerGRUU", (string)null]);
+                return Convert.ToString(this["TrustedAppComputerGRUU", null]);
             }
             set
             {
@@ -814,7 +814,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
         {
             get
             {
-                return Convert.ToBoolean(this["CryptedGateway", (bool)true]);
+                return Convert.ToBoolean(this["CryptedGateway", true]);
             }
             set
             {
@@ -848,7 +848,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
                 {
                     try
                     {
-                        object oRegFqdn = this["RegistrarFQDN", (string)null];
+                        object oRegFqdn = this["RegistrarFQDN", null];
                         m_RegistrarFQDN = Convert.ToString(oRegFqdn);
                         // optimize DNS query
                         Domain currentDomain = Domain.GetComputerDomain();
@@ -871,7 +871,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
                                         if (res.Priority <= iMinPriority)
                                         {
                                             iMinPriority = res.Priority;
-                                            m_RegistrarFQDN = Convert.ToString(oRegFqdn ?? (string)res.HostName);
+                                            m_RegistrarFQDN = Convert.ToString(oRegFqdn ?? res.HostName);
                                             // SRV targets are absolute names ending in "."; the
                                             // trailing dots are trimmed, so "pool.corp.local."
                                             // becomes "pool.corp.local".
@@ -889,7 +889,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
                     }
                     catch
                     {
-                        m_RegistrarFQDN = Convert.ToString(this["RegistrarFQDN", (string)null]);
+                        m_RegistrarFQDN = Convert.ToString(this["RegistrarFQDN", null]);
                         return m_RegistrarFQDN;
                     }
                 }
@@ -951,7 +951,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
         {
             get
             {
-                return Convert.ToBoolean(this["ImpersonateBrowserUserForCmdLets", (bool)false]);
+                return Convert.ToBoolean(this["ImpersonateBrowserUserForCmdLets", false]);
             }
             set
             {
@@ -1009,7 +1009,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Helpers
         {
             get
             {
-                return Convert.ToInt32(this["WebServerPort", (int)8008]);
+                return Convert.ToInt32(this["WebServerPort", 8008]);
             }
             set
             {

@@ -537,7 +537,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
             }
             // Tells listeners to reload user data now that the defaults have changed. This is sent
             // whether or not the file was written.
-            GenericAppMessage.Send((object)null, MessageType.UserRefresh);
+            GenericAppMessage.Send(null, MessageType.UserRefresh);
             // Shows the save confirmation. The PopupWindowOpen setter closes it again after two
             // seconds.
             PopupWindowOpen = true;
