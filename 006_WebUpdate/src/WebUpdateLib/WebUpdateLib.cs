@@ -44,7 +44,7 @@ namespace WebUpdate.WebUpdateLib
             {
                 appname = "PUBLIC";
             }
-            Update bla = new Update();
+            Update WSUpdate = new Update();
             if (!string.IsNullOrWhiteSpace(Properties.Settings.Default.ProxyPort) &&
                     !string.IsNullOrWhiteSpace(Properties.Settings.Default.ProxyServer) &&
                     !string.IsNullOrWhiteSpace(Properties.Settings.Default.ProxyUsername))
@@ -54,11 +54,11 @@ namespace WebUpdate.WebUpdateLib
 
                 WebProxy myproxy = new WebProxy(Properties.Settings.Default.ProxyServer, int.Parse(Properties.Settings.Default.ProxyPort));
                 myproxy.Credentials = cred;
-                bla.Proxy = myproxy;
+                WSUpdate.Proxy = myproxy;
 
 
             }
-            Object[] UpdateInfo = bla.GetAllUpdateInfosCompressed(appname);
+            Object[] UpdateInfo = WSUpdate.GetAllUpdateInfosCompressed(appname);
             if (UpdateInfo == null)
             {
                 return -1;
