@@ -919,13 +919,13 @@ namespace LANRORIA.Lync.OMSip2Lync
                         // carries the id (see CallFromLync_TransferReceived). So the key is taken
                         // from one level further down. If neither holds a string, the entry stays
                         // in the dictionary.
-                        string g_dicAVC = (sender as AudioVideoCall).ApplicationContext as string;
-                        if (g_dicAVC == null && (sender as AudioVideoCall).ApplicationContext is AudioVideoCall)
+                        string sCallId = (sender as AudioVideoCall).ApplicationContext as string;
+                        if (sCallId == null && (sender as AudioVideoCall).ApplicationContext is AudioVideoCall)
                         {
-                            g_dicAVC = ((sender as AudioVideoCall).ApplicationContext as AudioVideoCall).ApplicationContext as string;
+                            sCallId = ((sender as AudioVideoCall).ApplicationContext as AudioVideoCall).ApplicationContext as string;
                         }
-                        if (g_dicAVC != null)
-                            g_dicCallsToGateway.Remove(g_dicAVC);
+                        if (sCallId != null)
+                            g_dicCallsToGateway.Remove(sCallId);
                     }
                     break;
                 default:
