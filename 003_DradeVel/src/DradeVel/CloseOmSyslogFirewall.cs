@@ -47,8 +47,7 @@ namespace DradeVel
             }
 
             // This message is written whether or not the service was found or restarted.
-            object str = "TCP and UDP Rules deleted";
-            WriteObject(str);
+            WriteObject("TCP and UDP Rules deleted");
         }
     }
 }

@@ -25,8 +25,7 @@ namespace DradeVel
 		/// </summary>
 		public override void Run()
 		{
-			object res = new NameValue(Variable, zenrilia.GetEnv(Variable));
-			WriteObject(res);
+			WriteObject(new NameValue(Variable, zenrilia.GetEnv(Variable)));
 		}
 	}
 }

@@ -11,8 +11,7 @@ namespace DradeVel
     {
         public override void Run()
         {
-            object result = zenrilia.GetBaseDialPlan();
-            WriteObject(result);
+            WriteObject(zenrilia.GetBaseDialPlan());
         }
     }
 }

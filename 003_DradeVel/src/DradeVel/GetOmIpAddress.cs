@@ -10,8 +10,7 @@ namespace DradeVel
 		/// </summary>
 		public override void Run()
 		{
-			object res = zenrilia.ZenriliaIpAddress;
-			WriteObject(res);
+			WriteObject(zenrilia.ZenriliaIpAddress);
 		}
 	}
 }

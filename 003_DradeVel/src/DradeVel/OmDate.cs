@@ -242,8 +242,7 @@ namespace DradeVel
                     File.Delete(tmpFile);
                 }
             }
-            object s = zenrilia.DoCmdSsh("date -s '" + dateString + "'");
-            WriteObject(s);
+            WriteObject(zenrilia.DoCmdSsh("date -s '" + dateString + "'"));
         }
     }
 

@@ -16,8 +16,7 @@ namespace DradeVel
 	{
 		public override void Run()
 		{
-			object res = zenrilia.GetBaseConfiguration();
-			WriteObject(res);
+			WriteObject(zenrilia.GetBaseConfiguration());
 		}
 	}
 
