@@ -250,7 +250,7 @@ namespace DradeVel
     /// Derives from PSCmdlet, not ZenriliaCmdlet, and does not use zenrilia.
     /// </summary>
     [Cmdlet(VerbsCommon.Get, "OmTimeZoneNames")]
-    public class GeOmTimeZoneNames : PSCmdlet
+    public class GetOmTimeZoneNames : PSCmdlet
     {
         protected override void ProcessRecord()
         {
