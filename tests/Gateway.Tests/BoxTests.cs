@@ -84,13 +84,15 @@ namespace Gateway.Tests
             string output = Box.RunInClientNamespace(
                 "Get-OmAllBoxes | ForEach-Object { $_ } | ForEach-Object { 'all ' + $_.Name + '=' + $_.Value }\n" +
                 "'serial ' + (Get-OmIpAddress 12345); 'sn ' + (Get-OmIpAddress SN:12345); 'ip ' + (Get-OmIpAddress IP:10.77.1.2)\n" +
-                "'unknown ' + (Get-OmIpAddress 54321)");
+                "'unknown ' + (Get-OmIpAddress 54321)\n" +
+                "$z = [ZendaBex.Zenrilia]::new([NullString]::Value, 'root', 'omc', '#', 5000); 'null ' + $z.list[0].ZenriliaSerialNumber + '=' + $z.list[0].ZenriliaIpAddress");
             string[] lines = output.Split('\n').Select(l => l.TrimEnd()).ToArray();
             Assert.Contains("all 12345=10.77.1.2", lines);
             Assert.Contains("serial 10.77.1.2", lines);
             Assert.Contains("sn 10.77.1.2", lines);
             Assert.Contains("ip 10.77.1.2", lines);
             Assert.Contains(lines, l => l.Contains("no connection to gateway"));
+            Assert.Contains("null 12345=10.77.1.2", lines);
             Assert.Equal(new[] { Box.Ip }, Box.Lines("Get-OmIpAddress $b"));
         }
 
@@ -324,6 +326,7 @@ namespace Gateway.Tests
         public void DoCmdStatus_AnswersOnTheCommandPort()
         {
             Assert.Equal("12345\r\n:sh --status=0", Box.Run("[ZendaBex.Zenrilia]::new($b, 'root', 'omc', '#', 5000).DoCmdStatus('echo $SERNUM')").Single().BaseObject);
+            Assert.Equal(":sh --status=1", Box.Run("[ZendaBex.Zenrilia]::new($b, 'root', 'omc', '#', 5000).DoCmdStatus('false')").Single().BaseObject);
         }
     }
 }

@@ -74,6 +74,8 @@ namespace ZendaBex
                 CsFoamInit.UseSnfs(out m_sErr, ref m_iErr);
 
                 int nTmp;
+                // no identity: discover, as with the serial number 00000
+                if (identity == null) identity = "00000";
                 if (identity.ToUpper() == "LOCAL")
                 {
                     try
@@ -1635,12 +1637,16 @@ namespace ZendaBex
                 if (tc.IsConnected)
                 {
                     tc.WriteLine(sCommand);
+                    // ends at the status line, whatever the status, or when nothing came for Timeout ms
+                    DateTime dtLastRead = DateTime.Now;
                     do
                     {
                         System.Threading.Thread.Sleep(50);
-                        s += tc.Read();
+                        string sRead = tc.Read();
+                        if (!String.IsNullOrEmpty(sRead)) dtLastRead = DateTime.Now;
+                        s += sRead;
                     }
-                    while (!s.Trim().EndsWith(":sh --status=0"));
+                    while (!Regex.IsMatch(s.Trim(), ":sh --status=-?[0-9]+$") && (DateTime.Now - dtLastRead).TotalMilliseconds < Timeout);
                     tc.WriteLine(":exit");
                 }
 
