@@ -59,8 +59,8 @@ namespace foam_cswrapper
             }
             else if (value is CsFoamDataUnit && value != null)
             {
-                CsFoamDataUnit oData = new CsFoamDataUnit();
-                EnumFoamSer(value as FOAMSerializer, ref oData);
+                // a copy of the unit, made through FoamDupDataUnit
+                CsFoamDataUnit oData = new CsFoamDataUnit(value as CsFoamDataUnit);
                 return oData;
             }
             else if (value is string && value != null)
@@ -481,13 +481,13 @@ namespace foam_cswrapper
                     break;
                 case FOAM_DATA_TYPE.FoamTypeFloat:
                     {
-                        float fValue = string.IsNullOrEmpty(arg_sValue) ? 0.0f : float.Parse(arg_sValue);
+                        float fValue = string.IsNullOrEmpty(arg_sValue) ? 0.0f : float.Parse(arg_sValue, CultureInfo.InvariantCulture);
                         arg_oData.setFloat(arg_sName, fValue, arg_iIndex);
                     }
                     break;
                 case FOAM_DATA_TYPE.FoamTypeDouble:
                     {
-                        double dValue = string.IsNullOrEmpty(arg_sValue) ? 0.0 : Convert.ToDouble(arg_sValue);
+                        double dValue = string.IsNullOrEmpty(arg_sValue) ? 0.0 : Convert.ToDouble(arg_sValue, CultureInfo.InvariantCulture);
                         arg_oData.setDouble(arg_sName, dValue, arg_iIndex);
                     }
                     break;

@@ -73,6 +73,8 @@ namespace Foam.Tests
             using var unit = (CsFoamDataUnit)new FoamConverter().ConvertFrom(ser);
             int err = 0;
             Assert.Equal(18, unit.getLong("Codec", 0, ref err, 1));
+            using var copy = (CsFoamDataUnit)new FoamConverter().ConvertFrom(unit);
+            Assert.Equal(18, copy.getLong("Codec", 0, ref err, 1));
         }
 
         private const string Layout =
@@ -82,6 +84,7 @@ namespace Foam.Tests
             "  <Data>\n" +
             "    <anyType xsi:type=\"FoamData\"><Name>Name</Name><Type>12</Type><Value>gate</Value><Index>0</Index></anyType>\n" +
             "    <anyType xsi:type=\"FoamData\"><Name>Port</Name><Type>6</Type><Value>5060</Value><Index>2</Index></anyType>\n" +
+            "    <anyType xsi:type=\"FoamData\"><Name>Gain</Name><Type>11</Type><Value>1.5</Value><Index>0</Index></anyType>\n" +
             "    <anyType xsi:type=\"FoamData\"><Name>Box</Name><Type>14</Type><Index>0</Index>\n" +
             "      <anyType xsi:type=\"FoamData\"><Name>On</Name><Type>1</Type><Value>True</Value><Index>0</Index></anyType>\n" +
             "    </anyType>\n" +
@@ -104,8 +107,12 @@ namespace Foam.Tests
             string path = Path.Combine(m_sDir, "send.xml");
             File.WriteAllText(path, string.Format(Layout, lis.Port));
 
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
             var unit = new FoamConverter().ParseXML(path, false);
+            System.Globalization.CultureInfo.CurrentCulture = culture;
             int err = 0;
+            Assert.Equal(1.5, unit.getDouble("Gain", 0, ref err));
             Assert.Equal("gate", unit.getString("Name", null, ref err));
             Assert.Equal(5060, unit.getLong("Port", 0, ref err, 2));
             Assert.True(unit.getBool("Box.On", false, ref err));
