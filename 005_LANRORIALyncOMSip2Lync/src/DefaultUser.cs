@@ -160,6 +160,17 @@ namespace LANRORIA.Lync.OMSip2Lync
             CryptedGateway = settings.CryptedGateway.ToString();
         }
 
+        // copy Constructor
+        public DefaultUser(DefaultUser usr) : base(usr)
+        {
+            UriPostfix = usr.UriPostfix;
+            UriPrefix = usr.UriPrefix;
+            FromAddressPostfix = usr.FromAddressPostfix;
+            FromAddressPrefix = usr.FromAddressPrefix;
+            ForwardAddressPostfix = usr.ForwardAddressPostfix;
+            ForwardAddressPrefix = usr.ForwardAddressPrefix;
+        }
+
         #endregion
 
     }

@@ -115,6 +115,7 @@ namespace Configurator.Tests
             vm.SaveCommand.Execute(null);
             vm.UriPrefix = "sip:cancelled.";
             vm.UserEnabled = true;
+            Assert.Equal("sip:saved.", DefaultUser.GlobalDefaultUserSettings.UriPrefix);
             var changed = new List<string>();
             vm.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
             vm.CancelCommand.Execute(null);

@@ -190,8 +190,13 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
 				this.Dispatcher.Invoke(DispatcherPriority.Normal, new RefreshDelegate(updateProgress));
 				//vorsichtshalber
 				this.Dispatcher.Invoke(DispatcherPriority.Normal, new RefreshDelegate(updateFinished));
-			} catch (Exception) {
-				// Any failure still reports completion, so the dialog is not left waiting.
+			} catch (Exception x) {
+				// A failure is shown first, so the user knows the user was not saved (a cancel aborts
+				// the thread and is no failure), then completion is reported, so the dialog is not
+				// left waiting.
+				if (!(x is ThreadAbortException)) {
+					this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => Xceed.Wpf.Toolkit.MessageBox.Show(x.Message, "Exception", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, (Style)this.FindResource("ExclamationMessageBox"))));
+				}
 				this.Dispatcher.Invoke(DispatcherPriority.Normal, new RefreshDelegate(updateFinished));
 			}
 		}

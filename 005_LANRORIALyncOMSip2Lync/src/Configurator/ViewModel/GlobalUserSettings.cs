@@ -518,10 +518,10 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
         private DefaultUser _defaultUserSetting = new DefaultUser();
         private void Save(string s)
         {
-            // Publish the edited instance as the global default before the file is written. Even
-            // if the write below fails or times out, the rest of the app already sees the new
-            // values.
-            DefaultUser.GlobalDefaultUserSettings = DefaultUserSetting;
+            // Publish a copy of the edited values as the global default before the file is
+            // written, so later edits stay out of it until the next save. Even if the write below
+            // fails or times out, the rest of the app already sees the new values.
+            DefaultUser.GlobalDefaultUserSettings = new DefaultUser(DefaultUserSetting);
             // FileMode.Create truncates any existing file, so the file holds only the serialized
             // DefaultUser. Other readers are allowed to share it while this write runs.
             using (SafeFileStream sfs = new SafeFileStream(Path.Combine(Settings.Default.AppDataPath, "omsip2lync.defaultusersettings.xml"), FileMode.Create, System.IO.FileAccess.ReadWrite, System.IO.FileShare.ReadWrite))
@@ -544,8 +544,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
         }
         private void Cancel(string s)
         {
-            // Reloads the stored defaults into a new instance, as the other settings pages do: the
-            // global default is the very object being edited, so it cannot restore anything.
+            // Reloads the stored defaults into a new instance, as the other settings pages do.
             DefaultUserSetting = new DefaultUser();
             LoadSettings();
         }
@@ -578,9 +577,9 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.ViewModel
                 catch (Exception)
                 {
                 }
-                // Runs even when reading failed. In that case the instance already held, or the
-                // initial new DefaultUser, becomes the global default.
-                DefaultUser.GlobalDefaultUserSettings = DefaultUserSetting;
+                // Runs even when reading failed. In that case a copy of the instance already held,
+                // or of the initial new DefaultUser, becomes the global default.
+                DefaultUser.GlobalDefaultUserSettings = new DefaultUser(DefaultUserSetting);
             }
             else
             {
