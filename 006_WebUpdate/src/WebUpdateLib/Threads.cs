@@ -86,7 +86,7 @@ namespace WebUpdate.WebUpdateLib
                         throw new System.IO.IOException("Invalid file path '" + ui.filepath + "'");
 
                     objectUpd.Timeout = 15*60 * 1000; // 15 minutes
-                    WebUpdate.WebUpdateClient.ws_update.FileInfos fi = objectUpd.GetFileCompressed(version, ui.filepath.Replace("\\", "/")); // remote call with file and version
+                    WebUpdate.WebUpdateClient.ws_update.UpdateInfos fi = objectUpd.GetFileCompressed(version, ui.filepath.Replace("\\", "/")); // remote call with file and version
 
                     // exclude binarys from updata. WebUpdate has to rename itself
                     if (ui.filepath.ToUpper() == @"\WEBUPDATE.exe".ToUpper() || 
