@@ -201,7 +201,7 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
         /// <summary>
         /// Runs on the worker thread: loads the saved users and defaults, builds one User per
         /// imported entry, backs up, saves the list and reports progress. Any exception ends in the
-        /// catch below, which signals completion without saving.
+        /// catch below, which shows it and signals completion without saving.
         /// </summary>
         private void updateProgressLoop()
         {
@@ -559,8 +559,14 @@ namespace LANRORIA.Lync.OMSip2Lync.Configurator.View
 
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, (RefreshDelegate)updateFinished);
             }
-            catch (Exception)
+            catch (Exception x)
             {
+                // A failure is shown first, so the user knows the import was not saved (a cancel
+                // aborts the thread and is no failure).
+                if (!(x is ThreadAbortException))
+                {
+                    this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => Xceed.Wpf.Toolkit.MessageBox.Show(x.Message, "Exception", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.None, System.Windows.MessageBoxResult.None, (System.Windows.Style)this.FindResource("ExclamationMessageBox"))));
+                }
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, (RefreshDelegate)updateFinished);
             }
         }
